@@ -1,0 +1,53 @@
+namespace Ralsalio.Plugin
+{
+    /// <summary>
+    /// A routine entry in the shape the server sends. Version is an integer, while CurrentVersionId
+    /// identifies a specific version record.
+    /// </summary>
+    public class RoutineInfo
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string Category { get; set; }
+        public string Status { get; set; }
+        public bool AutoLoad { get; set; }
+        public string[] Tags { get; set; }
+        public string CurrentVersionId { get; set; }
+        public int Version { get; set; }
+        public string StoragePath { get; set; }
+        public string FileName { get; set; }
+        public string CommandName { get; set; }
+        public string RiskLevel { get; set; }
+        public string UploadedByName { get; set; }
+        public string VersionStatus { get; set; }
+    }
+
+    /// <summary>
+    /// When StopOnError is set, the sequence is meant to halt at the first step that fails. Steps
+    /// may be null.
+    /// </summary>
+    public class SequenceInfo
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool StopOnError { get; set; }
+        public string Status { get; set; }
+        public SequenceStepInfo[] Steps { get; set; }
+    }
+
+    public class SequenceStepInfo
+    {
+        /// <summary>
+        /// Steps carry an explicit position, so execution order comes from StepOrder rather than
+        /// from their place in the array.
+        /// </summary>
+        public int StepOrder { get; set; }
+        public string RoutinePackageId { get; set; }
+        public string RoutineName { get; set; }
+        public string CommandName { get; set; }
+        public string StoragePath { get; set; }
+        public string RiskLevel { get; set; }
+    }
+}

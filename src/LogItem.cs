@@ -1,0 +1,1 @@
+namespace Ralsalio.Plugin { public class LogItem { public string Icon { get; set; } public string Original { get; set; } public string Mapped { get; set; } public string Color { get; set; } public string Category { get; set; } } }

@@ -1,0 +1,16 @@
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.GraphicsInterface;
+
+namespace Ralsalio.Plugin
+{
+    /// <summary>
+    /// Severity levels for a banner, ordered from least to most severe.
+    /// </summary>
+    public enum WarningSeverity
+    {
+        Info,
+        Warning,
+        Error
+    }
+}
