@@ -1,0 +1,23 @@
+namespace Ralsalio.Plugin
+{
+    /// <summary>
+    /// One drawing layer and the standard layer it is mapped to; a row of the mapping grid.
+    /// </summary>
+    public class LayerMapping
+    {
+        public string OriginalLayer { get; set; }
+        public string MappedLayer { get; set; }
+        public string OriginalAISuggestion { get; set; }
+        public int Confidence { get; set; }
+        public string ConfidenceLevel { get; set; }
+        public string Source { get; set; }
+        public string Decision { get; set; }
+        public bool IsFromDictionary { get; set; }
+        public bool IsSelected { get; set; }
+        public string DisciplineGroup { get; set; }
+        public int EntityCount { get; set; }
+        public string SourceFile { get; set; }
+        public string SourceDisplayName { get; set; }
+        public LayerStandard TargetStandard { get; set; }
+    }
+}
