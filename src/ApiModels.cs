@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+
 namespace Ralsalio.Plugin
 {
     /// <summary>
@@ -21,6 +24,23 @@ namespace Ralsalio.Plugin
         public string RiskLevel { get; set; }
         public string UploadedByName { get; set; }
         public string VersionStatus { get; set; }
+
+        // Column names of the RPC rows (list_my_autoload_routines); they read and write the
+        // properties above, so a row deserializes straight into them.
+        public string name { get => Name; set => Name = value; }
+        public string file_name { get => FileName; set => FileName = value; }
+        public string storage_path { get => StoragePath; set => StoragePath = value; }
+        /// <summary>"lisp" or "scr".</summary>
+        public string file_type { get; set; }
+
+        /// <summary>Fills the defaults a row may leave out, as GetRoutinesAsync does.</summary>
+        public void Init()
+        {
+            Category ??= "other";
+            Status ??= "active";
+            Tags ??= Array.Empty<string>();
+            RiskLevel ??= "low";
+        }
     }
 
     /// <summary>
@@ -35,6 +55,16 @@ namespace Ralsalio.Plugin
         public bool StopOnError { get; set; }
         public string Status { get; set; }
         public SequenceStepInfo[] Steps { get; set; }
+
+        /// <summary>
+        /// Puts the steps in StepOrder (a missing list becomes empty), so that they run in that
+        /// order, and fills a missing status.
+        /// </summary>
+        public void Init()
+        {
+            Steps = (Steps ?? Array.Empty<SequenceStepInfo>()).OrderBy(s => s.StepOrder).ToArray();
+            Status ??= "active";
+        }
     }
 
     public class SequenceStepInfo

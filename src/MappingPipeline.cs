@@ -342,8 +342,8 @@ public static class MappingPipeline
                         pendingCacheToSave,
                         templateId,
                         templateGroupId,
-                        confidenceScore: 70,
-                        groupEpoch: window.GroupCacheEpoch);
+                        minConfidence: 70,
+                        cacheEpoch: window.GroupCacheEpoch);
                 }
                 catch { }
             });

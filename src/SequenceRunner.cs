@@ -186,20 +186,20 @@ namespace Ralsalio.Plugin
                 try
                 {
                     await _supabase.SaveExecutionLogAsync(
-                        executionType: "sequence",
-                        packageOrSequenceId: _sequence.Id,
-                        name: _sequence.Name,
-                        source: "manual",
-                        projectId: null,
-                        totalFiles: 0,
+                        sourceType: "sequence",
+                        sourceId: _sequence.Id,
+                        sourceName: _sequence.Name,
+                        triggerSource: "manual",
+                        resolvedVersionId: null,
+                        versionRef: 0,
                         status: status,
                         errorMessage: _lastError,
                         startedAt: _startedAt,
                         completedAt: completedAt,
                         durationMs: durationMs,
-                        stepCount: _sequence.Steps.Length,
-                        stepsCompleted: _executed,
-                        failedStepOrder: _failedStepOrder);
+                        totalSteps: _sequence.Steps.Length,
+                        completedSteps: _executed,
+                        failedStep: _failedStepOrder);
                 }
                 catch { }
             });

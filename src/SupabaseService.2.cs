@@ -251,7 +251,7 @@ namespace Ralsalio.Plugin
                     {
                         Headers =
                         {
-                            { "Authorization", $"Bearer {hdrs["Authorization"]}" },
+                            { "Authorization", hdrs["Authorization"] },
                             { "apikey", PublishableKey }
                         },
                         Content = new StringContent(
@@ -261,7 +261,7 @@ namespace Ralsalio.Plugin
                     };
                     // The response status is not checked. SendAsync does not throw on a
                     // non-success status, so rejected confirmations pass silently.
-                    await SharedHttpClient.Client.SendAsync(request);
+                    await SharedHttpClient.SendAsync(request);
                 }
                 catch
                 {

@@ -283,7 +283,8 @@ namespace Ralsalio.Plugin
         /// Sends a request built by the factory, and on a 401 refreshes the session once and
         /// rebuilds it with the new access token. The factory takes the token as an argument
         /// because a sent HttpRequestMessage cannot be sent again, so each attempt needs a fresh
-        /// message.
+        /// message. When the session can't be refreshed, or the rebuilt request is refused again,
+        /// it throws <see cref="TokenExpiredException"/>.
         /// </summary>
         private async Task<(string Body, bool Success)> SendAuthorizedAsync(Func<string, HttpRequestMessage> requestFactory)
         {
@@ -297,17 +298,17 @@ namespace Ralsalio.Plugin
                     return (Body: body, Success: true);
                 }
 
-                // Only a 401 on the first attempt goes on to a refresh. Any other failure, or a
-                // second 401 after a refresh, is handed back with the response body so the caller
-                // can inspect it.
-                if (response.StatusCode != HttpStatusCode.Unauthorized || retryCount != 0)
+                // Only a 401 goes on to a refresh. Any other failure is handed back with the
+                // response body so the caller can inspect it.
+                if (response.StatusCode != HttpStatusCode.Unauthorized)
                 {
                     return (Body: body, Success: false);
                 }
 
-                if (!(await TryRefreshAsync()))
+                // A second 401 after a refresh, or a refresh that fails, ends the session.
+                if (retryCount != 0 || !(await TryRefreshAsync()))
                 {
-                    return (Body: body, Success: false);
+                    throw new TokenExpiredException();
                 }
             }
 
@@ -526,7 +527,7 @@ namespace Ralsalio.Plugin
             };
         }
 
-        private async Task<int> CleanupStaleCacheRowsAsync(string organizationId, int retainCount)
+        private async Task<int> CleanupStaleOrgCacheRowsAsync(string organizationId, int retainCount)
         {
             // Does nothing and reports 0 removed rows when there is no session, no organization
             // id, or a retain count of 1 or less.

@@ -95,8 +95,8 @@ namespace Ralsalio.Plugin
             catch (Exception) { return false; }
         }
 
-        /// <summary>Cleanup stale corrections in Supabase.</summary>
-        public async Task<int> CleanupStaleCorrectionsAsync(string templateId, int ageDays = 30)
+        /// <summary>Cleanup corrections of a template older than <paramref name="ageDays"/> days in Supabase.</summary>
+        private async Task<int> CleanupAgedCorrectionsAsync(string templateId, int ageDays = 30)
         {
             // A non-positive age returns 0 without calling the server, the same value as a failure
             // or a run that removed nothing.

@@ -42,13 +42,13 @@ namespace Ralsalio.Plugin
                 return new PlotStyleInfo
                 {
                     Id             = row["id"]?.ToString(),
-                    Name           = row["name"]?.ToString(),
+                    Name           = string.IsNullOrEmpty(row["name"]?.ToString()) ? row["file_name"]?.ToString() : row["name"]?.ToString(),
                     Description    = row["description"]?.ToString(),
                     Type           = row["type"]?.ToString(),
                     Purpose        = row["purpose"]?.ToString(),
                     FileName       = row["file_name"]?.ToString(),
                     FileSizeBytes  = row["file_size_bytes"]?.Value<long>() ?? 0L,
-                    ContentSha256  = row["content_sha256"]?.ToString(),
+                    ContentSha256  = row["content_sha256"]?.ToString() ?? "",
                     StoragePath    = row["storage_path"]?.ToString(),
                     IsDefault      = row["is_default"]?.Value<bool>() ?? false,
                     Notes          = row["notes"]?.ToString(),
@@ -82,13 +82,13 @@ namespace Ralsalio.Plugin
                     list.Add(new PlotStyleInfo
                     {
                         Id             = row["id"]?.ToString(),
-                        Name           = row["name"]?.ToString(),
+                        Name           = string.IsNullOrEmpty(row["name"]?.ToString()) ? row["file_name"]?.ToString() : row["name"]?.ToString(),
                         Description    = row["description"]?.ToString(),
                         Type           = row["type"]?.ToString(),
                         Purpose        = row["purpose"]?.ToString(),
                         FileName       = row["file_name"]?.ToString(),
                         FileSizeBytes  = row["file_size_bytes"]?.Value<long>() ?? 0L,
-                        ContentSha256  = row["content_sha256"]?.ToString(),
+                        ContentSha256  = row["content_sha256"]?.ToString() ?? "",
                         StoragePath    = row["storage_path"]?.ToString(),
                         IsDefault      = row["is_default"]?.Value<bool>() ?? false,
                         Notes          = row["notes"]?.ToString(),

@@ -18,8 +18,9 @@ namespace Ralsalio.Plugin
         // dimstyles and annotations linked to it.
         //
         // Silent exception handling — never interrupts user workflow.
+        // Runs as the last part of SaveObservationsAsync.
         // =====================================================================
-        public async Task SaveObservationsAsync(ObservationCollector df, string fileName)
+        private async Task SaveFileObservationChainAsync(ObservationCollector df, string fileName)
         {
             // With no session token or no collector, nothing is sent. Callers get no indication
             // either way.

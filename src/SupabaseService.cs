@@ -78,7 +78,7 @@ namespace Ralsalio.Plugin
                 return false;
 
             var json = JObject.Parse(responseBody);
-            accessToken = (string)json["access_token"];
+            SetToken((string)json["access_token"]);
             refreshToken = (string)json["refresh_token"];
             return true;
         }
@@ -164,7 +164,7 @@ namespace Ralsalio.Plugin
                 return false;
 
             var json = JObject.Parse(await response.Content.ReadAsStringAsync());
-            accessToken = (string)json["access_token"];
+            SetToken((string)json["access_token"]);
             refreshToken = (string)json["refresh_token"];
             return true;
         }
@@ -172,33 +172,6 @@ namespace Ralsalio.Plugin
         // ================================================================
         // Authenticated request helper (A안: single authenticated HttpClient)
         // ================================================================
-
-        /// <summary>
-        /// Build and send a Supabase request with auth headers.
-        /// On 401: try one refresh then retry; signal Unauthorized if still failing.
-        /// </summary>
-        private async Task<(string body, bool ok)> SendAuthorizedAsync(Func<string, HttpRequestMessage> buildRequest)
-        {
-            var msg = buildRequest(accessToken);
-            var response = await SharedHttpClient.SendAsync(msg);
-
-            if (response.IsSuccessStatusCode)
-                return (await response.Content.ReadAsStringAsync(), true);
-
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-            {
-                if (await TryRefreshAsync())
-                {
-                    msg = buildRequest(accessToken);
-                    response = await SharedHttpClient.SendAsync(msg);
-                    if (response.IsSuccessStatusCode)
-                        return (await response.Content.ReadAsStringAsync(), true);
-                }
-                throw new TokenExpiredException();
-            }
-
-            return (await response.Content.ReadAsStringAsync(), false);
-        }
 
         // ================================================================
         // AutoMapper APIs
@@ -272,6 +245,7 @@ namespace Ralsalio.Plugin
             var allCorrectionsByLayer = new Dictionary<string, LayerMapping>();
             var originTypeByLayer = new Dictionary<string, string>();
             var rejectedTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var versionByLayer = new Dictionary<string, int>();
 
             foreach (var chunk in ids.Select((id, i) => new { id, i })
                      .GroupBy(x => x.i / CHUNK)
@@ -301,12 +275,15 @@ namespace Ralsalio.Plugin
                         {
                             correctionsByLayer[r.original_layer] = new LayerMapping
                             {
-                                RawLayer = r.original_layer,
-                                TargetStandard = r.mapped_layer,
+                                OriginalLayer = r.original_layer,
+                                MappedLayer = r.mapped_layer,
                                 Confidence = r.confidence,
-                                IsConfirmed = true,
-                                IsUnmapped = false
+                                IsFromDictionary = true,
+                                Decision = "mapped",
+                                DisciplineGroup = r.discipline
                             };
+                            if (r.template_version_at_save > 0 && !versionByLayer.ContainsKey(r.original_layer))
+                                versionByLayer[r.original_layer] = r.template_version_at_save.Value;
                         }
                     }
                 }
@@ -350,11 +327,12 @@ namespace Ralsalio.Plugin
                         {
                             correctionsByLayer[r.original_layer] = new LayerMapping
                             {
-                                RawLayer = r.original_layer,
-                                TargetStandard = r.mapped_layer ?? "",
+                                OriginalLayer = r.original_layer,
+                                MappedLayer = r.mapped_layer ?? "",
                                 Confidence = r.confidence,
-                                IsConfirmed = false,
-                                IsUnmapped = false
+                                IsFromDictionary = false,
+                                Decision = "mapped",
+                                DisciplineGroup = r.discipline
                             };
                         }
                         if (r.rejected_target != null)
@@ -374,7 +352,9 @@ namespace Ralsalio.Plugin
                     rejectedTargets.Add(t);
             }
 
-            return new CorrectionReadResult(allCorrectionsByLayer, originTypeByLayer, rejectedTargets);
+            var corrections = new CorrectionReadResult(allCorrectionsByLayer, originTypeByLayer, rejectedTargets);
+            corrections.SetVersions(versionByLayer);
+            return corrections;
         }
 
         public async Task<(bool Success, int CacheEpoch)> SaveCorrectionsAsync(
@@ -391,15 +371,15 @@ namespace Ralsalio.Plugin
             await SaveAICacheAsync(mappings, templateId, templateGroupId, minConfidence: DefaultMinConfidence, cacheEpoch: epoch);
 
             var values = mappings
-                .Where(m => !string.IsNullOrEmpty(m.TargetStandard))
-                .GroupBy(m => m.RawLayer, StringComparer.OrdinalIgnoreCase)
+                .Where(m => !string.IsNullOrEmpty(m.MappedLayer))
+                .GroupBy(m => m.OriginalLayer, StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.First())
                 .Select(m =>
                     new
                     {
-                        original_layer = m.RawLayer,
-                        mapped_layer   = m.TargetStandard,
-                        mapped_name    = m.TargetStandard,
+                        original_layer = m.OriginalLayer,
+                        mapped_layer   = m.MappedLayer,
+                        mapped_name    = m.MappedLayer,
                         confidence     = m.Confidence > 0 ? m.Confidence : 100,
                         template_id    = resolvedTarget,
                         template_group_id = useGroupId ? templateGroupId : null,
@@ -408,6 +388,8 @@ namespace Ralsalio.Plugin
                         is_active      = true,
                         org_id         = orgId,
                         updated_at     = now,
+                        discipline     = m.DisciplineGroup,
+                        template_version_at_save = templateVersion > 0 ? (int?)templateVersion : null,
                     })
                 .ToList();
 
@@ -694,10 +676,11 @@ namespace Ralsalio.Plugin
         }
 
         /// <summary>
-        /// Re_Auto_mapper 매칭 세션 관찰 row 일괄 저장 (national_standard_observations).
+        /// Re_Auto_mapper 매칭 세션 관찰 row 일괄 저장 (national_standard_observations),
+        /// then the file observation chain (file, layers, decisions, blocks, dimstyles, annotations).
         /// 실패해도 매핑 진행은 막지 않는다 — 로그만.
         /// </summary>
-        public async Task SaveObservationsAsync(ObservationCollector collector, string originType = "unknown")
+        public async Task SaveObservationsAsync(ObservationCollector collector, string originType = "unknown", string fileName = null)
         {
             if (collector == null || collector.Count == 0) return;
             string orgId = ParseSubjectFromToken();
@@ -784,78 +767,8 @@ namespace Ralsalio.Plugin
                     Debug.WriteLine($"[Telemetry] {rows.Length} rows dropped: {ex.Message}");
                 }
             }
-        }
 
-        /// <summary>Plot styles of the current organization.</summary>
-        public async Task<List<PlotStyleInfo>> GetPlotStylesAsync()
-        {
-            var orgId = ParseSubjectFromToken();
-            var (body, ok) = await SendAuthorizedAsync(token =>
-            {
-                var req = new HttpRequestMessage(HttpMethod.Get, $"{SupabaseUrl}/rest/v1/rpc/list_my_plot_styles");
-                req.Content = new StringContent("{}", Encoding.UTF8, "application/json");
-                AddAuth(req, token);
-                return req;
-            });
-            if (!ok) return new List<PlotStyleInfo>();
-            var rows = JsonConvert.DeserializeObject<List<PlotStyleInfo>>(body) ?? new List<PlotStyleInfo>();
-            foreach (var r in rows)
-            {
-                if (string.IsNullOrEmpty(r.name)) r.name = r.file_name;
-                if (string.IsNullOrEmpty(r.sha256)) r.sha256 = "";
-                r.Init();
-            }
-            return rows;
-        }
-
-        /// <summary>Look up a plot style by file_name.</summary>
-        public async Task<PlotStyleInfo> GetPlotStyleByFileNameAsync(string fileName)
-        {
-            var orgId = ParseSubjectFromToken();
-            var (body, ok) = await SendAuthorizedAsync(token =>
-            {
-                var req = new HttpRequestMessage(HttpMethod.Get,
-                    $"{SupabaseUrl}/rest/v1/rpc/check_my_plot_style_by_file_name");
-                req.Content = new StringContent(JsonConvert.SerializeObject(new { p_file_name = fileName }),
-                    Encoding.UTF8, "application/json");
-                AddAuth(req, token);
-                return req;
-            });
-            if (!ok) return null;
-            var rows = JsonConvert.DeserializeObject<List<PlotStyleInfo>>(body);
-            if (rows == null || rows.Count == 0) return null;
-            var row = rows[0];
-            if (string.IsNullOrEmpty(row.name)) row.name = row.file_name;
-            if (string.IsNullOrEmpty(row.sha256)) row.sha256 = "";
-            row.Init();
-            return row;
-        }
-
-        public async Task<string> CreatePlotStyleAsync(PlotStyleInfo info)
-        {
-            var orgId = ParseSubjectFromToken();
-            var (body, ok) = await SendAuthorizedAsync(token =>
-            {
-                var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseUrl}/rest/v1/rpc/create_my_plot_style");
-                req.Content = new StringContent(JsonConvert.SerializeObject(new
-                {
-                    p_name = info.name,
-                    p_description = info.description,
-                    p_purpose = info.purpose,
-                    p_notes = info.notes,
-                    p_file_name = info.file_name,
-                    p_storage_path = info.storage_path,
-                    p_file_size = info.file_size,
-                    p_sha256 = info.sha256,
-                    p_plan_locked = info.plan_locked,
-                }), Encoding.UTF8, "application/json");
-                AddAuth(req, token);
-                return req;
-            });
-            if (!ok)
-                throw new Exception(body);
-            var result = JsonConvert.DeserializeObject<CreatePlotStyleResult>(body);
-            return result.id + "|" + result.version_no;
+            await SaveFileObservationChainAsync(collector, fileName);
         }
 
         public async Task<bool> UpdatePlotStyleMetadataAsync(string id, string name, string description, string purpose, string notes, bool isDefault)
@@ -916,18 +829,6 @@ namespace Ralsalio.Plugin
             return ok;
         }
 
-        public async Task<bool> DeletePlotStyleStorageAsync(string storagePath)
-        {
-            var (_, ok) = await SendAuthorizedAsync(token =>
-            {
-                var req = new HttpRequestMessage(HttpMethod.Delete,
-                    $"{SupabaseUrl}/storage/v1/object/plot-styles/{storagePath}");
-                AddAuth(req, token);
-                return req;
-            });
-            return ok;
-        }
-
         public async Task<byte[]> DownloadPlotStyleBytesAsync(string storagePath)
         {
             var req = new HttpRequestMessage(HttpMethod.Get, $"{SupabaseUrl}/storage/v1/object/plot-styles/{storagePath}");
@@ -935,21 +836,6 @@ namespace Ralsalio.Plugin
             var response = await SharedHttpClient.SendAsync(req);
             if (!response.IsSuccessStatusCode) return null;
             return await response.Content.ReadAsByteArrayAsync();
-        }
-
-        public async Task<bool> DeletePlotStyleAsync(string id, string storagePath)
-        {
-            var orgId = ParseSubjectFromToken();
-            var (_, ok) = await SendAuthorizedAsync(token =>
-            {
-                var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseUrl}/rest/v1/rpc/soft_delete_my_plot_style");
-                req.Content = new StringContent(JsonConvert.SerializeObject(new { p_id = id }), Encoding.UTF8, "application/json");
-                AddAuth(req, token);
-                return req;
-            });
-            if (ok && !string.IsNullOrEmpty(storagePath))
-                await DeletePlotStyleStorageAsync(storagePath);
-            return ok;
         }
 
         /// <summary>Static — compute SHA-256 of a byte array.</summary>
@@ -1040,6 +926,8 @@ namespace Ralsalio.Plugin
 
         public async Task<UsageLimitResult> CheckUsageLimitAsync()
         {
+            // authorize-run decides (fails closed) and reserves the run; the plan usage RPC adds its counts.
+            var authorized = await AuthorizeAsync();
             try
             {
                 var (body, _) = await SendAuthorizedAsync(token =>
@@ -1051,7 +939,7 @@ namespace Ralsalio.Plugin
                     return req;
                 });
                 var j = JObject.Parse(body);
-                return new UsageLimitResult
+                return new UsageLimitResult(authorized)
                 {
                     Allowed = (bool?)j["allowed"] ?? true,
                     CurrentUsage = (long?)j["current_usage"] ?? 0L,
@@ -1059,7 +947,7 @@ namespace Ralsalio.Plugin
                     Plan = (string)j["plan"] ?? "TRIAL"
                 };
             }
-            catch { return new UsageLimitResult { Allowed = true, CurrentUsage = 0, MaxLimit = 50, Plan = "TRIAL" }; }
+            catch { return new UsageLimitResult(authorized) { Allowed = true, CurrentUsage = 0, MaxLimit = 50, Plan = "TRIAL" }; }
         }
 
         public async Task<string> GetUserRoleAsync()
@@ -1099,21 +987,6 @@ namespace Ralsalio.Plugin
                     && row["is_approved"]?.ToObject<bool>() == true;
             }
             catch { return false; }
-        }
-
-        public async Task<List<RoutineInfo>> GetRoutinesAsync()
-        {
-            var (body, ok) = await SendAuthorizedAsync(token =>
-            {
-                var req = new HttpRequestMessage(HttpMethod.Get, $"{SupabaseUrl}/rest/v1/rpc/list_my_routines");
-                req.Content = new StringContent("{}", Encoding.UTF8, "application/json");
-                AddAuth(req, token);
-                return req;
-            });
-            if (!ok) return new List<RoutineInfo>();
-            var rows = JsonConvert.DeserializeObject<List<RoutineInfo>>(body) ?? new List<RoutineInfo>();
-            foreach (var r in rows) r.Init();
-            return rows;
         }
 
         public async Task<List<RoutineInfo>> GetAutoLoadRoutinesAsync()
@@ -1306,8 +1179,9 @@ namespace Ralsalio.Plugin
                 AddAuth(req, token);
                 return req;
             });
-            if (!ok) return 0;
-            return JsonConvert.DeserializeObject<int>(body);
+            int removed = ok ? JsonConvert.DeserializeObject<int>(body) : 0;
+            // The organization-wide cleanup keeps the rows of the current epoch (an epoch of 1 has nothing older).
+            return removed + await CleanupStaleOrgCacheRowsAsync(await GetOrganizationIdAsync(), currentEpoch);
         }
 
         /// <summary>
@@ -1353,12 +1227,14 @@ namespace Ralsalio.Plugin
                 AddAuth(req, token);
                 return req;
             });
-            if (!ok) return 0;
-            return JsonConvert.DeserializeObject<int>(body);
+            int removed = ok ? JsonConvert.DeserializeObject<int>(body) : 0;
+            // Group corrections are stored with the group id as template_id, so the age-based cleanup runs on it too.
+            return removed + await CleanupAgedCorrectionsAsync(templateGroupId);
         }
 
         /// <summary>
         /// NEURO-AUTO-LEARNING — батчевый опрос отвергнутых target-ов из Supabase.
+        /// Keys are "normalized layer|rejected target".
         /// </summary>
         public async Task<HashSet<string>> GetRejectedTargetsAsync(
             List<string> layerNames, string templateId, string templateGroupId = null)
@@ -1385,9 +1261,10 @@ namespace Ralsalio.Plugin
                 foreach (var r in rows ?? new List<JObject>())
                 {
                     var rt = (string)r["rejected_target"];
-                    if (!string.IsNullOrEmpty(rt)) rejected.Add(rt);
+                    if (!string.IsNullOrEmpty(rt)) rejected.Add(LayerNameNormalizer.Normalize((string)r["raw_layer"] ?? "") + "|" + rt);
                 }
             }
+            rejected.UnionWith(await GetRejectedTargetsAsync(layerNames, templateGroupId));
             return rejected;
         }
 
@@ -1418,7 +1295,8 @@ namespace Ralsalio.Plugin
                     all.Add(new AICacheReadRow
                     {
                         OriginalLayer = (string)r["original_layer"],
-                        MappedLayer = (string)r["mapped_layer"] ?? ""
+                        MappedLayer = (string)r["mapped_layer"] ?? "",
+                        Confidence = (int?)r["confidence"] ?? DefaultMinConfidence
                     });
                 }
             }
@@ -1426,6 +1304,8 @@ namespace Ralsalio.Plugin
             foreach (var r in all)
                 if (r.OriginalLayer != null)
                     result.CacheByLayer[r.OriginalLayer] = r.MappedLayer;
+            foreach (var r in all.Where(r => r.OriginalLayer != null))
+                result.ConfidenceByLayer[r.OriginalLayer] = r.Confidence;
             return result;
         }
 
@@ -1433,11 +1313,11 @@ namespace Ralsalio.Plugin
         {
             var orgId = ParseSubjectFromToken();
             var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-            var values = mappings.Where(m => !string.IsNullOrEmpty(m.TargetStandard) && m.Confidence >= minConfidence)
+            var values = mappings.Where(m => !string.IsNullOrEmpty(m.MappedLayer) && m.Confidence >= minConfidence)
                 .Select(m => new
                 {
-                    original_layer = m.RawLayer.Substring(0, Math.Min(m.RawLayer.Length, 200)),
-                    mapped_layer   = m.TargetStandard.Substring(0, Math.Min(m.TargetStandard.Length, 500)),
+                    original_layer = m.OriginalLayer.Substring(0, Math.Min(m.OriginalLayer.Length, 200)),
+                    mapped_layer   = m.MappedLayer.Substring(0, Math.Min(m.MappedLayer.Length, 500)),
                     confidence     = m.Confidence,
                 })
                 .ToList();
@@ -1454,7 +1334,7 @@ namespace Ralsalio.Plugin
 
             if (!ok) return (false, 0);
 
-            var rowCount = mappings.Count(m => !string.IsNullOrEmpty(m.TargetStandard) && m.Confidence >= minConfidence);
+            var rowCount = mappings.Count(m => !string.IsNullOrEmpty(m.MappedLayer) && m.Confidence >= minConfidence);
             return (true, rowCount);
         }
     }
