@@ -60,7 +60,7 @@ public sealed class StyleMapping : INotifyPropertyChanged
         {
             if (_action == value) return;
             _action = value;
-            // Only assignments made outside SetActionSafely count as the user's choice. Once set,
+            // Only assignments made outside SetAction count as the user's choice. Once set,
             // the flag stays true until ClearUserExplicitAction is called.
             if (!_isProgrammaticChange)
                 UserExplicitAction = true;
@@ -227,14 +227,14 @@ public sealed class StyleMapping : INotifyPropertyChanged
     internal void ClearUserExplicitAction() => _userExplicitAction = false;
 
     /// <summary>
-    /// This is true only while SetActionSafely is assigning Action.
+    /// This is true only while SetAction is assigning Action.
     /// </summary>
     private bool _isProgrammaticChange;
     /// <summary>
     /// Assign Action programmatically without flipping UserExplicitAction to
     /// true. Re-entrant calls are ignored.
     /// </summary>
-    internal void SetActionSafely(StyleRemediationAction value)
+    internal void SetAction(StyleRemediationAction value)
     {
         // A nested call, for example from a PropertyChanged handler, is dropped rather than
         // queued, so its value is lost.

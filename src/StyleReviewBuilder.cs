@@ -141,11 +141,11 @@ namespace Ralsalio.Plugin
                 };
                 var act = diffAnalysis.Diffs.Count == 0
                     ? StyleRemediationAction.Skip
-                    : StyleRemediationAction.SafeNormalize;
+                    : StyleRemediationAction.UpdateInPlace;
                 m.SetAction(act);
                 m.AllowedActions = StyleApplier.ComputeAllowedActions(m);
                 // Only hard diffs pre-select the row. A row with only softer diffs still gets
-                // SafeNormalize but starts unselected.
+                // UpdateInPlace but starts unselected.
                 m.IsSelected = diffAnalysis.HasHardDiff;
                 m.SampleEntity = entityCounts?.GetTextStyleSample(cur.Name) ?? new StyleEntitySample();
                 return m;
@@ -378,7 +378,7 @@ namespace Ralsalio.Plugin
                 };
                 var act = diffAnalysis.Diffs.Count == 0
                     ? StyleRemediationAction.Skip
-                    : StyleRemediationAction.SafeNormalize;
+                    : StyleRemediationAction.UpdateInPlace;
                 m.SetAction(act);
                 m.AllowedActions = StyleApplier.ComputeAllowedActions(m);
                 // Auto-select: style exists but has a hard difference from standard

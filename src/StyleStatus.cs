@@ -12,5 +12,6 @@ namespace Ralsalio.Plugin
         MissingCreate,          // нет в проекте, но есть в шаблоне (safe — только добавить)
         ConflictReview,         // имя + геометрия различаются (fingerprint mismatch, требует ревью)
         Unmatched,              // стиль есть только в проекте
+        Skip,                   // the user chose to leave the style as it is
     }
 }

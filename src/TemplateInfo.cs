@@ -126,5 +126,12 @@ namespace Ralsalio.Plugin
         /// </summary>
         [JsonIgnore]
         public int TextStyleCount => TextStyles?.Count ?? 0;
+
+        /// <summary>
+        /// Whether the template is the organization's own (not a public one), so it counts
+        /// against the plan's template quota
+        /// </summary>
+        [JsonIgnore]
+        public bool IsLocal => !IsPublic;
     }
 }

@@ -14,26 +14,6 @@ public enum XrefAccessStatus
     NotFound
 }
 
-public class XrefInfo
-{
-    public string XrefName { get; set; }
-    public string SourcePath { get; set; }
-    public bool IsResolved { get; set; }
-    public bool IsNested { get; set; }
-    public XrefAccessStatus AccessStatus { get; set; }
-    /// <summary>
-    /// Every host block record that resolves to this file; all of them are reloaded after a
-    /// successful save.
-    /// </summary>
-    public List<ObjectId> HostReferenceIds { get; set; } = new List<ObjectId>();
-    public List<string> LayerNames { get; set; } = new List<string>();
-}
-
-public class XrefDetectionResult
-{
-    public List<XrefInfo> Xrefs { get; set; } = new List<XrefInfo>();
-}
-
 public class XrefStandardizeResult
 {
     public string XrefName { get; set; }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using ACApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Ralsalio.WinUI.Logic;
 
 namespace Ralsalio.Plugin
 {
