@@ -30,7 +30,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        /// <summary>Resolves every xref block: an xref whose file is found is Resolved, otherwise FileNotFound.</summary>
+        /// <summary>Resolves every xref block: an xref whose file is found is Resolved (Unresolved when the file can't be read), otherwise FileNotFound.</summary>
         public void ResolveXrefs(bool useThreadEngine, bool doNewOnly) => ResolveAll(XrefBlocks());
 
         /// <summary>Reads the given xrefs' files again.</summary>
@@ -73,7 +73,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (path == null) return nestedAdded;
 
             using var side = new Database(false, true);
-            side.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, false, null);
+            try
+            {
+                side.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, false, null);
+            }
+            catch (System.Exception)
+            {
+                // A file that is there but can't be read leaves the xref unresolved.
+                xref._xrefStatus = XrefStatus.Unresolved;
+                return nestedAdded;
+            }
             foreach (LayerTableRecord layer in side.Layers.Cast<ObjectId>().Select(id => side.Lookup(id)))
             {
                 string name = xref.Name + "|" + layer.Name;
