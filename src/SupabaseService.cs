@@ -18,7 +18,7 @@ namespace Ralsalio.Plugin
     /// </summary>
     public partial class SupabaseService
     {
-        private static readonly string SupabaseUrl = "https://your-project.supabase.example";
+        private static readonly string SupabaseUrl = Environment.GetEnvironmentVariable("RALSALIO_SUPABASE_URL") ?? "https://your-project.supabase.example";
         internal static readonly string PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
         private static readonly HttpClient SharedHttpClient = new HttpClient
         {

@@ -15,7 +15,7 @@ namespace Ai
         private const int MaxRetries = 2;
 
         internal static string AnonKey => SupabaseService.PublishableKey;
-        internal static readonly string ProxyUrl = "https://ai-proxy.example/functions/v1/claude-proxy";
+        internal static readonly string ProxyUrl = Environment.GetEnvironmentVariable("RALSALIO_AI_PROXY_URL") ?? "https://ai-proxy.example/functions/v1/claude-proxy";
 
         internal static async Task<(string content, HttpResponseMessage resp)> SendWithRetryAsync (HttpClient client, Func<HttpRequestMessage> requestFactory)
         {
