@@ -13,7 +13,8 @@ namespace Ralsalio.Plugin
         private static readonly object Sync = new object();
 
         private static string SettingsPath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ralsalio", "settings.json");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+            "Ralsalio", "settings.json");
 
         public static string GetLanguage() => Get("language");
 

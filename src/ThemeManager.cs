@@ -36,12 +36,19 @@ namespace Ralsalio.Plugin
         /// <summary>Toggle between dark and light themes. Returns the new theme name.</summary>
         public static string ToggleTheme(System.Windows.Window window)
         {
+            string next = ToggleSavedTheme();
+            ApplyTheme(window, next);
+            return next;
+        }
+
+        /// <summary>Flips the saved theme, for the windows opened afterwards. Returns the new theme name.</summary>
+        public static string ToggleSavedTheme()
+        {
             string current = ConfigManager.GetTheme();
             // Anything not exactly "dark" toggles to dark, so an unknown stored value becomes
             // dark.
             string next = current == "dark" ? "light" : "dark";
             ConfigManager.SaveTheme(next);
-            ApplyTheme(window, next);
             return next;
         }
 
