@@ -1,0 +1,51 @@
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Ralsalio.Plugin.Tests
+{
+    public class SessionTests
+    {
+        [Fact]
+        public async Task SignInSavesTheTokenAndAWrongPasswordSavesNothing()
+        {
+            TestSettings.Reset();
+            var svc = new SupabaseService();
+            Assert.False(await svc.LoginAsync(TestBackend.Server.UserEmail, "wrong password"));
+            Assert.False(svc.IsLoggedIn);
+            Assert.Null(ConfigManager.GetToken());
+
+            svc = await TestBackend.SignInAsync();
+            Assert.True(svc.IsLoggedIn);
+            Assert.Equal(svc.AccessToken, ConfigManager.GetToken());
+            Assert.Equal(TestBackend.Server.UserId, await svc.GetOrganizationIdAsync());
+        }
+
+        [Fact]
+        public async Task TheSessionStartsFromTheSavedTokenAndRefreshesThePrompts()
+        {
+            TestSettings.Reset();
+            string token = (await TestBackend.SignInAsync()).AccessToken;
+
+            var svc = RalsalioCommands.StartSession();
+            Assert.Equal(token, svc.AccessToken);
+            Assert.Equal(PromptStore.RefreshStatus.Success, await PromptStore.EnsureReadyAsync());
+        }
+
+        [Fact]
+        public async Task SignOutForgetsTheTokensAndTheCachedOrganizationAndPlan()
+        {
+            TestSettings.Reset();
+            var svc = await TestBackend.SignInAsync();
+            svc.SetToken(svc.AccessToken);
+            await svc.GetOrganizationIdAsync();
+            await svc.GetPlanAsync();
+            Assert.NotNull(AuthService.CurrentOrgId);
+
+            new RalsalioCommands().RalsalioLogout();
+            Assert.Null(ConfigManager.GetToken());
+            Assert.Null(AuthService.CurrentOrgId);
+            Assert.Null(SupabaseService.cachedPlanName);
+            Assert.DoesNotContain("refresh_token", System.IO.File.ReadAllText(TestSettings.SettingsFile));
+        }
+    }
+}
