@@ -33,6 +33,11 @@ namespace Ralsalio.Plugin
 
         public static void MarkOnboardingDone() => Set("onboarding_done", "true");
 
+        /// <summary>SHA-256 of the plot style file last installed under this file name; null when none was.</summary>
+        public static string GetInstalledPlotStyleSha(string fileName) => Get("plot_style_sha256:" + fileName.ToLowerInvariant());
+
+        public static void SaveInstalledPlotStyleSha(string fileName, string sha256) => Set("plot_style_sha256:" + fileName.ToLowerInvariant(), sha256);
+
         private static JObject Load()
         {
             // A missing or unreadable file counts as no settings.

@@ -37,7 +37,10 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// A system variable. Those of the active drawing come from its database: INSUNITS, LUNITS,
         /// LUPREC, MEASUREMENT (short), LTSCALE, DIMSCALE (double), CLAYER, CELTYPE, TEXTSTYLE,
         /// DIMSTYLE (name), DWGPREFIX (its folder, with a trailing separator) and DWGNAME; any other
-        /// name gives what SetSystemVariable stored, and throws when nothing was.
+        /// name gives what SetSystemVariable stored, and throws when nothing was. ROAMABLEROOTPREFIX,
+        /// AutoCAD's per-user folder of roamable support files (its Plotters\Plot Styles folder holds
+        /// the plot style tables), is on this machine the folder Autodesk/AutoCAD 2025/R25.0/enu under
+        /// the user's application data, with a trailing separator.
         /// </summary>
         public static object GetSystemVariable(string name)
         {
@@ -64,6 +67,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                     case "DWGNAME": return Path.GetFileName(file);
                 }
             }
+            if (key == "ROAMABLEROOTPREFIX" && !SystemVariables.ContainsKey(key))
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "AutoCAD 2025", "R25.0", "enu") + Path.DirectorySeparatorChar;
             return SystemVariables.TryGetValue(key, out var value) ? value : throw new ArgumentException("eInvalidInput: unknown system variable " + name);
         }
 

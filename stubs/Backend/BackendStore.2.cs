@@ -188,18 +188,20 @@ namespace Ralsalio.Backend.Stub
                     return Routines(c, autoLoadOnly: true);
                 case "list_my_sequences":
                 {
+                    // Keyed as the plug-in's SequenceInfo and SequenceStepInfo properties, which it deserializes the rows into.
                     var routines = Routines(c, autoLoadOnly: false).Select(n => n.AsObject()).ToDictionary(r => Text(r["id"]));
                     return ArrayOf(Mine("sequences", c).Where(s => Text(s["status"]) == "active").OrderBy(s => Text(s["name"]), StringComparer.Ordinal).Select(s =>
                     {
                         var o = Clone(s);
+                        o["stopOnError"] = Clone(s["stop_on_error"]);
                         o["steps"] = ArrayOf(Table("sequence_steps").Where(st => Same(st["sequence_id"], s["id"])).OrderBy(st => Num(st["step_order"]) ?? 0).Select(st =>
                         {
                             routines.TryGetValue(Text(st["routine_package_id"]) ?? "", out var r);
                             return new JsonObject
                             {
-                                ["step_order"] = Clone(st["step_order"]), ["routine_package_id"] = Clone(st["routine_package_id"]),
-                                ["routine_name"] = Clone(r?["name"]), ["command_name"] = Clone(r?["command_name"]),
-                                ["storage_path"] = Clone(r?["storage_path"]), ["file_name"] = Clone(r?["file_name"]), ["risk_level"] = Clone(r?["risk_level"]),
+                                ["stepOrder"] = Clone(st["step_order"]), ["routinePackageId"] = Clone(st["routine_package_id"]),
+                                ["routineName"] = Clone(r?["name"]), ["commandName"] = Clone(r?["command_name"]),
+                                ["storagePath"] = Clone(r?["storage_path"]), ["fileName"] = Clone(r?["file_name"]), ["riskLevel"] = Clone(r?["risk_level"]),
                             };
                         }));
                         return o;
