@@ -10,7 +10,11 @@ namespace Ralsalio.Plugin
         public string OriginalAISuggestion { get; set; }
         public int Confidence { get; set; }
         public string ConfidenceLevel { get; set; }
-        public string Source { get; set; }
+        /// <summary>
+        /// Where the mapping came from: memory, memory_alias, cache, cache_alias, identity or
+        /// unmapped, set where the row is made; an AI answer (ClaudeApiService sets none) is "ai".
+        /// </summary>
+        public string Source { get; set; } = "ai";
         public string Decision { get; set; }
         public bool IsFromDictionary { get; set; }
         public bool IsSelected { get; set; }

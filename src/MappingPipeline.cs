@@ -243,11 +243,15 @@ public static class MappingPipeline
 
     /// <summary>
     /// Save the approved mappings, org vocabulary, AI cache, pending mutations and
-    /// observations in the cloud without blocking the UI.
+    /// observations in the cloud without blocking the UI. The MappingWindow's choices
+    /// (SaveApprovedToMemory, PendingAiCacheMappings, GroupCacheEpoch) come as values, so the save
+    /// runs once the window is gone.
     /// </summary>
     public static void SaveResultsAsync(
         Action<Func<Task>> runBackground,
-        MappingWindow window,
+        bool saveApprovedToMemory,
+        List<LayerMapping> pendingAiCacheMappings,
+        int groupCacheEpoch,
         ObservationCollector observer,
         List<MappingApplyResult> applyResults,
         PendingMutations pendingMutations,
@@ -269,7 +273,7 @@ public static class MappingPipeline
         // Save only the applied mappings:
         // — when approved mappings go to memory: every mapping not already from the dictionary;
         // — otherwise: only the mappings the user changed from the AI suggestion.
-        var pendingCorrections = (window.SaveApprovedToMemory
+        var pendingCorrections = (saveApprovedToMemory
             ? successfulApplies.Where(m => !m.IsFromDictionary)
             : successfulApplies.Where(m => m.MappedLayer != m.OriginalAISuggestion))
             .ToList();
@@ -278,21 +282,21 @@ public static class MappingPipeline
         {
             // Captures the list for the background closure, which runs after this method returns.
             var corrections = pendingCorrections;
-            string source = window.SaveApprovedToMemory ? "user_confirmed" : "user_corrected";
+            string source = saveApprovedToMemory ? "user_confirmed" : "user_corrected";
             runBackground(async () =>
             {
                 // Each background job builds its own service and sets the token, so the jobs don't
                 // share client state.
                 var supabase = new SupabaseService();
                 supabase.SetToken(token);
-                var (ok, savedCount) = await supabase.SaveCorrectionsAsync(corrections, templateId, templateGroupId, source, templateVersion);
+                var (ok, _) = await supabase.SaveCorrectionsAsync(corrections, templateId, templateGroupId, source, templateVersion);
 
                 // ONE automatic retry after 2s: network blips otherwise silently
                 // lose corrections — the only path by which the team's learning grows.
                 if (!ok)
                 {
                     await Task.Delay(2000);
-                    (ok, savedCount) = await supabase.SaveCorrectionsAsync(corrections, templateId, templateGroupId, source, templateVersion);
+                    (ok, _) = await supabase.SaveCorrectionsAsync(corrections, templateId, templateGroupId, source, templateVersion);
 
                     if (!ok)
                     {
@@ -305,7 +309,7 @@ public static class MappingPipeline
                             if (doc != null)
                             {
                                 doc.Editor.WriteMessage(
-                                    $"\n⚠ RalsalioCAD: {savedCount} correction(s) could not be saved to Cloud Memory. " +
+                                    $"\n⚠ RalsalioCAD: {corrections.Count} correction(s) could not be saved to Cloud Memory. " +
                                     "They will be re-learned next time you apply the same mappings.");
                             }
                         }
@@ -329,7 +333,7 @@ public static class MappingPipeline
         }
 
         // GROUP AI CACHE: persist the analysis-group cache in Supabase.
-        var pendingCacheToSave = window.PendingAiCacheMappings;
+        var pendingCacheToSave = pendingAiCacheMappings;
         if (pendingCacheToSave?.Count > 0 && !string.IsNullOrEmpty(templateGroupId))
         {
             runBackground(async () =>
@@ -343,7 +347,7 @@ public static class MappingPipeline
                         templateId,
                         templateGroupId,
                         minConfidence: 70,
-                        cacheEpoch: window.GroupCacheEpoch);
+                        cacheEpoch: groupCacheEpoch);
                 }
                 catch { }
             });

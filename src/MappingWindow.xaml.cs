@@ -553,8 +553,9 @@ namespace Ralsalio.Plugin
         }
 
         /// <summary>
-        /// The combo's SelectedItem binding is OneWay, so picking an item never writes MappedLayer.
-        /// Only TargetStandard is set here. SelectionChanged also fires when the binding sets the
+        /// The combo's SelectedItem binding is OneWay, so picking an item never writes MappedLayer
+        /// by itself: TargetStandard and MappedLayer are both set here, as Apply and the saved
+        /// corrections compare MappedLayer. SelectionChanged also fires when the binding sets the
         /// first item; comparing against OriginalAISuggestion keeps that from queueing anything
         /// while the row is still on its suggestion.
         /// </summary>
@@ -582,6 +583,7 @@ namespace Ralsalio.Plugin
                         Pending.AddRejection(mapping.OriginalLayer, mapping.OriginalAISuggestion, _templateId, _templateGroupId);
                 }
                 mapping.TargetStandard = standard;
+                mapping.MappedLayer = standard.Name;
             }
             UpdateBottomStats();
         }

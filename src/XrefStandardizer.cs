@@ -36,8 +36,9 @@ public static class XrefStandardizer
 
         if (xrefs.Count == 0) return results;
 
-        // --- Pre-load corrections and AI cache ONCE (not per xref) ---
-        var preloaded = PreloadMappingData(token, templateId, templateGroupId, groupCacheEpoch);
+        // --- Pre-load corrections and AI cache ONCE (not per xref), for the layers of all of them ---
+        var xrefLayers = xrefs.SelectMany(x => x.LayerNames).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var preloaded = PreloadMappingData(token, templateId, templateGroupId, groupCacheEpoch, xrefLayers);
 
         for (int xi = 0; xi < xrefs.Count; xi++)
         {
@@ -144,7 +145,7 @@ public static class XrefStandardizer
     /// </summary>
     private static MappingPreloader.PreloadResult PreloadMappingData(
         string token, string templateId, string templateGroupId,
-        int groupCacheEpoch)
+        int groupCacheEpoch, List<string> layerNames)
     {
         var preloaded = new MappingPreloader.PreloadResult();
 
@@ -156,9 +157,9 @@ public static class XrefStandardizer
                 var supabase = new SupabaseService();
                 supabase.SetToken(token);
 
-                var correctionsTask = supabase.GetCorrectionsAsync(null, templateId, templateGroupId, null);
-                var aiCacheTask = supabase.GetAICacheAsync(null, templateId, templateGroupId, null, groupCacheEpoch);
-                var rejectedTask = supabase.GetRejectedTargetsAsync(null, templateId, templateGroupId);
+                var correctionsTask = supabase.GetCorrectionsAsync(layerNames, templateId, templateGroupId, null);
+                var aiCacheTask = supabase.GetAICacheAsync(layerNames, templateId, templateGroupId, null, groupCacheEpoch);
+                var rejectedTask = supabase.GetRejectedTargetsAsync(layerNames, templateId, templateGroupId);
 
                 // The three requests run at the same time; if any one faults, WaitAll throws and
                 // all preloaded data is discarded.
@@ -216,7 +217,8 @@ public static class XrefStandardizer
                 errorMessage = (ex.InnerException ?? ex).Message;
             }
         });
-        thread.SetApartmentState(ApartmentState.STA);
+        // STA where the platform has apartments (Windows); elsewhere the thread runs as it is.
+        thread.TrySetApartmentState(ApartmentState.STA);
         thread.IsBackground = true;
         thread.Start();
 
