@@ -33,11 +33,7 @@ namespace Ralsalio.Plugin
             if (doc == null) return;
             var ed = doc.Editor;
             var svc = StartSession();
-            if (svc == null)
-            {
-                ed.WriteMessage("\n[Ralsalio] Not signed in.");
-                return;
-            }
+            if (svc == null) return;
             var template = PickTemplate(ed, svc);
             if (template == null) return;
 

@@ -30,11 +30,7 @@ namespace Ralsalio.Plugin
             var ed = doc.Editor;
 
             var svc = StartSession();
-            if (svc == null)
-            {
-                ed.WriteMessage("\n[Ralsalio] Not signed in.");
-                return;
-            }
+            if (svc == null) return;
             if (!Wait(() => svc.CanAddTemplateAsync()))
             {
                 ed.WriteMessage("\n[Ralsalio] Your role may not save templates (admin, editor or owner only).");
@@ -140,11 +136,7 @@ namespace Ralsalio.Plugin
             if (doc == null) return;
 
             var svc = StartSession();
-            if (svc == null)
-            {
-                doc.Editor.WriteMessage("\n[Ralsalio] Not signed in.");
-                return;
-            }
+            if (svc == null) return;
             var template = PickTemplate(doc.Editor, svc);
             if (template == null) return;
 
@@ -186,11 +178,7 @@ namespace Ralsalio.Plugin
             var ed = doc.Editor;
 
             var svc = StartSession();
-            if (svc == null)
-            {
-                ed.WriteMessage("\n[Ralsalio] Not signed in.");
-                return;
-            }
+            if (svc == null) return;
             var template = PickTemplate(ed, svc);
             if (template == null) return;
 

@@ -88,7 +88,11 @@ namespace Ralsalio.Plugin
             string token = ConfigManager.GetToken();
             if (string.IsNullOrEmpty(token))
             {
-                if (!ShowLoginWindow()) return null;
+                if (!ShowLoginWindow())
+                {
+                    Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n[Ralsalio] Not signed in.");
+                    return null;
+                }
                 token = ConfigManager.GetToken();
             }
             var svc = new SupabaseService();
