@@ -77,6 +77,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var blocks = ReadRecords(root["Blocks"], Blocks, () => new BlockTableRecord(), "Entities", "IsFromExternalReference", "XrefParent");
             ReadRecords(root["DimStyles"], DimStyles, () => new DimStyleTableRecord());
             AddDefaultRecords();
+            // A layer read without a linetype takes Continuous, as a layer added to a drawing does.
+            foreach (ObjectId id in Layers) Get<LayerTableRecord>(id).OnAdded();
             if (root["Header"] is JsonObject header)
                 foreach (var pair in header)
                     SetProperty(this, typeof(Database).GetProperty(pair.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase), pair.Value);
