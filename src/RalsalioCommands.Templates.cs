@@ -80,25 +80,19 @@ namespace Ralsalio.Plugin
         /// </summary>
         private static List<LayerStandard> ReadDrawingStandard(Database db)
         {
-            var layers = new List<LayerStandard>();
-            using (var tr = db.TransactionManager.StartTransaction())
+            var names = LayerReader.GetAllLayers(db)
+                .Where(n => n != "0" && !string.Equals(n, "Defpoints", StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            var properties = LayerReader.ReadCurrentProperties(db, names);
+            var layers = names.Select(n => properties[n]).ToList();
+            foreach (var std in layers)
             {
-                var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-                foreach (ObjectId id in lt)
-                {
-                    var ltr = tr.GetObject(id, OpenMode.ForRead) as LayerTableRecord;
-                    if (ltr == null || ltr.IsDependent || ltr.Name == "0"
-                        || string.Equals(ltr.Name, "Defpoints", StringComparison.OrdinalIgnoreCase)) continue;
-                    var std = LayerReader.ReadLayerProperties(ltr, db, tr);
-                    if (string.IsNullOrEmpty(std.Discipline)) std.Discipline = DisciplineDetector.InferDiscipline(std.Name);
-                    if (string.IsNullOrEmpty(std.StandardFamily)) std.StandardFamily = DisciplineDetector.InferStandardFamily(std.Name);
-                    if (string.IsNullOrEmpty(std.AgentResponsible)) std.AgentResponsible = DisciplineDetector.InferAgentResponsible(std.Name);
-                    if (string.IsNullOrEmpty(std.ElementCode)) std.ElementCode = DisciplineDetector.InferElementCode(std.Name);
-                    if (string.IsNullOrEmpty(std.PresentationCode)) std.PresentationCode = DisciplineDetector.InferPresentationCode(std.Name);
-                    if (string.IsNullOrEmpty(std.Status)) std.Status = DisciplineDetector.InferStatus(std.Name);
-                    layers.Add(std);
-                }
-                tr.Commit();
+                if (string.IsNullOrEmpty(std.Discipline)) std.Discipline = DisciplineDetector.InferDiscipline(std.Name);
+                if (string.IsNullOrEmpty(std.StandardFamily)) std.StandardFamily = DisciplineDetector.InferStandardFamily(std.Name);
+                if (string.IsNullOrEmpty(std.AgentResponsible)) std.AgentResponsible = DisciplineDetector.InferAgentResponsible(std.Name);
+                if (string.IsNullOrEmpty(std.ElementCode)) std.ElementCode = DisciplineDetector.InferElementCode(std.Name);
+                if (string.IsNullOrEmpty(std.PresentationCode)) std.PresentationCode = DisciplineDetector.InferPresentationCode(std.Name);
+                if (string.IsNullOrEmpty(std.Status)) std.Status = DisciplineDetector.InferStatus(std.Name);
             }
             return layers;
         }
