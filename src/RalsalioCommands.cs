@@ -80,12 +80,17 @@ namespace Ralsalio.Plugin
         };
 
         /// <summary>
-        /// The session every cloud command starts with: the saved token, else the sign-in window.
+        /// The session every cloud command starts with: the saved token while it is valid, else the sign-in window.
         /// Null when the user did not sign in.
         /// </summary>
         internal static SupabaseService StartSession()
         {
             string token = ConfigManager.GetToken();
+            var svc = new SupabaseService();
+            svc.SetToken(token);
+            // A saved token that has expired is forgotten, and the user signs in again.
+            if (!string.IsNullOrEmpty(token) && !Wait(() => svc.ValidateTokenAsync()))
+                ConfigManager.SaveToken(token = null);
             if (string.IsNullOrEmpty(token))
             {
                 if (!ShowLoginWindow())
@@ -94,9 +99,8 @@ namespace Ralsalio.Plugin
                     return null;
                 }
                 token = ConfigManager.GetToken();
+                svc.SetToken(token);
             }
-            var svc = new SupabaseService();
-            svc.SetToken(token);
             // The AI prompts come from the AI host's ai_prompts table, refreshed in the background.
             PromptStore.StartRefresh(token);
             return svc;

@@ -32,6 +32,19 @@ namespace Ralsalio.Plugin.Tests
         }
 
         [Fact]
+        public async Task AnExpiredSavedTokenIsForgottenAndNotHandedOut()
+        {
+            TestSettings.Reset();
+            TestBackend.Server.AccessTokenLifetime = System.TimeSpan.Zero;
+            try { await TestBackend.SignInAsync(); }
+            finally { TestBackend.Server.AccessTokenLifetime = System.TimeSpan.FromHours(1); }
+
+            // The sign-in window comes next; it can't open here, so the session stops where it would.
+            Assert.ThrowsAny<System.Exception>(() => RalsalioCommands.StartSession());
+            Assert.Null(ConfigManager.GetToken());
+        }
+
+        [Fact]
         public async Task SignOutForgetsTheTokensAndTheCachedOrganizationAndPlan()
         {
             TestSettings.Reset();

@@ -11,7 +11,7 @@
 //   "Layers":     [ { "Name": "A-WALL", "Color": "1", "LinetypeObjectId": "DASHED", "LineWeight": "LineWeight035",
 //                     "Transparency": 127, "IsPlottable": false, "Description": "Walls" } ],
 //   "TextStyles": [ { "Name": "ISO-2.5", "FileName": "isocp.shx", "TextSize": 2.5, "XScale": 0.8 } ],
-//   "DimStyles":  [ { "Name": "ISO-25", "Dimtxsty": "ISO-2.5", "Dimtxt": 2.5, "Dimclrd": "1", "Dimblk": "_Dot" } ],
+//   "DimStyles":  [ { "Name": "ISO-25", "Dimtxsty": "ISO-2.5", "Dimtxt": 2.5, "Dimclrd": "1" } ],
 //   "Blocks":     [ { "Name": "*Model_Space", "Entities": [
 //                       { "Type": "DBText", "Layer": "A-WALL", "TextStyleId": "ISO-2.5", "TextString": "Door", "Height": 2.5 },
 //                       { "Type": "RotatedDimension", "Layer": "A-DIMS", "DimensionStyle": "ISO-25", "Annotative": "True" } ] },
