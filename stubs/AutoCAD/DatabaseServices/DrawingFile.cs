@@ -9,7 +9,8 @@
 //               "Dimscale": 1.0, "Clayer": "0", "Celtype": "ByLayer", "Textstyle": "Standard", "Dimstyle": "Standard" },
 //   "Linetypes":  [ { "Name": "DASHED", "AsciiDescription": "Dashed __ __ __" } ],
 //   "Layers":     [ { "Name": "A-WALL", "Color": "1", "LinetypeObjectId": "DASHED", "LineWeight": "LineWeight035",
-//                     "Transparency": 127, "IsPlottable": false, "Description": "Walls" } ],
+//                     "Transparency": 127, "IsPlottable": false, "Description": "Walls" },
+//                   { "Name": "A-DIMS" } ],
 //   "TextStyles": [ { "Name": "ISO-2.5", "FileName": "isocp.shx", "TextSize": 2.5, "XScale": 0.8 } ],
 //   "DimStyles":  [ { "Name": "ISO-25", "Dimtxsty": "ISO-2.5", "Dimtxt": 2.5, "Dimclrd": "1" } ],
 //   "Blocks":     [ { "Name": "*Model_Space", "Entities": [
