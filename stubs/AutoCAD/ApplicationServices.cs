@@ -235,11 +235,5 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class DocumentExtension
     {
         public static void CloseAndDiscard(this Document doc) => Core.Application.DocumentManager.Remove(doc);
-
-        public static void CloseAndSave(this Document doc, string fileName)
-        {
-            doc.Database.SaveAs(fileName, DwgVersion.Current);
-            doc.CloseAndDiscard();
-        }
     }
 }

@@ -69,8 +69,6 @@ namespace Autodesk.AutoCAD.Colors
 
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
 
         public override bool Equals(object obj)
             => obj is Color c && c.ColorMethod == ColorMethod && c._index == _index && c._r == _r && c._g == _g && c._b == _b;
@@ -171,8 +169,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-
-        public static Point3d Origin => new Point3d(0, 0, 0);
 
         public override string ToString() => $"({X},{Y},{Z})";
     }

@@ -130,9 +130,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The database that holds the object, null for <see cref="Null"/>.</summary>
         public Database Database => _db;
 
-        /// <summary>True while the object exists (erased or not) in its database.</summary>
-        public bool IsValid => _db != null && _db.Lookup(this) != null;
-
         public bool IsErased => _db != null && (_db.Lookup(this)?.IsErased ?? true);
 
         /// <summary>The run-time class of the object (e.g. DxfName "LINE"); null when the id is not valid.</summary>
@@ -191,20 +188,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId _id;
         internal ObjectId _owner;
         internal bool _erased;
-        internal OpenMode _openMode;
 
         public ObjectId ObjectId => _id;
-        public ObjectId OwnerId => _owner;
         public Database Database => _db;
         public bool IsErased => _erased;
-        public bool IsWriteEnabled => _openMode == OpenMode.ForWrite;
-        public bool IsReadEnabled => true;
 
         /// <summary>Whether the object is annotative.</summary>
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
 
-        public void UpgradeOpen() => _openMode = OpenMode.ForWrite;
-        public void DowngradeOpen() => _openMode = OpenMode.ForRead;
+        /// <summary>Open modes are not enforced in this stand-in.</summary>
+        public void UpgradeOpen() { }
 
         public void Erase() => Erase(true);
 
@@ -473,11 +466,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return tr;
         }
 
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
-
         public Transaction TopTransaction => _open.Count > 0 ? _open[_open.Count - 1] : null;
-
-        public int NumberOfActiveTransactions => _open.Count;
 
         internal void Touch(DBObject obj)
         {
@@ -519,7 +508,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (id.IsNull) throw new ArgumentException("eNullObjectId");
             var obj = id.Database.Open(id, openErased);
             id.Database.Touch(obj);
-            if (mode == OpenMode.ForWrite) obj._openMode = OpenMode.ForWrite;
             return obj;
         }
 

@@ -13,9 +13,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private ObjectId _layerId, _linetypeId;
         private string _pendingLayer, _pendingLinetype;
 
-        /// <summary>The block that holds the entity.</summary>
-        public ObjectId BlockId => _owner;
-
         /// <summary>The layer's name; setting it needs a layer of that name (any case) in the drawing.</summary>
         public string Layer
         {
@@ -78,7 +75,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Circle : Entity
     {
         public Point3d Center { get; set; }
-        public double Radius { get; set; }
     }
 
     public class Polyline : Entity
@@ -87,7 +83,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Hatch : Entity
     {
-        public string PatternName { get; set; } = "SOLID";
     }
 
     /// <summary>An insert of a block (or of an xref's block).</summary>
@@ -118,8 +113,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>Oblique angle in radians.</summary>
         public double Oblique { get; set; }
-
-        public double Rotation { get; set; }
 
         /// <summary>The text style; the database's current one when appended without one.</summary>
         public ObjectId TextStyleId { get; set; }
@@ -184,9 +177,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => _db?.Lookup(DimensionStyle) is SymbolTableRecord r ? r.Name : "";
             set => DimensionStyle = Resolve(_db?.DimStyles, value);
         }
-
-        /// <summary>Text override; empty shows the measurement.</summary>
-        public string DimensionText { get; set; } = "";
 
         internal override void OnAppended()
         {

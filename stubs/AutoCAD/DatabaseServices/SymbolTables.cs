@@ -179,7 +179,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double ObliquingAngle { get; set; }
 
         public bool IsVertical { get; set; }
-        public bool IsShapeFile { get; set; }
 
         /// <summary>Text generation flags: 2 backwards, 4 upside down.</summary>
         public byte FlagBits { get; set; }
@@ -197,8 +196,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         /// <summary>Dimension line colour (DIMCLRD).</summary>
         public Color Dimclrd { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
-        /// <summary>Extension line colour (DIMCLRE).</summary>
-        public Color Dimclre { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
         /// <summary>Text colour (DIMCLRT).</summary>
         public Color Dimclrt { get; set; } = Color.FromColorIndex(ColorMethod.ByBlock, 0);
         /// <summary>Gap between dimension line and text (DIMGAP).</summary>
@@ -225,17 +222,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Dimtxsty { get; set; }
         /// <summary>Text height (DIMTXT).</summary>
         public double Dimtxt { get; set; } = 0.18;
-        /// <summary>Vertical text position (DIMTAD).</summary>
-        public int Dimtad { get; set; }
-        /// <summary>Horizontal text position (DIMJUST).</summary>
-        public int Dimjust { get; set; }
-        /// <summary>Text inside / outside extension lines horizontal (DIMTIH/DIMTOH).</summary>
-        public bool Dimtih { get; set; } = true;
-        public bool Dimtoh { get; set; } = true;
-        /// <summary>Text movement (DIMTMOVE).</summary>
-        public int Dimtmove { get; set; }
-        /// <summary>Fit of text and arrows (DIMATFIT).</summary>
-        public int Dimatfit { get; set; } = 3;
         /// <summary>Linear unit format (DIMLUNIT, 1..6).</summary>
         public int Dimlunit { get; set; } = 2;
         /// <summary>Decimal places (DIMDEC) and tolerance decimal places (DIMTDEC).</summary>

@@ -21,15 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Database
     {
-        /// <summary>Adds an xref block named <paramref name="blockName"/> for the drawing at <paramref name="fileName"/> and resolves it.</summary>
-        public ObjectId AttachXref(string fileName, string blockName)
-        {
-            var xref = new BlockTableRecord { Name = blockName, PathName = fileName, _isXref = true, _xrefStatus = XrefStatus.Unresolved };
-            var id = Blocks.Add(xref);
-            ResolveAll(new[] { xref });
-            return id;
-        }
-
         /// <summary>Resolves every xref block: an xref whose file is found is Resolved (Unresolved when the file can't be read), otherwise FileNotFound.</summary>
         public void ResolveXrefs(bool useThreadEngine, bool doNewOnly) => ResolveAll(XrefBlocks());
 
@@ -127,8 +118,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<GraphNode> _nodes = new List<GraphNode>();
 
         public GraphNode RootNode => _nodes.Count > 0 ? _nodes[0] : null;
-        public int NumNodes => _nodes.Count;
-        public GraphNode GetNode(int index) => _nodes[index];
 
         internal T Add<T>(T node) where T : GraphNode
         {
@@ -156,8 +145,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class XrefGraph : Graph
     {
-        public XrefGraphNode HostDrawing => (XrefGraphNode)RootNode;
-        public XrefGraphNode GetXrefNode(int index) => (XrefGraphNode)GetNode(index);
     }
 
     public class XrefGraphNode : GraphNode
