@@ -35,9 +35,10 @@ namespace Ralsalio.Plugin.Tests
         public async Task AnExpiredSavedTokenIsForgottenAndNotHandedOut()
         {
             TestSettings.Reset();
+            var lifetime = TestBackend.Server.AccessTokenLifetime;
             TestBackend.Server.AccessTokenLifetime = System.TimeSpan.Zero;
             try { await TestBackend.SignInAsync(); }
-            finally { TestBackend.Server.AccessTokenLifetime = System.TimeSpan.FromHours(1); }
+            finally { TestBackend.Server.AccessTokenLifetime = lifetime; }
 
             // The sign-in window comes next; it can't open here, so the session stops where it would.
             Assert.ThrowsAny<System.Exception>(() => RalsalioCommands.StartSession());
