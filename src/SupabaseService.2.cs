@@ -319,48 +319,52 @@ namespace Ralsalio.Plugin
 
                     // Separar candidatos com e sem versionamento
                     bool mismatchDetected = false;
-                    var versionedCandidates = validCandidates
-                        .Where(c => c["template_version_at_save"] != null && c["template_version_at_save"].Type != JTokenType.Null)
-                        .ToList();
-                    // When any candidate carries a saved template version, only one saved against
-                    // the current version is used. If none matches, no organization entry is taken
-                    // and the names fall through to the shared query.
-                    if (versionedCandidates.Any())
+                    // Each layer's candidates are weighed on their own, so that every layer keeps its override.
+                    foreach (var layerCandidates in validCandidates.GroupBy(c => c["original_layer"]?.ToString() ?? "", StringComparer.OrdinalIgnoreCase))
                     {
-                        // Tem candidatos versionados — so usar se versao bate
-                        var matched = versionedCandidates.FirstOrDefault(c =>
-                            int.TryParse(c["template_version_at_save"]?.ToString(), out int v) && v == currentTemplateVersion);
-                        if (matched != null)
+                        var versionedCandidates = layerCandidates
+                            .Where(c => c["template_version_at_save"] != null && c["template_version_at_save"].Type != JTokenType.Null)
+                            .ToList();
+                        // When any candidate of the layer carries a saved template version, only one saved
+                        // against the current version is used. If none matches, no organization entry is
+                        // taken and the name falls through to the shared query.
+                        if (versionedCandidates.Any())
                         {
-                            string orgLayer = matched["original_layer"]?.ToString() ?? "";
-                            string upper = orgLayer.ToUpperInvariant();
-                            if (!result.ContainsKey(upper))
+                            // Tem candidatos versionados — so usar se versao bate
+                            var matched = versionedCandidates.FirstOrDefault(c =>
+                                int.TryParse(c["template_version_at_save"]?.ToString(), out int v) && v == currentTemplateVersion);
+                            if (matched != null)
                             {
-                                string disc = matched["discipline"]?.ToString() ?? "Other";
-                                // An unparsable discipline confidence defaults to 1.0 because the
-                                // row came from the organization's own vocabulary.
-                                float discConf = float.TryParse(matched["discipline_confidence"]?.ToString(), out float dc) ? dc : 1.0f;
-                                result[upper] = (matched["mapped_layer"].ToString(), disc, discConf);
+                                string orgLayer = matched["original_layer"]?.ToString() ?? "";
+                                string upper = orgLayer.ToUpperInvariant();
+                                if (!result.ContainsKey(upper))
+                                {
+                                    string disc = matched["discipline"]?.ToString() ?? "Other";
+                                    // An unparsable discipline confidence defaults to 1.0 because the
+                                    // row came from the organization's own vocabulary.
+                                    float discConf = float.TryParse(matched["discipline_confidence"]?.ToString(), out float dc) ? dc : 1.0f;
+                                    result[upper] = (matched["mapped_layer"].ToString(), disc, discConf);
+                                }
+                            }
+                            else
+                            {
+                                mismatchDetected = true; // candidatos existem mas em versao diferente
                             }
                         }
                         else
                         {
-                            mismatchDetected = true; // candidatos existem mas em versao diferente
-                        }
-                    }
-                    else
-                    {
-                        // Nenhum candidato versionado — usar qualquer um (map legado)
-                        var fallback = validCandidates.FirstOrDefault();
-                        if (fallback != null)
-                        {
-                            string orgLayer = fallback["original_layer"]?.ToString() ?? "";
-                            string upper = orgLayer.ToUpperInvariant();
-                            if (!result.ContainsKey(upper))
+                            // Nenhum candidato versionado — usar qualquer um (map legado)
+                            var fallback = layerCandidates.FirstOrDefault();
+                            if (fallback != null)
                             {
-                                string disc = fallback["discipline"]?.ToString() ?? "Other";
-                                float discConf = float.TryParse(fallback["discipline_confidence"]?.ToString(), out float dc) ? dc : 1.0f;
-                                result[upper] = (fallback["mapped_layer"].ToString(), disc, discConf);
+                                string orgLayer = fallback["original_layer"]?.ToString() ?? "";
+                                string upper = orgLayer.ToUpperInvariant();
+                                if (!result.ContainsKey(upper))
+                                {
+                                    string disc = fallback["discipline"]?.ToString() ?? "Other";
+                                    float discConf = float.TryParse(fallback["discipline_confidence"]?.ToString(), out float dc) ? dc : 1.0f;
+                                    result[upper] = (fallback["mapped_layer"].ToString(), disc, discConf);
+                                }
                             }
                         }
                     }
@@ -401,7 +405,7 @@ namespace Ralsalio.Plugin
                             // Fast path: usar canonical_concept + inferred_discipline do global_vocabulary
                             string? globCanonical = item["canonical_concept"]?.ToString();
                             string? globDiscipline = item["inferred_discipline"]?.ToString();
-                            float globConf = item["concept_confidence"]?.Value<float>() ?? 0f;
+                            float globConf = (float?)item["concept_confidence"] ?? 0f;
 
                             if (!string.IsNullOrEmpty(globCanonical) && globCanonical.Length > 2 && LooksLikeConcept(
                                 LayerNameNormalizer.Normalize(glob), Regex.Split(glob, @"[\-_\.\s]+").Where(t => t.Length > 1).ToList()))

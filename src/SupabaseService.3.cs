@@ -238,9 +238,8 @@ namespace Ralsalio.Plugin
                 string sampleName = this.Concepts.FirstOrDefault(matcher.Matches) ?? matcher.Candidate;
                 List<string> list = SemanticSynonyms.ExtractConcepts(sampleName);
                 // The first extracted concept becomes the category, or null when none is found.
-                // The tuple slots are filled from Source and Author as shown, which do not match
-                // the names of those slots.
-                return (layerName: this.Source, originalLayerName: sampleName, layerNameRaw: matcher.Candidate, semanticCategory: (list.Count > 0) ? list[0] : null, discipline: DisciplineDetector.InferDiscipline(sampleName), classifiedAtUtc: DateTime.UtcNow.ToString("o"), correctionsJson: this.Author);
+                // A new record has no corrections yet.
+                return (layerName: matcher.Candidate, originalLayerName: sampleName, layerNameRaw: matcher.Candidate, semanticCategory: (list.Count > 0) ? list[0] : null, discipline: DisciplineDetector.InferDiscipline(sampleName), classifiedAtUtc: DateTime.UtcNow.ToString("o"), correctionsJson: null);
             }
         }
 
@@ -537,13 +536,12 @@ namespace Ralsalio.Plugin
             }
             try
             {
-                // The RPC's parameter names are drawing_path and keep_trust_version, and the
-                // organization id and retain count are passed in them. The names have to match the
+                // The property names become the RPC's named arguments, so they have to match the
                 // database function's signature exactly.
                 string payload = JsonConvert.SerializeObject(new
                 {
-                    drawing_path = organizationId,
-                    keep_trust_version = retainCount
+                    p_org_id = organizationId,
+                    p_retain_count = retainCount
                 });
                 using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/rpc/cleanup_stale_cache_rows");
                 request.Headers.Add("apikey", PublishableKey);

@@ -137,7 +137,7 @@ namespace Ralsalio.Plugin
 
             string body = JsonConvert.SerializeObject(new
             {
-                template_id = styleId,
+                id = styleId,
                 org_id = orgId,
                 name = info.Name,
                 description = info.Description,

@@ -124,9 +124,9 @@ namespace Ralsalio.Plugin
             var normalizedLayers = layers
                 .Select(l => l.Trim().ToLowerInvariant())
                 .Distinct()
-                .Select(l => Uri.EscapeDataString(l));
+                .Select(l => Uri.EscapeDataString("\"" + l + "\""));
             // A layer holding a comma or parenthesis would break the in.(...) list, so each value
-            // is escaped before joining.
+            // is double-quoted (the server undoes the percent-escaping before it reads the list).
             var layerFilter = "&normalized_layer=in.(" + string.Join(",", normalizedLayers) + ")";
 
             try

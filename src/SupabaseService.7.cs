@@ -156,7 +156,7 @@ namespace Ralsalio.Plugin
                 var parts = token.Split('.');
                 if (parts.Length < 2) return null;
                 var payload = parts[1];
-                payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+                payload = payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
                 var json = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
                 return (string)json["sub"];
             }
@@ -252,7 +252,7 @@ namespace Ralsalio.Plugin
                 var answer = JObject.Parse(AiClient.ExtractJsonObject(AiClient.ExtractTextContent(content)));
                 string canonical = answer["canonical"]?.ToString();
                 if (string.IsNullOrEmpty(canonical)) return null;
-                return (canonical, answer["discipline"]?.ToString() ?? "Other", answer["confidence"]?.Value<float>() ?? 0.5f);
+                return (canonical, answer["discipline"]?.ToString() ?? "Other", (float?)answer["confidence"] ?? 0.5f);
             }
             catch { return null; }
         }

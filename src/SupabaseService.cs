@@ -109,7 +109,7 @@ namespace Ralsalio.Plugin
                 var parts = accessToken.Split('.');
                 if (parts.Length < 2) return null;
                 var payload = parts[1];
-                payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+                payload = payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
                 var bytes = Convert.FromBase64String(payload);
                 var json = JObject.Parse(Encoding.UTF8.GetString(bytes));
                 return (string)json["sub"];
@@ -130,7 +130,7 @@ namespace Ralsalio.Plugin
                 var parts = accessToken.Split('.');
                 if (parts.Length < 2) return false;
                 var payload = parts[1];
-                payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+                payload = payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
                 var bytes = Convert.FromBase64String(payload);
                 var json = JObject.Parse(Encoding.UTF8.GetString(bytes));
                 var exp = (long?)json["exp"];
@@ -183,7 +183,7 @@ namespace Ralsalio.Plugin
             var orgId = ParseSubjectFromToken();
             var (body, ok) = await SendAuthorizedAsync(token =>
             {
-                var req = new HttpRequestMessage(HttpMethod.Get,
+                var req = new HttpRequestMessage(HttpMethod.Post,
                     $"{SupabaseUrl}/rest/v1/rpc/get_my_style_corrections");
                 req.Content = new StringContent(JsonConvert.SerializeObject(new { p_template_group_id = templateGroupId, p_org_id = orgId }),
                     Encoding.UTF8, "application/json");
@@ -228,7 +228,7 @@ namespace Ralsalio.Plugin
                 var orClause = $"(template_id.eq.{Uri.EscapeDataString(templateId)},template_group_id.eq.{Uri.EscapeDataString(templateId)})";
                 var (rBody, ok) = await SendAuthorizedAsync(token =>
                 {
-                    var req = new HttpRequestMessage(HttpMethod.Get,
+                    var req = new HttpRequestMessage(HttpMethod.Post,
                         $"{SupabaseUrl}/rest/v1/rpc/get_my_corrections");
                     req.Content = new StringContent(JsonConvert.SerializeObject(new { p_template_or_group_clause = orClause }),
                         Encoding.UTF8, "application/json");
@@ -258,7 +258,7 @@ namespace Ralsalio.Plugin
                 // Pass 1: correction_type=confirmed
                 var (c1Body, c1ok) = await SendAuthorizedAsync(token =>
                 {
-                    var req = new HttpRequestMessage(HttpMethod.Get,
+                    var req = new HttpRequestMessage(HttpMethod.Post,
                         $"{SupabaseUrl}/rest/v1/rpc/get_my_corrections");
                     req.Content = new StringContent(JsonConvert.SerializeObject(new { p_template_ids = chunk, p_correction_types = new[] { "confirmed" } }),
                         Encoding.UTF8, "application/json");
@@ -291,7 +291,7 @@ namespace Ralsalio.Plugin
                 // Pass 2: correction_type=rejected
                 var (c2Body, c2ok) = await SendAuthorizedAsync(token =>
                 {
-                    var req = new HttpRequestMessage(HttpMethod.Get,
+                    var req = new HttpRequestMessage(HttpMethod.Post,
                         $"{SupabaseUrl}/rest/v1/rpc/get_my_corrections");
                     req.Content = new StringContent(JsonConvert.SerializeObject(new { p_template_ids = chunk, p_correction_types = new[] { "rejected" } }),
                         Encoding.UTF8, "application/json");
@@ -310,7 +310,7 @@ namespace Ralsalio.Plugin
                 // 양식그룹 ai_cache 보강 (row-existence — 비어도 hit)
                 var (c3Body, c3ok) = await SendAuthorizedAsync(token =>
                 {
-                    var req = new HttpRequestMessage(HttpMethod.Get,
+                    var req = new HttpRequestMessage(HttpMethod.Post,
                         $"{SupabaseUrl}/rest/v1/rpc/get_my_ai_cache");
                     req.Content = new StringContent(JsonConvert.SerializeObject(new { p_template_ids = chunk, p_cache_epoch = ((int?)null) ?? 1 }),
                         Encoding.UTF8, "application/json");
@@ -1063,7 +1063,7 @@ namespace Ralsalio.Plugin
             if (string.IsNullOrEmpty(templateGroupId)) return 1;
             var (body, ok) = await SendAuthorizedAsync(token =>
             {
-                var req = new HttpRequestMessage(HttpMethod.Get,
+                var req = new HttpRequestMessage(HttpMethod.Post,
                     $"{SupabaseUrl}/rest/v1/rpc/resolve_my_group_cache_epoch");
                 req.Content = new StringContent(JsonConvert.SerializeObject(new { p_template_group_id = templateGroupId }),
                     Encoding.UTF8, "application/json");

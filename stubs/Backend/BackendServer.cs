@@ -2,6 +2,7 @@
 // claude-proxy functions) and the AI proxy, which can't be had here. This file: the HTTP server on 127.0.0.1,
 // its routes, and Main to run it alone.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -207,10 +208,13 @@ namespace Ralsalio.Backend.Stub
                     ["error"] = new JsonObject { ["type"] = "authentication_error", ["message"] = "JWT expired or invalid" },
                 });
 
-            // ---- REST tables and RPC functions (a read RPC comes as GET with a JSON body)
+            // ---- REST tables and RPC functions (a GET call's arguments come in its query string, a POST call's in its JSON body)
             if (seg is ["rest", "v1", "rpc", var function] && (method == "GET" || method == "POST"))
             {
-                var result = _store.Rpc(function, Json() as JsonObject ?? new JsonObject(), caller);
+                var args = method == "POST" ? Json() as JsonObject ?? new JsonObject()
+                    : new JsonObject(query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2))
+                        .Select(p => KeyValuePair.Create(Uri.UnescapeDataString(p[0]), (JsonNode)Uri.UnescapeDataString(p.Length > 1 ? p[1] : ""))));
+                var result = _store.Rpc(function, args, caller);
                 return result == null ? new Reply(204, null, null) : Reply.Json(200, result);
             }
             if (seg is ["rest", "v1", var table])

@@ -80,9 +80,9 @@ namespace Ralsalio.Backend.Stub
                     return Remove("ai_layer_cache", c, r => InGroup(r, S(a, "p_template_group_id")) && (Num(r["cache_epoch"]) ?? 1) < (Num(a["p_epoch"]) ?? 1));
                 case "cleanup_stale_cache_rows":
                 {
-                    // drawing_path carries the organization id and keep_trust_version how many epochs each group keeps.
-                    int keep = (int)(Num(a["keep_trust_version"]) ?? 1);
-                    var stale = Mine("ai_layer_cache", c).Where(r => Text(r["org_id"]) == S(a, "drawing_path"))
+                    // p_retain_count: how many epochs each group of the organization p_org_id keeps.
+                    int keep = (int)(Num(a["p_retain_count"]) ?? 1);
+                    var stale = Mine("ai_layer_cache", c).Where(r => Text(r["org_id"]) == S(a, "p_org_id"))
                         .GroupBy(r => Text(r["template_group_id"]) ?? Text(r["template_id"]))
                         .SelectMany(g =>
                         {

@@ -146,6 +146,50 @@ namespace Ralsalio.Plugin.Tests
             }
         }
 
+        [Fact]
+        public async Task MemoryReadsKeepEveryLayersOwnEntry()
+        {
+            var svc = await TestBackend.SignInAsync();
+            var template = await NewTemplateAsync(svc, 1);
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+
+            // Two layers with an organization override each; a shared row whose concept confidence is still null.
+            await svc.SaveOrgVocabularyAsync(new List<string> { "$ARQ" + id });
+            await svc.SaveOrgVocabularyAsync(new List<string> { "$EST" + id });
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                var post = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, TestBackend.Server.BaseUrl + "/rest/v1/global_vocabulary")
+                {
+                    Content = new System.Net.Http.StringContent(new JsonObject
+                    {
+                        ["normalized_layer"] = "g-wall-" + id.ToLowerInvariant(), ["canonical_concept"] = "WALL",
+                        ["inferred_discipline"] = "Architecture", ["concept_confidence"] = null,
+                    }.ToJsonString(), System.Text.Encoding.UTF8, "application/json")
+                };
+                post.Headers.Add("Authorization", "Bearer " + svc.AccessToken);
+                (await http.SendAsync(post)).EnsureSuccessStatusCode();
+            }
+            var vocab = await svc.GetOrgVocabularyAsync(new List<string> { "$ARQ" + id, "$EST" + id, "G-WALL-" + id });
+            Assert.Equal("$ARQ" + id, vocab["$ARQ" + id].MappedLayer);
+            Assert.Equal("$EST" + id, vocab["$EST" + id].MappedLayer);
+            Assert.Equal("Architecture", vocab["G-WALL-" + id].Discipline);
+
+            // A rejection is found for a layer whose name holds a comma.
+            Assert.True(await svc.SaveRejectedMappingAsync("A-WALL,OLD", "A-WALL", template.Id, template.TemplateGroupId));
+            Assert.Contains("a-wall,old|A-WALL", await svc.GetRejectedTargetsAsync(new List<string> { "A-WALL,OLD" }, template.TemplateGroupId));
+        }
+
+        [Fact]
+        public async Task StaleCacheCleanupRemovesTheOrganizationsEpochsPastTheRetainedOnes()
+        {
+            var svc = await TestBackend.SignInAsync();
+            string other = Guid.NewGuid().ToString();
+            for (int epoch = 1; epoch <= 3; epoch++)
+                await svc.SaveAICacheAsync(new List<LayerMapping> { new LayerMapping { OriginalLayer = "L" + epoch, MappedLayer = "A-WALL", Confidence = 90 } }, other, other, 70, epoch);
+            // Another group's cleanup at epoch 2 keeps that group's two newest epochs and drops its first.
+            Assert.Equal(1, await svc.CleanupStaleCacheRowsAsync(Guid.NewGuid().ToString(), 2));
+        }
+
         /// <summary>
         /// What MappingWindow.RunPipelineCallback runs, in its order: stored corrections, AI cache,
         /// rejections, identity names, organization vocabulary, AI. Returns the grid's rows and the

@@ -151,6 +151,7 @@ namespace Ralsalio.Plugin.Tests
                 Run(c => c.RalsalioPlotStyles(), "Upload", ctb, "Exit");
                 var uploaded = (await svc.GetPlotStylesAsync()).Single(s => s.FileName == Path.GetFileName(ctb));
                 Assert.Equal(SupabaseService.ComputeFileSha256(ctb), uploaded.ContentSha256);
+                Assert.Contains("/" + uploaded.Id + "/versions/", uploaded.StoragePath);
 
                 Assert.Null(RalsalioCommands.InstallPlotStyle(svc, uploaded, folder));
                 File.WriteAllText(ctb, "second version");

@@ -46,6 +46,19 @@ namespace Ralsalio.Plugin.Tests
         }
 
         [Fact]
+        public async Task TheUserAndOrganizationAreReadFromABase64UrlTokenPayload()
+        {
+            // Nine '~' always hold a whole 3-byte group, which base64url writes with a '-'.
+            string payload = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"sub\":\"user-1\",\"note\":\"~~~~~~~~~\"}"))
+                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            Assert.Contains("-", payload);
+            var svc = new SupabaseService();
+            svc.SetToken("e30." + payload + ".signature");
+            Assert.Equal("user-1", await svc.GetOrganizationIdAsync());
+            Assert.Equal("user-1", AuthService.CurrentUserId);
+        }
+
+        [Fact]
         public async Task SignOutForgetsTheTokensAndTheCachedOrganizationAndPlan()
         {
             TestSettings.Reset();
