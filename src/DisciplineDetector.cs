@@ -29,19 +29,20 @@ namespace Ralsalio.Plugin
             Plumbing, Fire, Civil, Landscape, Equipment, General
         };
 
-        // AIA/NCS discipline prefixes (layer naming convention by first letter)
+        // AIA/NCS discipline prefixes (layer naming convention by first letter) and the ISO 13567
+        // agent codes (AR, ST, ME, PL, EL, FP, CV, LS, GN, EQ)
         private static readonly Dictionary<string, string[]> AiaPrefixes = new(StringComparer.OrdinalIgnoreCase)
         {
             [Architecture] = ["A-", "AR-", "ARCH-", "MIM-"],
-            [Structural]   = ["S-", "STR-", "STRU-", "YAPI-"],
+            [Structural]   = ["S-", "ST-", "STR-", "STRU-", "YAPI-"],
             [Electrical]   = ["E-", "EL-", "ELEC-", "ELK-"],
-            [Mechanical]   = ["M-", "MECH-", "MEK-", "HV-", "HVAC-"],
-            [Plumbing]     = ["P-", "PLB-", "PLMB-", "SIH-"],
-            [Fire]         = ["F-", "FIRE-", "YANG-"],
-            [Civil]        = ["C-", "CIV-", "CIVIL-"],
-            [Landscape]    = ["L-", "LAND-", "PEYZ-", "PEYZAJ-"],
-            [Equipment]    = ["Q-", "EQPM-"],
-            [General]      = ["G-", "GEN-", "NOT-"]
+            [Mechanical]   = ["M-", "ME-", "MECH-", "MEK-", "HV-", "HVAC-"],
+            [Plumbing]     = ["P-", "PL-", "PLB-", "PLMB-", "SIH-"],
+            [Fire]         = ["F-", "FP-", "FIRE-", "YANG-"],
+            [Civil]        = ["C-", "CV-", "CIV-", "CIVIL-"],
+            [Landscape]    = ["L-", "LS-", "LAND-", "PEYZ-", "PEYZAJ-"],
+            [Equipment]    = ["Q-", "EQ-", "EQPM-"],
+            [General]      = ["G-", "GN-", "GEN-", "NOT-"]
         };
 
         // Keyword-based detection for unconventional naming

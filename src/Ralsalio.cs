@@ -297,7 +297,7 @@ namespace Ralsalio.Plugin
                                     text.UpgradeOpen();
                                     text.TextStyleId = newTextStyleId;
 
-                                    if (newTextStyleHeights.TryGetValue(newTextStyleId, out double styleH) && styleH > 0)
+                                    if (newTextStyleHeights.TryGetValue(newTextStyleId, out double styleH) && styleH > 0 && text.Annotative != AnnotativeStates.True)
                                     {
                                         if (Math.Abs(text.Height - styleH) > 0.001)
                                         {
@@ -322,7 +322,7 @@ namespace Ralsalio.Plugin
                                     mtext.UpgradeOpen();
                                     mtext.TextStyleId = newTextStyleId;
 
-                                    if (newTextStyleHeights.TryGetValue(newTextStyleId, out double styleH) && styleH > 0)
+                                    if (newTextStyleHeights.TryGetValue(newTextStyleId, out double styleH) && styleH > 0 && mtext.Annotative != AnnotativeStates.True)
                                     {
                                         if (Math.Abs(mtext.TextHeight - styleH) > 0.001)
                                         {
@@ -347,7 +347,7 @@ namespace Ralsalio.Plugin
                                     attDef.UpgradeOpen();
                                     attDef.TextStyleId = newTextStyleId;
 
-                                    if (newTextStyleHeights.TryGetValue(newTextStyleId, out double styleH) && styleH > 0)
+                                    if (newTextStyleHeights.TryGetValue(newTextStyleId, out double styleH) && styleH > 0 && attDef.Annotative != AnnotativeStates.True)
                                     {
                                         if (Math.Abs(attDef.Height - styleH) > 0.001)
                                         {
@@ -363,28 +363,33 @@ namespace Ralsalio.Plugin
                                 }
                             }
                         }
-                        else if (ent is AttributeReference attRef)
+                        else if (ent is BlockReference blockRef)
                         {
-                            if (textMap.TryGetValue(attRef.TextStyleId, out var newTextStyleId))
+                            // Attribute references belong to the block reference, not to a block record.
+                            foreach (ObjectId attId in blockRef.AttributeCollection)
                             {
-                                try
+                                if (!(tr.GetObject(attId, OpenMode.ForRead) is AttributeReference attRef)) continue;
+                                if (textMap.TryGetValue(attRef.TextStyleId, out var newTextStyleId))
                                 {
-                                    attRef.UpgradeOpen();
-                                    attRef.TextStyleId = newTextStyleId;
-
-                                    if (newTextStyleHeights.TryGetValue(newTextStyleId, out double styleH) && styleH > 0)
+                                    try
                                     {
-                                        if (Math.Abs(attRef.Height - styleH) > 0.001)
+                                        attRef.UpgradeOpen();
+                                        attRef.TextStyleId = newTextStyleId;
+
+                                        if (newTextStyleHeights.TryGetValue(newTextStyleId, out double styleH) && styleH > 0 && attRef.Annotative != AnnotativeStates.True)
                                         {
-                                            attRef.Height = styleH;
-                                            result.OverridesReset++;
+                                            if (Math.Abs(attRef.Height - styleH) > 0.001)
+                                            {
+                                                attRef.Height = styleH;
+                                                result.OverridesReset++;
+                                            }
                                         }
+                                        result.TextsReassigned++;
                                     }
-                                    result.TextsReassigned++;
-                                }
-                                catch (Exception)
-                                {
-                                    result.Errors++;
+                                    catch (Exception)
+                                    {
+                                        result.Errors++;
+                                    }
                                 }
                             }
                         }
@@ -817,6 +822,11 @@ namespace Ralsalio.Plugin
                     if (next == 'P' || next == 'p')
                     {
                         sb.Append(' ');
+                        i += 2;
+                    }
+                    else if ("LlOoKk".IndexOf(next) >= 0)
+                    {
+                        // Underline, overline and strike-through toggles carry no semicolon.
                         i += 2;
                     }
                     else if (char.IsLetter(next))

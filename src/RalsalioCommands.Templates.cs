@@ -216,6 +216,7 @@ namespace Ralsalio.Plugin
                 using (var db = new Database(false, true))
                 {
                     db.ReadDwgFile(item.FilePath, FileOpenMode.OpenForReadAndAllShare, false, null);
+                    db.CloseInput(true);
                     var result = BootstrapApplier.Apply(db, template, new ApplyTemplateOptions());
                     if (!result.Committed)
                         throw new InvalidOperationException(string.Join("; ", result.Errors));

@@ -60,8 +60,9 @@ namespace Ralsalio.Plugin
             // Collect mapped styles that need creation/update (not skip, not none)
             var mappedTextStyles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var mappedDimStyles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            // ReassignToTarget and ReassignThenPurge both require style property
-            // enforcement so the target style matches the template definition.
+            // ReassignToTarget, ReassignThenPurge and UpdateInPlace require style property
+            // enforcement so the target style matches the template definition. Keys are
+            // "styleType|name", so a text target never makes a dim style of that name one.
             var styleTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (StyleMapping m in mappings)
@@ -89,11 +90,12 @@ namespace Ralsalio.Plugin
                 }
 
                 if (m.Action == StyleRemediationAction.ReassignToTarget ||
-                    m.Action == StyleRemediationAction.ReassignThenPurge)
+                    m.Action == StyleRemediationAction.ReassignThenPurge ||
+                    m.Action == StyleRemediationAction.UpdateInPlace)
                 {
-                    // Both reassign actions make the mapped name a target, so an existing style
-                    // with that name is brought fully in line with the template.
-                    styleTargets.Add(m.MappedName);
+                    // Both reassign actions and an update in place make the mapped name a target,
+                    // so an existing style with that name is brought fully in line with the template.
+                    styleTargets.Add(m.StyleType + "|" + m.MappedName);
                 }
             }
 
@@ -116,10 +118,10 @@ namespace Ralsalio.Plugin
                     {
                         // Existing style -- only enforce when it is a style-target.
                         TextStyleTableRecord rec = (TextStyleTableRecord)tr.GetObject(txtTable[mappedName], OpenMode.ForWrite);
-                        // Only reassignment targets get the full template properties; a style that
-                        // is only a mapped name gets fonts alone, so its own size and shape
-                        // settings are kept.
-                        if (styleTargets.Contains(mappedName))
+                        // Only targets (reassigned to or updated in place) get the full template
+                        // properties; a style that is only a mapped name gets fonts alone, so its
+                        // own size and shape settings are kept.
+                        if (styleTargets.Contains("textstyle|" + mappedName))
                         {
                             StyleFontResolver.ApplyTo(rec, ts.FontName, ts.BigFontName);
                             if (ts.Height > 0)
@@ -196,7 +198,7 @@ namespace Ralsalio.Plugin
                     {
                         // Existing dim style — only enforce when it is a style-target
                         DimStyleTableRecord rec = (DimStyleTableRecord)tr.GetObject(dimTable[mappedName], OpenMode.ForWrite);
-                        if (styleTargets.Contains(mappedName))
+                        if (styleTargets.Contains("dimstyle|" + mappedName))
                         {
                             ApplyDimProperties(rec, db, tr, ds, opts);
                         }

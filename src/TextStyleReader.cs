@@ -121,9 +121,8 @@ namespace Ralsalio.Plugin
 
             try
             {
-                // True only when FlagBits equals exactly 4; any other bit set alongside it gives
-                // false.
-                textStyle.IsVertical = tsr.FlagBits == 4;
+                // The style's own vertical flag; FlagBits 4 is upside-down text, not vertical.
+                textStyle.IsVertical = tsr.IsVertical;
             }
             catch
             {

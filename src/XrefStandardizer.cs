@@ -60,6 +60,8 @@ public static class XrefStandardizer
                     // A new side database is created for each xref and disposed before the next
                     // one, so no handle stays open across iterations.
                     xDb.ReadDwgFile(xref.SourcePath, FileOpenMode.OpenForReadAndAllShare, false, null);
+                    // Lets go of the file, so that Phase 4 can save over it.
+                    xDb.CloseInput(true);
                     List<string> layerNames = LayerReader.GetAllLayers(xDb);
 
                     result.TotalLayers = layerNames.Count;

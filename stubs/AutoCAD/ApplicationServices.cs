@@ -216,6 +216,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var db = new Database(false, false);
             db.ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, false, null);
+            db.CloseInput(true); // the host keeps a document's file to itself
             db.ResolveXrefs(false, false);
             return docCol.Add(db, db.Filename, forReadOnly);
         }
@@ -225,7 +226,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var db = new Database(true, false);
             if (!string.IsNullOrEmpty(templateFileName) && File.Exists(templateFileName))
+            {
                 db.ReadDwgFile(templateFileName, FileOpenMode.OpenForReadAndAllShare, false, null);
+                db.CloseInput(true);
+            }
             db.ClearFilename();
             return docCol.Add(db, docCol.NextUntitledName(), false);
         }

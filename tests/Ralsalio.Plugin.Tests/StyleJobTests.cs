@@ -14,7 +14,8 @@ namespace Ralsalio.Plugin.Tests
     /// <summary>RALSALIOSTYLES and RALSALIOCOMPLIANCE, run as the host runs them, against the backend stand-in.</summary>
     public class StyleJobTests
     {
-        // Text styles Standard and ROMANS with a text on ROMANS; a dim style unlike the template's, with a dimension.
+        // Text styles Standard and ROMANS with a text, an annotative text and an insert's attribute on ROMANS;
+        // a dim style unlike the template's, with a dimension.
         private const string Plan = @"{
             ""Format"": ""Autodesk.AutoCAD.Stub drawing 1"",
             ""Header"": { ""Insunits"": ""Millimeters"" },
@@ -23,7 +24,11 @@ namespace Ralsalio.Plugin.Tests
             ""DimStyles"": [ { ""Name"": ""DIM-100"", ""Dimtxsty"": ""ROMANS"", ""Dimtxt"": 2.5, ""Dimasz"": 2.5, ""Dimdec"": 0, ""Dimclrd"": ""1"" } ],
             ""Blocks"": [ { ""Name"": ""*Model_Space"", ""Entities"": [
                 { ""Type"": ""DBText"", ""Layer"": ""A-ANNO-TEXT"", ""TextStyleId"": ""ROMANS"", ""TextString"": ""LIVING"", ""Height"": 2.5 },
-                { ""Type"": ""RotatedDimension"", ""Layer"": ""A-ANNO-TEXT"", ""DimensionStyle"": ""DIM-100"" } ] } ] }";
+                { ""Type"": ""DBText"", ""Layer"": ""A-ANNO-TEXT"", ""TextStyleId"": ""ROMANS"", ""TextString"": ""1:50"", ""Height"": 125, ""Annotative"": ""True"" },
+                { ""Type"": ""BlockReference"", ""Layer"": ""A-ANNO-TEXT"", ""BlockTableRecord"": ""TAG"",
+                  ""Attributes"": [ { ""Tag"": ""NO"", ""Layer"": ""A-ANNO-TEXT"", ""TextStyleId"": ""ROMANS"", ""TextString"": ""1"", ""Height"": 2.5 } ] },
+                { ""Type"": ""RotatedDimension"", ""Layer"": ""A-ANNO-TEXT"", ""DimensionStyle"": ""DIM-100"" } ] },
+              { ""Name"": ""TAG"" } ] }";
 
         private const string Empty = @"{ ""Format"": ""Autodesk.AutoCAD.Stub drawing 1"" }";
 
@@ -43,13 +48,36 @@ namespace Ralsalio.Plugin.Tests
                 Assert.False(texts.Has("ROMANS"));
                 Assert.False(dims.Has("DIM-100"));
                 var entities = Entities(doc, tr);
-                Assert.Equal(texts["RAL-ROMANS"], entities.OfType<DBText>().Single().TextStyleId);
+                Assert.All(entities.OfType<DBText>(), t => Assert.Equal(texts["RAL-ROMANS"], t.TextStyleId));
                 Assert.Equal(dims["RAL-DIM-100"], entities.OfType<Dimension>().Single().DimensionStyle);
+                // The annotative text keeps its scaled height; the insert's attribute moves too.
+                Assert.Equal(125, entities.OfType<DBText>().Single(t => t.Annotative == AnnotativeStates.True).Height);
+                var attribute = (AttributeReference)tr.GetObject(entities.OfType<BlockReference>().Single().AttributeCollection.Single(), OpenMode.ForRead);
+                Assert.Equal(texts["RAL-ROMANS"], attribute.TextStyleId);
             }
             Assert.Contains(TestBackend.Server.Rows("style_corrections"), r => (string)r["template_group_id"] == template.TemplateGroupId
                 && (string)r["original_name"] == "ROMANS" && (string)r["target_name"] == "RAL-ROMANS");
             var log = Assert.Single(RowsOf("style_remediation_logs", doc));
-            Assert.Equal(2, (int)log["reassigned"]);
+            Assert.Equal(4, (int)log["reassigned"]);
+        }
+
+        [Fact]
+        public async Task StyleReviewBringsADriftedStyleOfTheTemplatesNameInLineInPlace()
+        {
+            var (number, _) = await ExportTemplateAsync("RAL-ROMANS");
+            var doc = Open(@"{
+                ""Format"": ""Autodesk.AutoCAD.Stub drawing 1"",
+                ""Header"": { ""Insunits"": ""Millimeters"" },
+                ""TextStyles"": [ { ""Name"": ""RAL-ROMANS"", ""FileName"": ""romans.shx"", ""TextSize"": 5, ""XScale"": 0.8 } ],
+                ""DimStyles"": [ { ""Name"": ""RAL-DIM-100"", ""Dimtxsty"": ""RAL-ROMANS"", ""Dimtxt"": 2.5, ""Dimasz"": 5, ""Dimdec"": 0 } ] }");
+
+            string output = Run(() => new RalsalioCommands().RalsalioStyles(), number + "\nYes\n");
+
+            Assert.Contains("RAL-ROMANS -> RAL-ROMANS", output);
+            using var tr = doc.Database.TransactionManager.StartTransaction();
+            var text = (TextStyleTableRecord)tr.GetObject(((TextStyleTable)tr.GetObject(doc.Database.TextStyleTableId, OpenMode.ForRead))["RAL-ROMANS"], OpenMode.ForRead);
+            var dim = (DimStyleTableRecord)tr.GetObject(((DimStyleTable)tr.GetObject(doc.Database.DimStyleTableId, OpenMode.ForRead))["RAL-DIM-100"], OpenMode.ForRead);
+            Assert.Equal((2.5, 1.0, 2.5), (text.TextSize, text.XScale, dim.Dimasz));
         }
 
         [Fact]

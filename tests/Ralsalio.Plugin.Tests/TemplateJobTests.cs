@@ -18,8 +18,9 @@ namespace Ralsalio.Plugin.Tests
   ""Layers"": [
     { ""Name"": ""A-WALL"", ""Color"": ""1"", ""LineWeight"": ""LineWeight035"", ""Description"": ""Walls"" },
     { ""Name"": ""E-LITE"", ""Color"": ""2"", ""LinetypeObjectId"": ""DASHED"", ""Transparency"": 127 },
-    { ""Name"": ""AR-DOOR-M2"", ""Color"": ""200,30,40"", ""IsPlottable"": false } ],
-  ""TextStyles"": [ { ""Name"": ""NOTES-25"", ""FileName"": ""isocp.shx"", ""TextSize"": 2.5 } ],
+    { ""Name"": ""AR-DOOR-M2"", ""Color"": ""200,30,40"", ""IsPlottable"": false },
+    { ""Name"": ""ST-WALL-M1"" } ],
+  ""TextStyles"": [ { ""Name"": ""NOTES-25"", ""FileName"": ""isocp.shx"", ""TextSize"": 2.5, ""FlagBits"": 4 } ],
   ""DimStyles"": [ { ""Name"": ""DIM-100"", ""Dimtxsty"": ""NOTES-25"", ""Dimtxt"": 2.5 } ],
   ""Blocks"": [ { ""Name"": ""DOOR-900"" } ]
 }";
@@ -33,9 +34,9 @@ namespace Ralsalio.Plugin.Tests
 
             string output = Run(new RalsalioCommands().RalsalioExport, $"\n{name}\nTests/Office\n");
 
-            Assert.Contains($"Template '{name}' saved: 3 layers", output);
+            Assert.Contains($"Template '{name}' saved: 4 layers", output);
             var t = RalsalioCommands.Wait(svc.GetTemplatesAsync).Single(x => x.Name == name);
-            Assert.Equal(new[] { "A-WALL", "E-LITE", "AR-DOOR-M2" }, t.Content.Select(l => l.Name));
+            Assert.Equal(new[] { "A-WALL", "E-LITE", "AR-DOOR-M2", "ST-WALL-M1" }, t.Content.Select(l => l.Name));
             Assert.Equal("Tests/Office", t.Folder);
             var wall = t.Content[0];
             Assert.Equal((1, 0.35, "Walls", "Architecture", "WALL"), (wall.ColorIndex, wall.Lineweight, wall.Description, wall.Discipline, wall.ElementCode));
@@ -43,7 +44,8 @@ namespace Ralsalio.Plugin.Tests
             var door = t.Content[2];
             Assert.Equal((200, 30, 40, false), (door.ColorRed, door.ColorGreen, door.ColorBlue, door.IsPlottable));
             Assert.Equal(("ISO_13567", "AR", "DOOR", "M2"), (door.StandardFamily, door.AgentResponsible, door.ElementCode, door.PresentationCode));
-            Assert.Contains(t.TextStyles, s => s.Name == "NOTES-25");
+            Assert.Equal(("ST", "Structural"), (t.Content[3].AgentResponsible, t.Content[3].Discipline));
+            Assert.Contains(t.TextStyles, s => s.Name == "NOTES-25" && !s.IsVertical);
             Assert.Contains(t.DimStyles, s => s.Name == "DIM-100");
             doc.CloseAndDiscard();
         }
@@ -67,7 +69,7 @@ namespace Ralsalio.Plugin.Tests
             Assert.Equal(new[] { "A-WALL-NEW", "S-GRID" }, csvLayers.Select(l => l.Name));
             Assert.Equal(("CENTER", 0.18, false, 20, "Grid, structural"),
                 (csvLayers[1].Linetype, csvLayers[1].Lineweight, csvLayers[1].IsPlottable, csvLayers[1].Transparency, csvLayers[1].Description));
-            Assert.Equal(new[] { "A-WALL", "E-LITE", "AR-DOOR-M2" }, templates.Single(x => x.Name == fromDwg).Content.Select(l => l.Name));
+            Assert.Equal(new[] { "A-WALL", "E-LITE", "AR-DOOR-M2", "ST-WALL-M1" }, templates.Single(x => x.Name == fromDwg).Content.Select(l => l.Name));
             doc.CloseAndDiscard();
         }
 

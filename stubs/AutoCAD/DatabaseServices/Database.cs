@@ -226,6 +226,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (o is SymbolTable st) st._ids = new List<ObjectId>(st._ids);
             if (o is BlockTableRecord btr) btr._entities = new List<ObjectId>(btr._entities);
+            if (o is BlockReference br) br._attributes = new List<ObjectId>(br._attributes);
             return o;
         }
     }
@@ -293,7 +294,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Ltscale { get => _header.Ltscale; set => _header.Ltscale = value; }
         public double Dimscale { get => _header.Dimscale; set => _header.Dimscale = value; }
 
-        public void Dispose() { }
+        public void Dispose() => CloseInput(true);
 
         /// <summary>
         /// Takes out of <paramref name="ids"/> every id that is still referenced (by an entity as

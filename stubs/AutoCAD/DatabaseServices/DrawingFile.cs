@@ -31,6 +31,7 @@
 //   an ACI number "1".."255" (a JSON number is accepted too) | "r,g,b"; Transparency "ByLayer" |
 //   "ByBlock" | alpha 0..255 (255 opaque); Point3d [x, y, z]; FontDescriptor
 //   { "TypeFace", "Bold", "Italic", "CharacterSet", "PitchAndFamily" }.
+// - A BlockReference's "Attributes" holds its attribute references (objects as AttributeReference entities).
 // - Xref blocks: "IsFromExternalReference": true and "PathName" (absolute or relative to the file's
 //   folder); a nested xref block (added by ResolveXrefs) also has "XrefParent", its parent xref block.
 // - Records every drawing has (layer "0", linetypes ByLayer/ByBlock/Continuous, text style and dim style
@@ -65,9 +66,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             typeof(AttributeDefinition), typeof(AttributeReference), typeof(RotatedDimension), typeof(AlignedDimension),
         }.ToDictionary(t => t.Name, StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Files that a database read and still holds open, as AutoCAD does until CloseInput(true) or Dispose.</summary>
+        private static readonly List<string> HeldFiles = new List<string>();
+        private string _heldFile;
+
         /// <summary>Replaces this database's contents with the drawing file at <paramref name="fileName"/> (the stand-in's JSON form).</summary>
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
         {
+            CloseInput(true);
             var root = JsonNode.Parse(File.ReadAllText(fileName))?.AsObject() ?? throw new InvalidDataException("eBadDwgFile: " + fileName);
             CreateTables();
             OriginalFileVersion = root["Version"] is JsonNode v ? (DwgVersion)FromJson(v, typeof(DwgVersion), null) : DwgVersion.Current;
@@ -99,10 +105,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (!EntityTypes.TryGetValue(typeName, out var type)) throw new InvalidDataException("Unknown entity type: " + typeName);
                     var ent = (Entity)Activator.CreateInstance(type);
                     btr.AppendEntity(ent);
-                    ApplyProperties(ent, e.AsObject(), "Type");
+                    ApplyProperties(ent, e.AsObject(), "Type", "Attributes");
+                    foreach (var a in e["Attributes"]?.AsArray() ?? new JsonArray())
+                    {
+                        var att = new AttributeReference();
+                        ((BlockReference)ent).AttributeCollection.AppendAttribute(att);
+                        ApplyProperties(att, a.AsObject(), "Type");
+                    }
                 }
             }
             Filename = Path.GetFullPath(fileName);
+            lock (HeldFiles) HeldFiles.Add(_heldFile = Filename);
+        }
+
+        /// <summary>Lets go of the file this database was read from (closeFile true).</summary>
+        public void CloseInput(bool closeFile)
+        {
+            if (!closeFile || _heldFile == null) return;
+            lock (HeldFiles) HeldFiles.Remove(_heldFile);
+            _heldFile = null;
         }
 
         public void ReadDwgFile(string fileName, FileShare fileSharing, bool allowCPConversion, string password)
@@ -111,6 +132,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Writes this database to <paramref name="fileName"/> in the stand-in's JSON form; it becomes the database's Filename.</summary>
         public void SaveAs(string fileName, DwgVersion version)
         {
+            lock (HeldFiles)
+                if (HeldFiles.Contains(Path.GetFullPath(fileName)))
+                    throw new IOException("eFileSharingViolation: " + fileName + " is held open by a database that read it");
             var header = new JsonObject();
             foreach (var name in HeaderNames) header[name] = ToJson(typeof(Database).GetProperty(name).GetValue(this));
             var root = new JsonObject
@@ -222,7 +246,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (btr._isXref) json["IsFromExternalReference"] = true;
                     if (Lookup(btr._xrefParent) is BlockTableRecord parent) json["XrefParent"] = parent.Name;
                     var entities = new JsonArray();
-                    foreach (ObjectId entId in btr) entities.Add(WriteObject(Lookup(entId)));
+                    foreach (ObjectId entId in btr)
+                    {
+                        var ent = WriteObject(Lookup(entId));
+                        if (Lookup(entId) is BlockReference br && br._attributes.Count > 0)
+                            ent["Attributes"] = new JsonArray(br._attributes.Select(a => (JsonNode)WriteObject(Lookup(a))).ToArray());
+                        entities.Add(ent);
+                    }
                     if (entities.Count > 0) json["Entities"] = entities;
                 }
                 array.Add(json);

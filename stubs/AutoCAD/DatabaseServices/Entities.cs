@@ -96,11 +96,37 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string Name => _db?.Lookup(BlockTableRecord) is SymbolTableRecord r ? r.Name : "";
 
+        internal List<ObjectId> _attributes = new List<ObjectId>();
+
+        /// <summary>The ids of the attribute references this insert owns.</summary>
+        public AttributeCollection AttributeCollection => new AttributeCollection(this);
+
         internal override IEnumerable<ObjectId> References()
         {
             foreach (var id in base.References()) yield return id;
             yield return BlockTableRecord;
         }
+    }
+
+    /// <summary>The attribute references of a block reference, as ids.</summary>
+    public class AttributeCollection : IEnumerable<ObjectId>
+    {
+        private readonly BlockReference _owner;
+
+        internal AttributeCollection(BlockReference owner) { _owner = owner; }
+
+        /// <summary>Adds an attribute reference to the database, owned by the (appended) block reference.</summary>
+        internal ObjectId AppendAttribute(AttributeReference attribute)
+        {
+            _owner._db.Touch(_owner);
+            var id = _owner._db.AddObject(attribute, _owner.ObjectId);
+            _owner._attributes.Add(id);
+            attribute.OnAppended();
+            return id;
+        }
+
+        public IEnumerator<ObjectId> GetEnumerator() => _owner._attributes.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>Single-line text.</summary>
