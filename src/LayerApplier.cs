@@ -72,7 +72,13 @@ namespace Ralsalio.Plugin
 
                         if (targetExists && !isSameLayer)
                         {
-                            // MERGE
+                            // MERGE (MergeLayers refuses a protected target, so neither is it updated)
+                            if (std.Name == "0" || string.Equals(std.Name, "Defpoints", StringComparison.OrdinalIgnoreCase))
+                            {
+                                log.AppendLine($"SKIPPED: Merge into protected layer '{std.Name}'.");
+                                mappingResults.Add(new MappingApplyResult { Mapping = mapping, Success = false, Operation = "skip", Reason = "Protected layer" });
+                                continue;
+                            }
                             MergeLayers(db, tr, mapping.OriginalLayer, std.Name, log);
                             // Checked again after the merge before the target record is opened for
                             // write.

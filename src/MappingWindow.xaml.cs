@@ -66,6 +66,8 @@ namespace Ralsalio.Plugin
         /// and blocks Enter-to-apply and Forget.
         /// </summary>
         private bool _loadingAI;
+        // The runs under way (the AI pipeline, the xref analysis); _loadingAI holds while any is.
+        private int _busyRuns;
         /// <summary>
         /// Taken around reads and writes of _mappings. UI controls are updated outside the lock.
         /// </summary>
@@ -986,6 +988,7 @@ namespace Ralsalio.Plugin
             XrefActionButton.Content = "Analiz ediliyor...";
             XrefActionButton.IsEnabled = false;
             _loadingAI = true;
+            _busyRuns++;
             XrefProgressBorder.Visibility = Visibility.Visible;
             InvokeOnUi(() => { Step1Text.Text = "Xref dosyaları analiz ediliyor..."; });
 
@@ -1000,6 +1003,7 @@ namespace Ralsalio.Plugin
         // Standardize xRef via live AI backend flows (each file checks the usage quota first)
         private void RunXrefAnalysis(List<XrefInfo> xrefsToProcess, List<LayerStandard> standards, string token)
         {
+            int failedFiles = 0;
             try
             {
                 var results = new List<LayerMapping>();
@@ -1066,9 +1070,12 @@ namespace Ralsalio.Plugin
                             }
                             results.AddRange(mappingTask.Result);
                         }
+                        else failedFiles++;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        failedFiles++;
+                        InvokeOnUi(() => { Step1Text.Text = "Xref " + fileName + ": " + (ex.InnerException ?? ex).Message; });
                     }
                 }
 
@@ -1081,12 +1088,12 @@ namespace Ralsalio.Plugin
             finally
             {
                 // This runs whatever the outcome, so XrefStandardizeRequested is true even when
-                // nothing was found. The action button stays disabled.
+                // nothing was found. The action button stays disabled; it counts the files that failed.
                 InvokeOnUi(() =>
                 {
-                    _loadingAI = false;
+                    _loadingAI = --_busyRuns > 0;
                     XrefProgressBorder.Visibility = Visibility.Collapsed;
-                    XrefActionButton.Content = "Xref analiz tamamlandı";
+                    XrefActionButton.Content = failedFiles == 0 ? "Xref analiz tamamlandı" : $"Xref analiz tamamlandı ({failedFiles} hata)";
                     XrefStandardizeRequested = true;
                 });
             }
@@ -1123,6 +1130,7 @@ namespace Ralsalio.Plugin
         private void StartAiPipeline()
         {
             _loadingAI = true;
+            _busyRuns++;
             new Thread(RunPipelineCallback) { IsBackground = true }.Start();
         }
 
@@ -1171,12 +1179,12 @@ namespace Ralsalio.Plugin
                     }
                 }
                 catch (Exception) { _cacheLoaded = false; }
-                // Every layer with a stored exact or alias correction leaves the later steps. This
-                // holds even when the loop below skips its correction as stale or as naming a
-                // non-standard layer.
+                // Every layer with a stored exact or alias correction leaves the later steps, unless
+                // the loop below skips its correction as stale or as naming a non-standard layer.
                 var matchedTargets = new HashSet<string>(correctionVal.Exact.Keys, StringComparer.OrdinalIgnoreCase);
                 // Alias matches also count as "already mapped".
                 foreach (var alias in correctionVal.Aliases.Keys) matchedTargets.Add(alias);
+                var step1Released = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 int step1Exact = 0, step1Fuzzy = 0, step1Skipped = 0;
                 var step1Mappings = new List<LayerMapping>();
                 foreach (var layerName in _sourceLayers)
@@ -1191,10 +1199,16 @@ namespace Ralsalio.Plugin
                     if (suggestVersion > 0 && _templateVersion > 0 && suggestVersion < _templateVersion)
                     {
                         step1Skipped++;
+                        step1Released.Add(layerName);
                         continue;
                     }
-                    // The corrected name must be a current standard; otherwise no row is made.
-                    if (!stdSet.Contains(corrected)) continue;
+                    // The corrected name must be a current standard; otherwise no row is made and
+                    // the later steps map the layer (an empty name is a stored "no mapping").
+                    if (!stdSet.Contains(corrected))
+                    {
+                        if (!string.IsNullOrEmpty(corrected)) step1Released.Add(layerName);
+                        continue;
+                    }
                     if (!stdByName.TryGetValue(corrected, out var _) || stdByName[corrected] == null) continue;
                     string disc = null;
                     correctionVal.Disciplines?.TryGetValue(layerName, out disc);
@@ -1228,7 +1242,7 @@ namespace Ralsalio.Plugin
 
                 if (_isWindowClosing) return;
 
-                var aiCandidates = _sourceLayers.Where(name => !matchedTargets.Contains(name)).ToList();
+                var aiCandidates = _sourceLayers.Where(name => !matchedTargets.Contains(name) || step1Released.Contains(name)).ToList();
                 var cacheValResult = new AICacheReadResult();
                 try
                 {
@@ -1304,7 +1318,7 @@ namespace Ralsalio.Plugin
                 if (_isWindowClosing) return;
 
                 // This is reassigned on this thread while Apply reads its count on the UI thread.
-                _remainingLayers = _sourceLayers.Where(name => !matchedTargets.Contains(name) && !cacheResolved.Contains(name)).ToList();
+                _remainingLayers = _sourceLayers.Where(name => (!matchedTargets.Contains(name) || step1Released.Contains(name)) && !cacheResolved.Contains(name)).ToList();
 
                 // Layers that already carry a standard name map onto themselves.
                 var identityLayers = _remainingLayers.Where(name => stdSet.Contains(name)).ToList();
@@ -1481,7 +1495,7 @@ namespace Ralsalio.Plugin
             ProgressFill.Width = 300 * ratio;
             BatchTitleText.Text = Localizer.Format("Mapping_BatchProgress", batchIndex, batchCount);
             BatchDetailText.Text = $"{Math.Min(batchIndex * 50, totalLayers)} / {totalLayers} layers";
-            LoadingText.Text = Localizer.Format("Mapping_Step5Loading", batchIndex);
+            LoadingText.Text = Localizer.Format("Mapping_Step5Loading", totalLayers);
             Step5Text.Text = $"● AI analyzing... batch {batchIndex}/{batchCount}";
         }
 
@@ -1498,8 +1512,9 @@ namespace Ralsalio.Plugin
         /// </summary>
         private void FinishPipeline()
         {
-            _loadingAI = false;
-            XrefProgressBorder.Visibility = Visibility.Collapsed;
+            _loadingAI = --_busyRuns > 0;
+            // The xref analysis keeps its own progress while it runs.
+            if (!_loadingAI) XrefProgressBorder.Visibility = Visibility.Collapsed;
             LoadingPanel.Visibility = Visibility.Collapsed;
             MappingGrid.Items.Refresh();
             RecalculateCategories();

@@ -72,7 +72,7 @@ namespace Ralsalio.Plugin
             "{fullContextSection}\n" +
             "- Do not include any extra fields, commentary, or explanation outside the JSON array.\n\n" +
             "Respond with ONLY a JSON array:\n" +
-            "[{{\"originalLayer\":\"EXAMPLE\",\"mappedLayer\":\"{example1}\",\"confidence\":88,\"decision\":\"mapped\"}},{{\"originalLayer\":\"UNKNOWN\",\"mappedLayer\":\"\",\"confidence\":0,\"decision\":\"unmapped\"}}]";
+            "[{\"originalLayer\":\"EXAMPLE\",\"mappedLayer\":\"{example1}\",\"confidence\":88,\"decision\":\"mapped\"},{\"originalLayer\":\"UNKNOWN\",\"mappedLayer\":\"\",\"confidence\":0,\"decision\":\"unmapped\"}]";
 
         private static readonly object _cacheLock = new object();
 
@@ -97,7 +97,7 @@ namespace Ralsalio.Plugin
         public static string BuildUserPrompt(string sourceJson, string standardJson, string example1, string isoGuidance, string hintsSection, string orgSection, string grammarContext, string fullContextSection = "")
         {
             // A placeholder missing from the template is ignored, and its argument is then lost.
-            // Doubled braces in the template are not collapsed by Replace.
+            // Braces are not escaped (no doubling): Replace leaves every other brace as it is.
             return GetConfig().UserTemplate
                 .Replace("{sourceJson}", sourceJson)
                 .Replace("{standardJson}", standardJson)
