@@ -143,7 +143,7 @@ namespace Ralsalio.Plugin
                 }
                 else
                 {
-                    stepOrder = stepOrderToken.Value<int>();
+                    stepOrder = (int?)stepOrderToken ?? 0;
                 }
                 sequenceStepInfo.StepOrder = stepOrder;
                 sequenceStepInfo.RoutinePackageId = routinePackageId;

@@ -47,10 +47,10 @@ namespace Ralsalio.Plugin
                     Type           = row["type"]?.ToString(),
                     Purpose        = row["purpose"]?.ToString(),
                     FileName       = row["file_name"]?.ToString(),
-                    FileSizeBytes  = row["file_size_bytes"]?.Value<long>() ?? 0L,
+                    FileSizeBytes  = (long?)row["file_size_bytes"] ?? 0L,
                     ContentSha256  = row["content_sha256"]?.ToString() ?? "",
                     StoragePath    = row["storage_path"]?.ToString(),
-                    IsDefault      = row["is_default"]?.Value<bool>() ?? false,
+                    IsDefault      = (bool?)row["is_default"] ?? false,
                     Notes          = row["notes"]?.ToString(),
                     UploadedByName = row["uploaded_by_name"]?.ToString(),
                     CreatedAt      = row["created_at"]?.ToString(),
@@ -87,10 +87,10 @@ namespace Ralsalio.Plugin
                         Type           = row["type"]?.ToString(),
                         Purpose        = row["purpose"]?.ToString(),
                         FileName       = row["file_name"]?.ToString(),
-                        FileSizeBytes  = row["file_size_bytes"]?.Value<long>() ?? 0L,
+                        FileSizeBytes  = (long?)row["file_size_bytes"] ?? 0L,
                         ContentSha256  = row["content_sha256"]?.ToString() ?? "",
                         StoragePath    = row["storage_path"]?.ToString(),
-                        IsDefault      = row["is_default"]?.Value<bool>() ?? false,
+                        IsDefault      = (bool?)row["is_default"] ?? false,
                         Notes          = row["notes"]?.ToString(),
                         UploadedByName = row["uploaded_by_name"]?.ToString(),
                         CreatedAt      = row["created_at"]?.ToString(),
@@ -179,7 +179,7 @@ namespace Ralsalio.Plugin
                         Description      = row["description"]?.ToString(),
                         Category         = row["category"]?.ToString() ?? "other",
                         Status           = row["status"]?.ToString() ?? "active",
-                        AutoLoad         = row["auto_load"]?.Value<bool>() ?? false,
+                        AutoLoad         = (bool?)row["auto_load"] ?? false,
                         Tags             = row["tags"]?.ToObject<string[]>() ?? Array.Empty<string>(),
                         CurrentVersionId = row["current_version_id"]?.ToString(),
                     };
@@ -188,7 +188,7 @@ namespace Ralsalio.Plugin
                     {
                         // Fields missing from the version object fall back to version 0 and risk
                         // level "low" rather than failing the whole row.
-                        r.Version         = ver["version"]?.Value<int>() ?? 0;
+                        r.Version         = (int?)ver["version"] ?? 0;
                         r.StoragePath     = ver["storage_path"]?.ToString();
                         r.FileName        = ver["file_name"]?.ToString();
                         r.CommandName     = ver["command_name"]?.ToString();
