@@ -410,7 +410,9 @@ namespace Ralsalio.Plugin
         public static LineWeight GetLineWeightValue(double mm)
         {
             // Each branch rounds up to the next standard step, so 0.22 mm gives 0.25 and 0.01 mm
-            // gives 0.05. Zero or a negative value gives LineWeight000.
+            // gives 0.05. Zero gives LineWeight000; a negative value (a layer's "Default", as
+            // LayerReader reads it) gives ByLineWeightDefault.
+            if (mm < 0)      return LineWeight.ByLineWeightDefault;
             if (mm <= 0)     return LineWeight.LineWeight000;
             if (mm <= 0.05)  return LineWeight.LineWeight005;
             if (mm <= 0.09)  return LineWeight.LineWeight009;

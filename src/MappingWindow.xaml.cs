@@ -659,7 +659,8 @@ namespace Ralsalio.Plugin
             Application.ShowModalWindow(summaryWindow);
             if (!summaryWindow.Confirmed) return;
 
-            SelectedMappings = selected;
+            // Xref rows name the layers of their own files (XrefStandardizer maps those), not the host's.
+            SelectedMappings = selected.Where(m => m.SourceFile == null).ToList();
             ForceByLayer = ForceByLayerCheckBox.IsChecked.GetValueOrDefault();
             // Memory saving is forced off for a partial apply or when the corrections lookup
             // failed, whatever the checkbox says. BuildApplySummary repeats this condition, and
@@ -677,7 +678,7 @@ namespace Ralsalio.Plugin
                 var layersToDelete = new HashSet<string>(
                     summaryWindow.UnmappedLayerDecisions.Where(i => i.ShouldDelete).Select(i => i.LayerName),
                     StringComparer.OrdinalIgnoreCase);
-                UnmappedMappings = allMappings.Where(m => !m.IsSelected && layersToDelete.Contains(m.OriginalLayer)).ToList();
+                UnmappedMappings = allMappings.Where(m => !m.IsSelected && m.SourceFile == null && layersToDelete.Contains(m.OriginalLayer)).ToList();
                 ShouldDeleteUnmapped = layersToDelete.Count > 0;
             }
             else

@@ -131,9 +131,12 @@ namespace Ralsalio.Plugin
                     if (string.IsNullOrEmpty(name)) continue;
 
                     // Cells are read as text and then parsed, so numeric cells are parsed from
-                    // their string form.
+                    // their string form; a number's own text form follows the machine's locale
+                    // ("0,25"), so the lineweight of a number cell is written invariantly first.
+                    var lineweightValue = worksheet.Cell(row, 4).Value;
+                    string lineweightText = lineweightValue.IsNumber ? lineweightValue.GetNumber().ToString(System.Globalization.CultureInfo.InvariantCulture) : worksheet.Cell(row, 4).GetString();
                     if (int.TryParse(worksheet.Cell(row, 2).GetString().Trim(), out int colorIdx) &&
-                        double.TryParse(worksheet.Cell(row, 4).GetString().Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double lineweight))
+                        double.TryParse(lineweightText.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double lineweight))
                     {
                         bool.TryParse(worksheet.Cell(row, 5).GetString().Trim(), out bool plottable);
                         var stdLayer = new LayerStandard

@@ -159,12 +159,13 @@ public static class XrefStandardizer
                 var supabase = new SupabaseService();
                 supabase.SetToken(token);
 
-                var correctionsTask = supabase.GetCorrectionsAsync(layerNames, templateId, templateGroupId, null);
-                var aiCacheTask = supabase.GetAICacheAsync(layerNames, templateId, templateGroupId, null, groupCacheEpoch);
-                var rejectedTask = supabase.GetRejectedTargetsAsync(layerNames, templateId, templateGroupId);
+                var correctionsTask = Task.Run(() => supabase.GetCorrectionsAsync(layerNames, templateId, templateGroupId, null));
+                var aiCacheTask = Task.Run(() => supabase.GetAICacheAsync(layerNames, templateId, templateGroupId, null, groupCacheEpoch));
+                var rejectedTask = Task.Run(() => supabase.GetRejectedTargetsAsync(layerNames, templateId, templateGroupId));
 
-                // The three requests run at the same time; if any one faults, WaitAll throws and
-                // all preloaded data is discarded.
+                // The three requests run at the same time, off the command thread that WaitAll
+                // blocks (their continuations must not wait for it); if any one faults, WaitAll
+                // throws and all preloaded data is discarded.
                 Task.WaitAll(correctionsTask, aiCacheTask, rejectedTask);
 
                 var corrResult = correctionsTask.Result;

@@ -70,6 +70,23 @@ namespace Ralsalio.Plugin.Tests
             Assert.Equal(("CENTER", 0.18, false, 20, "Grid, structural"),
                 (csvLayers[1].Linetype, csvLayers[1].Lineweight, csvLayers[1].IsPlottable, csvLayers[1].Transparency, csvLayers[1].Description));
             Assert.Equal(new[] { "A-WALL", "E-LITE", "AR-DOOR-M2", "ST-WALL-M1" }, templates.Single(x => x.Name == fromDwg).Content.Select(l => l.Name));
+
+            // An Excel standard's number cells, on a machine whose locale writes "0,35".
+            string xlsx = Write("standard.xlsx", "");
+            using (var book = new ClosedXML.Excel.XLWorkbook())
+            {
+                var sheet = book.AddWorksheet("Layers");
+                sheet.Cell(1, 1).Value = "Name";
+                sheet.Cell(2, 1).Value = "A-WALL-NEW";
+                sheet.Cell(2, 2).Value = 1;
+                sheet.Cell(2, 3).Value = "Continuous";
+                sheet.Cell(2, 4).Value = 0.35;
+                book.SaveAs(xlsx);
+            }
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try { Assert.Equal(0.35, Assert.Single(StandardLayerReader.ReadFromFile(xlsx)).Lineweight); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
             doc.CloseAndDiscard();
         }
 
@@ -124,6 +141,8 @@ namespace Ralsalio.Plugin.Tests
                 var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
                 var wall = (LayerTableRecord)tr.GetObject(lt["A-WALL"], OpenMode.ForRead);
                 Assert.Equal((7, LineWeight.LineWeight050, "Walls"), ((int)wall.Color.ColorIndex, wall.LineWeight, wall.Description));
+                // A standard's negative lineweight is the layer's Default.
+                Assert.Equal(LineWeight.ByLineWeightDefault, ((LayerTableRecord)tr.GetObject(lt["G-ANNO-NPLT"], OpenMode.ForRead)).LineWeight);
             }
             Assert.True(HasRecord(doc.Database, db => db.DimStyleTableId, "RAL-100"));
             doc.CloseAndDiscard();
