@@ -242,6 +242,8 @@ namespace Ralsalio.Plugin
 
             // 양식그룹 단위 bulk fetch (Postgrest .or()가 과도하게 길으면 404 발생)
             const int CHUNK = 50;
+            // The group's AI cache is read at the epoch it is written at.
+            int cacheEpoch = await GetGroupCacheEpochAsync(templateGroupId);
             var allCorrectionsByLayer = new Dictionary<string, LayerMapping>();
             var originTypeByLayer = new Dictionary<string, string>();
             var rejectedTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -312,7 +314,7 @@ namespace Ralsalio.Plugin
                 {
                     var req = new HttpRequestMessage(HttpMethod.Post,
                         $"{SupabaseUrl}/rest/v1/rpc/get_my_ai_cache");
-                    req.Content = new StringContent(JsonConvert.SerializeObject(new { p_template_ids = chunk, p_cache_epoch = ((int?)null) ?? 1 }),
+                    req.Content = new StringContent(JsonConvert.SerializeObject(new { p_template_ids = chunk, p_cache_epoch = cacheEpoch }),
                         Encoding.UTF8, "application/json");
                     AddAuth(req, token);
                     return req;
@@ -446,10 +448,10 @@ namespace Ralsalio.Plugin
             // shadow the manual correction on next load.
             await ClearAICacheForGroupAsync(templateGroupId);
 
-            // Collapse duplicates (case-insensitive original_name) — first occurrence wins.
+            // Collapse duplicates (style type and case-insensitive original_name) — first occurrence wins.
             var values = items
                 .Where(i => !string.IsNullOrEmpty(i.OriginalName) && !string.IsNullOrEmpty(i.TargetName))
-                .GroupBy(i => i.OriginalName, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(i => (i.StyleType, i.OriginalName.ToUpperInvariant()))
                 .Select(g => g.First())
                 .Select(i =>
                     new

@@ -109,6 +109,9 @@ namespace Ralsalio.Plugin.Tests
                 // An earlier run cached PLAN-WALLS, which the AI alone does not place.
                 await svc.SaveAICacheAsync(new List<LayerMapping> { new LayerMapping { OriginalLayer = "PLAN-WALLS", MappedLayer = "A-WALL", Confidence = 90 } },
                     template.Id, template.TemplateGroupId, 70, job.GroupCacheEpoch);
+                // A version 1 run's row is stale at epoch 2.
+                await svc.SaveAICacheAsync(new List<LayerMapping> { new LayerMapping { OriginalLayer = "PLAN-WALLS", MappedLayer = "A-DOOR", Confidence = 90 } },
+                    template.Id, template.TemplateGroupId, 70, 1);
 
                 var result = Assert.Single(RalsalioCommands.StandardizeXrefs(doc, job));
                 Assert.True(result.Success, result.ErrorMessage);

@@ -102,7 +102,7 @@ namespace Ralsalio.Plugin.Tests
         [Fact]
         public async Task ComplianceScoresTheDrawingHigherAfterTheStyleApplyAndReadsTheStyleCorrections()
         {
-            var (number, _) = await ExportTemplateAsync("RAL-ROMANS");
+            var (number, template) = await ExportTemplateAsync("RAL-ROMANS");
 
             var empty = Open(Empty);
             Run(() => new RalsalioCommands().RalsalioCompliance(), number + "\n");
@@ -122,6 +122,12 @@ namespace Ralsalio.Plugin.Tests
             Run(() => new RalsalioCommands().RalsalioCompliance(), number + "\n");
             var items = Assert.Single(RowsOf("compliance_scores", other))["report"]["TextStyles"]["Items"].AsArray();
             Assert.Contains(items, i => (string)i["Name"] == "ROMANS" && (string)i["Status"] == "auto_fixable");
+
+            // A text style and a dim style of one name are taught apart.
+            var svc = await TestBackend.SignInAsync();
+            await svc.SaveStyleCorrectionsAsync(new List<(string, string, bool, string)> { ("Standard", "RAL-ROMANS", true, "textstyle"), ("Standard", "RAL-DIM-100", true, "dimstyle") }, template.TemplateGroupId);
+            var memory = await svc.GetStyleCorrectionsAsync(template.TemplateGroupId);
+            Assert.Equal(("RAL-ROMANS", "RAL-DIM-100"), (memory.TextStyleCorrections["Standard"], memory.DimStyleCorrections["Standard"]));
         }
 
         /// <summary>
