@@ -65,8 +65,8 @@ namespace Ralsalio.Plugin
         /// This is true while the main pipeline or an xref analysis runs. It makes Apply partial
         /// and blocks Enter-to-apply and Forget.
         /// </summary>
-        private bool _loadingAI;
-        // The runs under way (the AI pipeline, the xref analysis); _loadingAI holds while any is.
+        private bool _loadingAI => _busyRuns > 0;
+        // The runs under way (the AI pipeline, the xref analysis), counted on the UI thread.
         private int _busyRuns;
         /// <summary>
         /// Taken around reads and writes of _mappings. UI controls are updated outside the lock.
@@ -963,7 +963,7 @@ namespace Ralsalio.Plugin
 
         /// <summary>
         /// Only writable, top-level, resolved xrefs are processed. ProcessableCount is checked
-        /// first only as a quick exit. Setting _loadingAI makes Apply partial and blocks Enter and
+        /// first only as a quick exit. Counting the run in _busyRuns makes Apply partial and blocks Enter and
         /// Forget until the run ends.
         /// </summary>
         private void PerformXrefStandardization()
@@ -988,7 +988,6 @@ namespace Ralsalio.Plugin
 
             XrefActionButton.Content = "Analiz ediliyor...";
             XrefActionButton.IsEnabled = false;
-            _loadingAI = true;
             _busyRuns++;
             XrefProgressBorder.Visibility = Visibility.Visible;
             InvokeOnUi(() => { Step1Text.Text = "Xref dosyaları analiz ediliyor..."; });
@@ -1092,7 +1091,7 @@ namespace Ralsalio.Plugin
                 // nothing was found. The action button stays disabled; it counts the files that failed.
                 InvokeOnUi(() =>
                 {
-                    _loadingAI = --_busyRuns > 0;
+                    _busyRuns--;
                     XrefProgressBorder.Visibility = Visibility.Collapsed;
                     XrefActionButton.Content = failedFiles == 0 ? "Xref analiz tamamlandı" : $"Xref analiz tamamlandı ({failedFiles} hata)";
                     XrefStandardizeRequested = true;
@@ -1130,7 +1129,6 @@ namespace Ralsalio.Plugin
         // ================================================================
         private void StartAiPipeline()
         {
-            _loadingAI = true;
             _busyRuns++;
             new Thread(RunPipelineCallback) { IsBackground = true }.Start();
         }
@@ -1319,7 +1317,7 @@ namespace Ralsalio.Plugin
                 if (_isWindowClosing) return;
 
                 // This is reassigned on this thread while Apply reads its count on the UI thread.
-                _remainingLayers = _sourceLayers.Where(name => (!matchedTargets.Contains(name) || step1Released.Contains(name)) && !cacheResolved.Contains(name)).ToList();
+                _remainingLayers = aiCandidates.Where(name => !cacheResolved.Contains(name)).ToList();
 
                 // Layers that already carry a standard name map onto themselves.
                 var identityLayers = _remainingLayers.Where(name => stdSet.Contains(name)).ToList();
@@ -1513,7 +1511,7 @@ namespace Ralsalio.Plugin
         /// </summary>
         private void FinishPipeline()
         {
-            _loadingAI = --_busyRuns > 0;
+            _busyRuns--;
             // The xref analysis keeps its own progress while it runs.
             if (!_loadingAI) XrefProgressBorder.Visibility = Visibility.Collapsed;
             LoadingPanel.Visibility = Visibility.Collapsed;

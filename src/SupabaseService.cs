@@ -101,21 +101,7 @@ namespace Ralsalio.Plugin
         // ================================================================
 
         /// <summary>Current user id from the access-token `sub` claim (no network).</summary>
-        private string ParseSubjectFromToken()
-        {
-            if (accessToken == null) return null;
-            try
-            {
-                var parts = accessToken.Split('.');
-                if (parts.Length < 2) return null;
-                var payload = parts[1];
-                payload = payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-                var bytes = Convert.FromBase64String(payload);
-                var json = JObject.Parse(Encoding.UTF8.GetString(bytes));
-                return (string)json["sub"];
-            }
-            catch { return null; }
-        }
+        private string ParseSubjectFromToken() => SubjectOf(accessToken);
 
         /// <summary>
         /// Proactive check: decode the CURRENT access token's `exp` claim and

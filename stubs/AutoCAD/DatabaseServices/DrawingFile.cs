@@ -248,8 +248,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     var entities = new JsonArray();
                     foreach (ObjectId entId in btr)
                     {
-                        var ent = WriteObject(Lookup(entId));
-                        if (Lookup(entId) is BlockReference br && br._attributes.Count > 0)
+                        var obj = Lookup(entId);
+                        var ent = WriteObject(obj);
+                        if (obj is BlockReference br && br._attributes.Count > 0)
                             ent["Attributes"] = new JsonArray(br._attributes.Select(a => (JsonNode)WriteObject(Lookup(a))).ToArray());
                         entities.Add(ent);
                     }
