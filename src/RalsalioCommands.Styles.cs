@@ -167,7 +167,7 @@ namespace Ralsalio.Plugin
 
         /// <summary>The template group a template's style corrections belong to; the global one when it has none.</summary>
         private static string StyleGroupId(TemplateInfo template)
-            => string.IsNullOrEmpty(template.TemplateGroupId) ? ReAssignedHostPlugin.GlobalTemplateGroupId : template.TemplateGroupId;
+            => string.IsNullOrEmpty(template.TemplateGroupId) ? TemplateGroupIds.GlobalTemplateGroupId : template.TemplateGroupId;
 
         /// <summary>A Yes/No question on the command line; anything but Yes (Enter, Esc) is No.</summary>
         private static bool AskYes(Editor ed, string message)

@@ -425,7 +425,7 @@ namespace Ralsalio.Plugin
         {
             string orgId = ParseSubjectFromToken();
 
-            if (templateGroupId == ReAssignedHostPlugin.GlobalTemplateGroupId)
+            if (templateGroupId == TemplateGroupIds.GlobalTemplateGroupId)
                 templateGroupId = null;
             var useGroupId = source == "user_corrected" && !string.IsNullOrEmpty(templateGroupId);
 
@@ -540,7 +540,7 @@ namespace Ralsalio.Plugin
             string dimDetailsJson, string textDetailsJson, string reassignDetailsJson, string overrideDetailsJson)
         {
             string orgId = ParseSubjectFromToken();
-            if (templateGroupId == ReAssignedHostPlugin.GlobalTemplateGroupId)
+            if (templateGroupId == TemplateGroupIds.GlobalTemplateGroupId)
                 templateGroupId = null;
 
             var body = new

@@ -2,7 +2,7 @@ using System;
 
 namespace Ralsalio.Plugin
 {
-    public class DwgExporter
+    public class SpreadsheetRowBuilder
     {
         private static DocumentFormat.OpenXml.Spreadsheet.Row CreateRow(int rowIndex, string[] values)
         {

@@ -13,7 +13,7 @@ namespace Ralsalio.Plugin
 {
     /// <summary>
     /// Request helpers, the session state that <see cref="AuthService"/> reads, and the
-    /// vocabulary helpers of SupabaseService.2.cs.
+    /// vocabulary helpers of SupabaseService.Vocabulary.cs.
     /// </summary>
     public partial class SupabaseService
     {
@@ -164,7 +164,7 @@ namespace Ralsalio.Plugin
         }
 
         // ================================================================
-        // Vocabulary helpers (SupabaseService.2.cs)
+        // Vocabulary helpers (SupabaseService.Vocabulary.cs)
         // ================================================================
 
         /// <summary>True when the backend address and the publishable key are set.</summary>
@@ -282,7 +282,7 @@ namespace Ralsalio.Plugin
         }
 
         // ================================================================
-        // Request builders of SupabaseService.5.cs (as the ones of SupabaseService.3.cs)
+        // Request builders of SupabaseService.TableReads.cs (as the ones of SupabaseService.Authorization.cs)
         // ================================================================
 
         private const string PlotStyleColumns =

@@ -1,9 +1,9 @@
 namespace Ralsalio.Plugin
 {
     /// <summary>
-    /// Ids shared by the plug-in's hosts.
+    /// Template group ids with a fixed meaning.
     /// </summary>
-    public static class ReAssignedHostPlugin
+    public static class TemplateGroupIds
     {
         /// <summary>
         /// The pseudo template group for style corrections that belong to no group; SupabaseService
