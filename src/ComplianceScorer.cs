@@ -24,7 +24,7 @@ namespace Ralsalio.Plugin
                 var currentProps = LayerReader.ReadCurrentProperties(db, layers);
                 report.Layers = EvaluateLayers(layers, standardLayers, currentProps, corrections);
 
-                // Phase 23.6: Scan entities once for all style categories
+                // Scan entities once for all style categories
                 var entityCounts = StyleEntityScanner.ScanEntityStyleUsage(db);
 
                 // DimStyles category (with inline entity counts)
@@ -150,7 +150,7 @@ namespace Ralsalio.Plugin
                 }
                 else
                 {
-                    // Phase 44.2: Check correction tracker before other checks
+                    // Check correction tracker before other checks
                     string trackedCorrection = null;
                     bool wasCorrected = false;
                     string correctedToName;
@@ -195,7 +195,7 @@ namespace Ralsalio.Plugin
                         }
                         else
                         {
-                            // Phase 20.3 / 44.3D: Check synonym concept hint for non-standard layers
+                            // Check synonym concept hint for non-standard layers
                             var concepts = SemanticSynonyms.ExtractConcepts(layerName);
                             string detail = concepts.Count > 0
                                 ? $"Detected: {string.Join(", ", concepts)}"
@@ -358,7 +358,7 @@ namespace Ralsalio.Plugin
                 }
                 else
                 {
-                    // Phase 23.6: Check entity scan — only report if entities reference it or count is unknown
+                    // Check entity scan — only report if entities reference it or count is unknown
                     int entityCount = entityCounts?.GetDimStyleCount(cds.Name) ?? -1;
                     // A count of -1 means no scan data (entityCounts is null), and it is reported
                     // the same way as a style in use. Only a known count of exactly 0 hides a
@@ -481,7 +481,7 @@ namespace Ralsalio.Plugin
                 }
                 else
                 {
-                    // Phase 23.6: Check entity scan — only report if entities reference it or count is unknown
+                    // Check entity scan — only report if entities reference it or count is unknown
                     int entityCount = entityCounts?.GetTextStyleCount(cts.Name) ?? -1;
                     if (entityCount != 0)
                     {
@@ -533,7 +533,7 @@ namespace Ralsalio.Plugin
             return diffs;
         }
 
-        // Phase 23.6: Real text height override scanning via entity loop
+        // Real text height override scanning via entity loop
         private static CategoryScore EvaluateOverrides(StyleEntityCounts entityCounts, List<TextStyleStandard> standardStyles)
         {
             var score = new CategoryScore { Category = "Overrides" };

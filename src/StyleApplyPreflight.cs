@@ -9,9 +9,9 @@ using Ralsalio.Plugin.Resources;
 namespace Ralsalio.Plugin
 {
     /// <summary>
-    /// Preflight checks for Apply batch: validate docs/plans/REVIEW-SPEC-Apply-v1.2.md K2 (duplicate creates),
+    /// Preflight checks for Apply batch: validate K2 (duplicate creates),
     /// K5 (missing TextStyle dependency), K6 (Protected purge), K7 (large entity count), K8 (target exists after Create).
-    /// v1.2 Phase C3: non-blocking warnings vs. blocking errors.
+    /// Non-blocking warnings vs. blocking errors.
     /// </summary>
     public static class StyleApplyPreflight
     {

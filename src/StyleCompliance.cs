@@ -186,7 +186,7 @@ namespace Ralsalio.Plugin
             if (map == null || map.Count == 0)
                 return result;
 
-            // 1. Build lookup tables from the reassignment map
+            // Build lookup tables from the reassignment map
             var DimStyleTable = (DimStyleTable)tr.GetObject(db.DimStyleTableId, OpenMode.ForRead);
             var textStyleTable = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);
 
@@ -216,7 +216,7 @@ namespace Ralsalio.Plugin
             if (dimMap.Count == 0 && textMap.Count == 0)
                 return result;
 
-            // 1b. Pre-fetch new text style heights for non-annotative reassigned texts.
+            // Pre-fetch new text style heights for non-annotative reassigned texts.
             // Avoids per-entity style lookups during the entity loop (performance).
             // Must be built before the main traversal because it reads AcDbTextStyleTableRecord.
             var newTextStyleHeights = new Dictionary<ObjectId, double>();
@@ -236,7 +236,7 @@ namespace Ralsalio.Plugin
                 }
             }
 
-            // 2+3. Open all layouts for write and process entities.
+            // Open all layouts for write and process entities.
             var blockTable = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             int entityCount = 0;
 

@@ -11,8 +11,8 @@ using Ralsalio.Plugin.Resources;
 namespace Ralsalio.Plugin
 {
     /// <summary>
-    /// Color preview converter: DiffCategory → actionable color (v1.1 follow-up §2.3).
-    /// v1.2 Phase D2: System colors are now resolved from App.Current.Resources (theme-aware).
+    /// Color preview converter: DiffCategory → actionable color.
+    /// System colors are resolved from Application.Current.Resources (theme-aware).
     /// </summary>
     public sealed class DiffCategoryToBrushConverter : System.Windows.Data.IValueConverter
     {
@@ -49,7 +49,7 @@ namespace Ralsalio.Plugin
     /// <summary>
     /// Applies diff-aware brush to DataGridCell background:
     /// only colors rows where PropertyLine.IsDifferent == true.
-    /// v1.2 Phase D2: Informational brush resolved from App.Current.Resources (theme-aware).
+    /// Informational brush resolved from Application.Current.Resources (theme-aware).
     /// </summary>
     public sealed class DiffAwareBrushConverter : System.Windows.Data.IValueConverter
     {
@@ -125,8 +125,8 @@ namespace Ralsalio.Plugin
     }
 
     /// <summary>
-    /// v1.2 G-5.4: Converts StyleRemediationAction → vector path Geometry resource.
-    /// Geometry resources are defined in App.xaml (VectorDrawingImage style).
+    /// Converts StyleRemediationAction → vector path Geometry resource.
+    /// Geometry resources are looked up in Application.Current.Resources.
     /// Falls back to null when resource is missing — DataGrid will render without image.
     /// </summary>
     public sealed class ActionToIconConverter : System.Windows.Data.IValueConverter
@@ -159,7 +159,7 @@ namespace Ralsalio.Plugin
     }
 
     /// <summary>
-    /// v1.2 G-5.4: Converts StyleRemediationAction enum value to its display label string.
+    /// Converts StyleRemediationAction enum value to its display label string.
     /// Used when ShowIconWithText toggle is on (icon + text composite shows both).
     /// </summary>
     public sealed class ActionToLabelConverter : System.Windows.Data.IValueConverter

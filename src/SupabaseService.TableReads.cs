@@ -151,11 +151,11 @@ namespace Ralsalio.Plugin
         }
 
         // ====================================================================
-        // ROUTINES — catálogo de rutinas G-series publicadas por admin.
+        // ROUTINES — catálogo de rutinas publicadas por admin.
         // ====================================================================
 
         /// <summary>
-        /// Devuelve las rutinas G-series activas y con versión aprobada.
+        /// Devuelve las rutinas activas y con versión aprobada.
         /// </summary>
         public async Task<List<RoutineInfo>> GetRoutinesAsync()
         {

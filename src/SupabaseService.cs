@@ -14,7 +14,7 @@ namespace Ralsalio.Plugin
 {
     /// <summary>
     /// Supabase API service (Authentication · Organization Resolution).
-    /// HTTP 통신은 A안(HttpClient 인스턴스 static 유지)으로 구성.
+    /// HTTP 통신은 HttpClient 인스턴스 static 유지로 구성.
     /// </summary>
     public partial class SupabaseService
     {
@@ -154,10 +154,6 @@ namespace Ralsalio.Plugin
             refreshToken = (string)json["refresh_token"];
             return true;
         }
-
-        // ================================================================
-        // Authenticated request helper (A안: single authenticated HttpClient)
-        // ================================================================
 
         // ================================================================
         // AutoMapper APIs
@@ -1173,7 +1169,7 @@ namespace Ralsalio.Plugin
         }
 
         /// <summary>
-        /// NEURO-AUTO-LEARNING — записывает "offered X, rejected X" pair.
+        /// записывает "offered X, rejected X" pair.
         /// </summary>
         public async Task<bool> SaveRejectedMappingAsync(
             string rawLayer, string rejectedTarget,
@@ -1221,7 +1217,7 @@ namespace Ralsalio.Plugin
         }
 
         /// <summary>
-        /// NEURO-AUTO-LEARNING — батчевый опрос отвергнутых target-ов из Supabase.
+        /// батчевый опрос отвергнутых target-ов из Supabase.
         /// Keys are "normalized layer|rejected target".
         /// </summary>
         public async Task<HashSet<string>> GetRejectedTargetsAsync(
