@@ -346,7 +346,7 @@ public static class MappingPipeline
                         pendingCacheToSave,
                         templateId,
                         templateGroupId,
-                        minConfidence: 70,
+                        minConfidence: SupabaseService.DefaultMinConfidence,
                         cacheEpoch: groupCacheEpoch);
                 }
                 catch { }

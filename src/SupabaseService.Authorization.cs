@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-
 namespace Ralsalio.Plugin
 {
     public partial class SupabaseService
@@ -35,10 +33,6 @@ namespace Ralsalio.Plugin
         {
             public string OrganizationId;
 
-            public RoutinePackageQuery()
-            {
-            }
-
             internal HttpRequestMessage BuildRequest(string token)
             {
                 // The routine_versions embed names the fk_routine_packages_current_version
@@ -55,10 +49,6 @@ namespace Ralsalio.Plugin
         {
             public string OrganizationId;
 
-            public AutoLoadPackageQuery()
-            {
-            }
-
             internal HttpRequestMessage BuildRequest(string token)
             {
                 string url = $"{SupabaseService.SupabaseUrl}/rest/v1/routine_packages" + $"?organization_id=eq.{this.OrganizationId}&status=eq.active" + $"&auto_load=eq.true" + $"&select=id,name,current_version_id," + $"routine_versions!fk_routine_packages_current_version(id,version,storage_path,file_name,command_name)" + $"&order=name.asc";
@@ -73,10 +63,6 @@ namespace Ralsalio.Plugin
         {
             public string Url;
 
-            public AuthorizedGetRequestFactory()
-            {
-            }
-
             internal HttpRequestMessage BuildRequest(string token)
             {
                 return new HttpRequestMessage(HttpMethod.Get, this.Url)
@@ -89,10 +75,6 @@ namespace Ralsalio.Plugin
         private sealed class SequenceQuery
         {
             public string OrganizationId;
-
-            public SequenceQuery()
-            {
-            }
 
             internal HttpRequestMessage BuildRequest(string token)
             {
@@ -111,10 +93,6 @@ namespace Ralsalio.Plugin
             public Dictionary<string, RoutineInfo> RoutinesById;
 
             public Func<JToken, SequenceStepInfo> StepMapper;
-
-            public SequenceFilter()
-            {
-            }
 
             internal HttpRequestMessage BuildRequest(string token)
             {
@@ -161,10 +139,6 @@ namespace Ralsalio.Plugin
         {
             public string SequenceId;
 
-            public SequenceIdMatcher()
-            {
-            }
-
             internal bool Matches(JToken row)
             {
                 string sequenceId = row["sequence_id"]?.ToString();
@@ -175,10 +149,6 @@ namespace Ralsalio.Plugin
         private sealed class ExecutionLogPoster
         {
             public string Body;
-
-            public ExecutionLogPoster()
-            {
-            }
 
             internal HttpRequestMessage BuildRequest(string token)
             {
@@ -199,10 +169,6 @@ namespace Ralsalio.Plugin
         private sealed class ApiKeyGetRequestFactory
         {
             public string Url;
-
-            public ApiKeyGetRequestFactory()
-            {
-            }
 
             internal HttpRequestMessage BuildRequest(string token)
             {
@@ -225,10 +191,6 @@ namespace Ralsalio.Plugin
 
             public string Author;
 
-            public LayerConceptFactory()
-            {
-            }
-
             internal (string layerName, string originalLayerName, string layerNameRaw, string semanticCategory, string discipline, string classifiedAtUtc, string correctionsJson) BuildRecord(string normalizedName)
             {
                 LayerNameMatcher matcher = new LayerNameMatcher();
@@ -247,10 +209,6 @@ namespace Ralsalio.Plugin
         {
             public string Candidate;
 
-            public LayerNameMatcher()
-            {
-            }
-
             internal bool Matches(string name)
             {
                 return string.Equals(LayerNameNormalizer.Normalize(name), this.Candidate, StringComparison.OrdinalIgnoreCase);
@@ -260,10 +218,6 @@ namespace Ralsalio.Plugin
         private sealed class GenericGetRequestFactory
         {
             public string Url;
-
-            public GenericGetRequestFactory()
-            {
-            }
 
             internal HttpRequestMessage BuildRequest(string token)
             {
@@ -555,10 +509,10 @@ namespace Ralsalio.Plugin
                     await response.Content.ReadAsStringAsync();
                     return 0;
                 }
-                string text = await response.Content.ReadAsStringAsync();
+                string body = await response.Content.ReadAsStringAsync();
                 // The RPC result is expected as a bare integer in the body. Anything that does not
                 // parse as one is treated as 0.
-                if (int.TryParse(text, out var result))
+                if (int.TryParse(body, out var result))
                 {
                     return result;
                 }

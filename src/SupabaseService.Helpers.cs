@@ -44,7 +44,7 @@ namespace Ralsalio.Plugin
         /// (user corrections are saved with it as template_id) and the id of every template of
         /// the group.
         /// </summary>
-        private async Task<List<string>> GetTemplateGroupIdsFilteredByAsync(string templateGroupId)
+        private async Task<List<string>> GetCorrectionTemplateIdsAsync(string templateGroupId)
         {
             var ids = new List<string> { templateGroupId };
             ids.AddRange((await GetTemplatesAsync())
@@ -64,7 +64,7 @@ namespace Ralsalio.Plugin
         /// so that they can't shadow a manual correction. A null group means the rows without a
         /// group. Failures are only logged.
         /// </summary>
-        private async Task ClearAICacheForGroupAsync(string templateGroupId)
+        private async Task ClearAutofillStyleCorrectionsAsync(string templateGroupId)
         {
             string orgId = ParseSubjectFromToken();
             if (string.IsNullOrEmpty(orgId)) return;
@@ -294,10 +294,6 @@ namespace Ralsalio.Plugin
 
             public string OrganizationId;
 
-            public PlotStyleRequest()
-            {
-            }
-
             internal HttpRequestMessage BuildRequest(string token)
             {
                 // org_id is the column CreatePlotStyleAsync writes.
@@ -313,10 +309,6 @@ namespace Ralsalio.Plugin
         {
             public string OrganizationId;
 
-            public PlotStyleListRequest()
-            {
-            }
-
             internal HttpRequestMessage BuildRequest(string token)
             {
                 string url = $"{SupabaseService.SupabaseUrl}/rest/v1/plot_styles" + $"?org_id=eq.{Uri.EscapeDataString(this.OrganizationId)}" + $"&select={PlotStyleColumns}" + $"&order=name.asc";
@@ -330,10 +322,6 @@ namespace Ralsalio.Plugin
         private sealed class RejectedMappingRequest
         {
             public string Url;
-
-            public RejectedMappingRequest()
-            {
-            }
 
             internal HttpRequestMessage BuildRequest(string token)
             {

@@ -20,11 +20,11 @@ namespace Ralsalio.Plugin
         // Silent exception handling — never interrupts user workflow.
         // Runs as the last part of SaveObservationsAsync.
         // =====================================================================
-        private async Task SaveFileObservationChainAsync(ObservationCollector df, string fileName)
+        private async Task SaveFileObservationChainAsync(ObservationCollector collector, string fileName)
         {
             // With no session token or no collector, nothing is sent. Callers get no indication
             // either way.
-            if (accessToken == null || df == null) return;
+            if (accessToken == null || collector == null) return;
             // The outer catch also covers a failure while looking up the organisation id or
             // parsing the token, so the whole upload is abandoned without any signal to the
             // caller.
@@ -35,64 +35,64 @@ namespace Ralsalio.Plugin
                 // in every table.
                 var userId = ParseSubjectFromToken();
                 // --- file_observations ---
-                var bf = new
+                var fileRow = new
                 {
                     organization_id = organizationId,
                     user_id = userId,
-                    session_id = df.SessionId,
-                    selected_template_ids = df.File.SelectedTemplateIds,
-                    selected_template_group_id = df.File.SelectedTemplateGroupId,
-                    selected_standard_family = df.File.SelectedStandardFamily,
-                    detected_primary_discipline = df.File.DetectedPrimaryDiscipline,
-                    detected_secondary_disciplines = df.File.DetectedSecondaryDisciplines,
-                    discipline_scores = df.File.DisciplineScores,
-                    total_layer_count = df.File.TotalLayerCount,
-                    xref_layer_count = df.File.XrefLayerCount,
-                    memory_hit_count = df.File.MemoryHitCount,
-                    cache_hit_count = df.File.CacheHitCount,
-                    ai_sent_count = df.File.AiSentCount,
-                    org_vocab_hit_count = df.File.OrgVocabHitCount,
-                    mapped_count = df.File.MappedCount,
-                    unmapped_count = df.File.UnmappedCount,
-                    user_correction_count = df.File.UserCorrectionCount,
-                    force_by_layer = df.File.ForceByLayer,
-                    delete_unmapped = df.File.DeleteUnmapped,
-                    was_cancelled = df.File.WasCancelled,
+                    session_id = collector.SessionId,
+                    selected_template_ids = collector.File.SelectedTemplateIds,
+                    selected_template_group_id = collector.File.SelectedTemplateGroupId,
+                    selected_standard_family = collector.File.SelectedStandardFamily,
+                    detected_primary_discipline = collector.File.DetectedPrimaryDiscipline,
+                    detected_secondary_disciplines = collector.File.DetectedSecondaryDisciplines,
+                    discipline_scores = collector.File.DisciplineScores,
+                    total_layer_count = collector.File.TotalLayerCount,
+                    xref_layer_count = collector.File.XrefLayerCount,
+                    memory_hit_count = collector.File.MemoryHitCount,
+                    cache_hit_count = collector.File.CacheHitCount,
+                    ai_sent_count = collector.File.AiSentCount,
+                    org_vocab_hit_count = collector.File.OrgVocabHitCount,
+                    mapped_count = collector.File.MappedCount,
+                    unmapped_count = collector.File.UnmappedCount,
+                    user_correction_count = collector.File.UserCorrectionCount,
+                    force_by_layer = collector.File.ForceByLayer,
+                    delete_unmapped = collector.File.DeleteUnmapped,
+                    was_cancelled = collector.File.WasCancelled,
                     file_name = fileName,
-                    ai_prompt_version = df.File.AiPromptVersion,
-                    ai_model = df.File.AiModel
+                    ai_prompt_version = collector.File.AiPromptVersion,
+                    ai_model = collector.File.AiModel
                 };
                 // The property names of the anonymous object become the JSON keys, so they have to
                 // match the file_observations column names exactly.
-                string bfj = JsonConvert.SerializeObject(bf);
+                string fileRowJson = JsonConvert.SerializeObject(fileRow);
                 // Every child section below is skipped while this stays null or empty, so a failed
                 // file insert means nothing else is uploaded for this drawing.
-                string bfId = null;
+                string fileObservationId = null;
                 try
                 {
-                    using var bfr = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/file_observations");
-                    bfr.Headers.Add("apikey", PublishableKey);
-                    bfr.Headers.Add("Authorization", "Bearer " + accessToken);
+                    using var fileRequest = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/file_observations");
+                    fileRequest.Headers.Add("apikey", PublishableKey);
+                    fileRequest.Headers.Add("Authorization", "Bearer " + accessToken);
                     // Asks PostgREST to return the created row, which is the only way the
                     // generated id comes back.
-                    bfr.Headers.Add("Prefer", "return=representation");
-                    bfr.Content = new StringContent(bfj, Encoding.UTF8, "application/json");
-                    using var bf2 = await SharedHttpClient.SendAsync(bfr);
-                    if (bf2.IsSuccessStatusCode)
+                    fileRequest.Headers.Add("Prefer", "return=representation");
+                    fileRequest.Content = new StringContent(fileRowJson, Encoding.UTF8, "application/json");
+                    using var fileResponse = await SharedHttpClient.SendAsync(fileRequest);
+                    if (fileResponse.IsSuccessStatusCode)
                     {
-                        var bfb = await bf2.Content.ReadAsStringAsync();
-                        var bfa = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(bfb);
+                        var fileResponseBody = await fileResponse.Content.ReadAsStringAsync();
+                        var insertedRows = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(fileResponseBody);
                         // PostgREST returns the inserted rows as a JSON array because of
                         // return=representation; only the first row's "id" is read, and it becomes
                         // the foreign key for every child table below. A non-success status, an
-                        // empty array or a missing id leaves bfId null.
-                        if (bfa?.Count > 0 && bfa[0].ContainsKey("id"))
-                            bfId = bfa[0]["id"]?.ToString();
+                        // empty array or a missing id leaves fileObservationId null.
+                        if (insertedRows?.Count > 0 && insertedRows[0].ContainsKey("id"))
+                            fileObservationId = insertedRows[0]["id"]?.ToString();
                     }
                 }
                 catch { }
                 // --- layer_observations (batch of 100) ---
-                if (df.Layers.Count > 0 && !string.IsNullOrEmpty(bfId))
+                if (collector.Layers.Count > 0 && !string.IsNullOrEmpty(fileObservationId))
                 {
                     // Each child table has its own try, so a failure in one table does not stop
                     // the sections after it.
@@ -100,9 +100,9 @@ namespace Ralsalio.Plugin
                     {
                         // The file id, organisation and user are repeated on each layer row to
                         // link it to the parent observation.
-                        var ly = df.Layers.Select(l => new
+                        var layerRows = collector.Layers.Select(l => new
                         {
-                            drawing_observation_id = bfId,
+                            drawing_observation_id = fileObservationId,
                             organization_id = organizationId,
                             user_id = userId,
                             layer_name_raw = l.LayerNameRaw,
@@ -120,32 +120,32 @@ namespace Ralsalio.Plugin
                         // Sends rows in chunks of at most 100. For example, 250 layers go as three
                         // POSTs of 100, 100 and 50. An empty list never reaches this point because
                         // of the Count guard.
-                        for (int bfc = 0; bfc < ly.Length; bfc += 100)
+                        for (int offset = 0; offset < layerRows.Length; offset += MaxBatchSize)
                         {
-                            var bfe = JsonConvert.SerializeObject(ly.Skip(bfc).Take(100).ToArray());
-                            using var bft = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/layer_observations");
-                            bft.Headers.Add("apikey", PublishableKey);
-                            bft.Headers.Add("Authorization", "Bearer " + accessToken);
+                            var chunkJson = JsonConvert.SerializeObject(layerRows.Skip(offset).Take(MaxBatchSize).ToArray());
+                            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/layer_observations");
+                            request.Headers.Add("apikey", PublishableKey);
+                            request.Headers.Add("Authorization", "Bearer " + accessToken);
                             // return=minimal means no response body is returned, because nothing
                             // is read from child inserts.
-                            bft.Headers.Add("Prefer", "return=minimal");
-                            bft.Content = new StringContent(bfe, Encoding.UTF8, "application/json");
+                            request.Headers.Add("Prefer", "return=minimal");
+                            request.Content = new StringContent(chunkJson, Encoding.UTF8, "application/json");
                             // The response status is never checked, so a rejected chunk does not
                             // stop the later chunks. Only an exception ends the loop, and the
                             // remaining layer chunks are then abandoned.
-                            using var bfo = await SharedHttpClient.SendAsync(bft);
+                            using var response = await SharedHttpClient.SendAsync(request);
                         }
                     }
                     catch { }
                 }
                 // --- mapping_decision_observations (batch of 100) ---
-                if (df.Decisions.Count > 0 && !string.IsNullOrEmpty(bfId))
+                if (collector.Decisions.Count > 0 && !string.IsNullOrEmpty(fileObservationId))
                 {
                     try
                     {
-                        var dd = df.Decisions.Select(d => new
+                        var decisionRows = collector.Decisions.Select(d => new
                         {
-                            drawing_observation_id = bfId,
+                            drawing_observation_id = fileObservationId,
                             organization_id = organizationId,
                             user_id = userId,
                             layer_name = d.LayerName,
@@ -160,27 +160,27 @@ namespace Ralsalio.Plugin
                         }).ToArray();
                         // Same batching as the layers: 100 rows per POST, and the status is
                         // ignored.
-                        for (int dc = 0; dc < dd.Length; dc += 100)
+                        for (int offset = 0; offset < decisionRows.Length; offset += MaxBatchSize)
                         {
-                            var dg = JsonConvert.SerializeObject(dd.Skip(dc).Take(100).ToArray());
-                            using var dr = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/mapping_decision_observations");
-                            dr.Headers.Add("apikey", PublishableKey);
-                            dr.Headers.Add("Authorization", "Bearer " + accessToken);
-                            dr.Headers.Add("Prefer", "return=minimal");
-                            dr.Content = new StringContent(dg, Encoding.UTF8, "application/json");
-                            using var dm = await SharedHttpClient.SendAsync(dr);
+                            var chunkJson = JsonConvert.SerializeObject(decisionRows.Skip(offset).Take(MaxBatchSize).ToArray());
+                            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/mapping_decision_observations");
+                            request.Headers.Add("apikey", PublishableKey);
+                            request.Headers.Add("Authorization", "Bearer " + accessToken);
+                            request.Headers.Add("Prefer", "return=minimal");
+                            request.Content = new StringContent(chunkJson, Encoding.UTF8, "application/json");
+                            using var response = await SharedHttpClient.SendAsync(request);
                         }
                     }
                     catch { }
                 }
                 // --- block_observations (batch of 100) ---
-                if (df.Blocks.Count > 0 && !string.IsNullOrEmpty(bfId))
+                if (collector.Blocks.Count > 0 && !string.IsNullOrEmpty(fileObservationId))
                 {
                     try
                     {
-                        var bl = df.Blocks.Select(b => new
+                        var blockRows = collector.Blocks.Select(b => new
                         {
-                            drawing_observation_id = bfId,
+                            drawing_observation_id = fileObservationId,
                             organization_id = organizationId,
                             user_id = userId,
                             block_name = b.BlockName,
@@ -190,52 +190,52 @@ namespace Ralsalio.Plugin
                             contained_attributes = b.ContainedAttributes
                         }).ToArray();
                         // Same batching as the layers: 100 rows per POST.
-                        for (int bb = 0; bb < bl.Length; bb += 100)
+                        for (int offset = 0; offset < blockRows.Length; offset += MaxBatchSize)
                         {
-                            var be = JsonConvert.SerializeObject(bl.Skip(bb).Take(100).ToArray());
-                            using var bh = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/block_observations");
-                            bh.Headers.Add("apikey", PublishableKey);
-                            bh.Headers.Add("Authorization", "Bearer " + accessToken);
-                            bh.Headers.Add("Prefer", "return=minimal");
-                            bh.Content = new StringContent(be, Encoding.UTF8, "application/json");
-                            using var bn = await SharedHttpClient.SendAsync(bh);
+                            var chunkJson = JsonConvert.SerializeObject(blockRows.Skip(offset).Take(MaxBatchSize).ToArray());
+                            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/block_observations");
+                            request.Headers.Add("apikey", PublishableKey);
+                            request.Headers.Add("Authorization", "Bearer " + accessToken);
+                            request.Headers.Add("Prefer", "return=minimal");
+                            request.Content = new StringContent(chunkJson, Encoding.UTF8, "application/json");
+                            using var response = await SharedHttpClient.SendAsync(request);
                         }
                     }
                     catch { }
                 }
                 // --- dimstyle_observations ---
-                if (df.Dimstyles.Count > 0 && !string.IsNullOrEmpty(bfId))
+                if (collector.Dimstyles.Count > 0 && !string.IsNullOrEmpty(fileObservationId))
                 {
                     try
                     {
                         // Dimension styles are sent in a single request with no batching, however
                         // many there are.
-                        var dv = JsonConvert.SerializeObject(df.Dimstyles.Select(d => new
+                        var dimstyleRowsJson = JsonConvert.SerializeObject(collector.Dimstyles.Select(d => new
                         {
-                            drawing_observation_id = bfId,
+                            drawing_observation_id = fileObservationId,
                             organization_id = organizationId,
                             user_id = userId,
                             style_name = d.StyleName,
                             dimension_count = d.DimensionCount,
                             layer_distribution = d.LayerDistribution
                         }).ToArray());
-                        using var dy = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/dimstyle_observations");
-                        dy.Headers.Add("apikey", PublishableKey);
-                        dy.Headers.Add("Authorization", "Bearer " + accessToken);
-                        dy.Headers.Add("Prefer", "return=minimal");
-                        dy.Content = new StringContent(dv, Encoding.UTF8, "application/json");
-                        using var dz = await SharedHttpClient.SendAsync(dy);
+                        using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/dimstyle_observations");
+                        request.Headers.Add("apikey", PublishableKey);
+                        request.Headers.Add("Authorization", "Bearer " + accessToken);
+                        request.Headers.Add("Prefer", "return=minimal");
+                        request.Content = new StringContent(dimstyleRowsJson, Encoding.UTF8, "application/json");
+                        using var response = await SharedHttpClient.SendAsync(request);
                     }
                     catch { }
                 }
                 // --- annotation_observations (batch of 100) ---
-                if (df.Annotations.Count > 0 && !string.IsNullOrEmpty(bfId))
+                if (collector.Annotations.Count > 0 && !string.IsNullOrEmpty(fileObservationId))
                 {
                     try
                     {
-                        var ann = df.Annotations.Select(a => new
+                        var annotationRows = collector.Annotations.Select(a => new
                         {
-                            drawing_observation_id = bfId,
+                            drawing_observation_id = fileObservationId,
                             organization_id = organizationId,
                             user_id = userId,
                             layer_name_raw = a.LayerNameRaw,
@@ -246,15 +246,15 @@ namespace Ralsalio.Plugin
                             leader_count = a.LeaderCount
                         }).ToArray();
                         // Same batching as the layers: 100 rows per POST.
-                        for (int ac = 0; ac < ann.Length; ac += 100)
+                        for (int offset = 0; offset < annotationRows.Length; offset += MaxBatchSize)
                         {
-                            var aj = JsonConvert.SerializeObject(ann.Skip(ac).Take(100).ToArray());
-                            using var ar = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/annotation_observations");
-                            ar.Headers.Add("apikey", PublishableKey);
-                            ar.Headers.Add("Authorization", "Bearer " + accessToken);
-                            ar.Headers.Add("Prefer", "return=minimal");
-                            ar.Content = new StringContent(aj, Encoding.UTF8, "application/json");
-                            using var av = await SharedHttpClient.SendAsync(ar);
+                            var chunkJson = JsonConvert.SerializeObject(annotationRows.Skip(offset).Take(MaxBatchSize).ToArray());
+                            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + "/rest/v1/annotation_observations");
+                            request.Headers.Add("apikey", PublishableKey);
+                            request.Headers.Add("Authorization", "Bearer " + accessToken);
+                            request.Headers.Add("Prefer", "return=minimal");
+                            request.Content = new StringContent(chunkJson, Encoding.UTF8, "application/json");
+                            using var response = await SharedHttpClient.SendAsync(request);
                         }
                     }
                     catch { }
@@ -268,14 +268,14 @@ namespace Ralsalio.Plugin
         // Upserts the given terms into the org_vocabulary table (idempotent).
         // Failures of the upload itself are swallowed.
         // =====================================================================
-        public async Task UploadOrgVocabularyAsync(List<string> v, string sourceName)
+        public async Task UploadOrgVocabularyAsync(List<string> terms, string sourceName)
         {
-            if (accessToken == null || v == null || v.Count == 0) return;
+            if (accessToken == null || terms == null || terms.Count == 0) return;
             // This call runs outside the try, so an exception from the organisation lookup
             // propagates to the caller, unlike a failure during the upload itself.
             var organizationId = await GetOrganizationIdAsync();
             // Deduplicate by normalized term within this batch.
-            var rows = v
+            var rows = terms
                 .Where(x => !string.IsNullOrWhiteSpace(x))
                 .Select(x => x.Trim().ToLowerInvariant())
                 .Where(x => !string.IsNullOrEmpty(x))
@@ -292,7 +292,7 @@ namespace Ralsalio.Plugin
             if (rows.Length == 0) return;
             try
             {
-                string json2 = JsonConvert.SerializeObject(rows);
+                string json = JsonConvert.SerializeObject(rows);
                 using var req = new HttpRequestMessage(
                     HttpMethod.Post,
                     SupabaseUrl + "/rest/v1/org_vocabulary?on_conflict=organization_id,normalized_term");
@@ -302,7 +302,7 @@ namespace Ralsalio.Plugin
                 // constraint — PostgREST updates the existing row rather than
                 // inserting a duplicate.
                 req.Headers.Add("Prefer", "return=minimal,resolution=merge-duplicates");
-                req.Content = new StringContent(json2, Encoding.UTF8, "application/json");
+                req.Content = new StringContent(json, Encoding.UTF8, "application/json");
                 // The response is disposed without being read, so server-side rejections go
                 // unnoticed.
                 using var resp = await SharedHttpClient.SendAsync(req);

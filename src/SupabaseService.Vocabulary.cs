@@ -40,9 +40,7 @@ namespace Ralsalio.Plugin
             var role = AuthService.CurrentUserRole;
             // The comparison is case-sensitive, so only these exact lowercase role names grant
             // access.
-            var canAdd = role == "admin" || role == "editor" || role == "owner";
-
-            return canAdd;
+            return role == "admin" || role == "editor" || role == "owner";
         }
 
         private class SessionTokens
@@ -182,9 +180,9 @@ namespace Ralsalio.Plugin
 
                 // Rows are posted in chunks of 100, so 250 observations go out as 100, 100 and 50.
                 // A failing chunk is swallowed and the later chunks are still sent.
-                for (int i = 0; i < observations.Count; i += 100)
+                for (int i = 0; i < observations.Count; i += MaxBatchSize)
                 {
-                    var batch = observations.Skip(i).Take(100).ToList();
+                    var batch = observations.Skip(i).Take(MaxBatchSize).ToList();
                     var rows = batch.Select(o => new
                     {
                         organization_id = orgId,
@@ -403,8 +401,8 @@ namespace Ralsalio.Plugin
                         if (!result.ContainsKey(upper) && !string.IsNullOrEmpty(glob))
                         {
                             // Fast path: usar canonical_concept + inferred_discipline do global_vocabulary
-                            string? globCanonical = item["canonical_concept"]?.ToString();
-                            string? globDiscipline = item["inferred_discipline"]?.ToString();
+                            string globCanonical = item["canonical_concept"]?.ToString();
+                            string globDiscipline = item["inferred_discipline"]?.ToString();
                             float globConf = (float?)item["concept_confidence"] ?? 0f;
 
                             if (!string.IsNullOrEmpty(globCanonical) && globCanonical.Length > 2 && LooksLikeConcept(

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
-using System.Text.Json;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -198,11 +197,10 @@ namespace Ralsalio.Plugin
 
         public async Task<CorrectionReadResult> GetCorrectionsAsync(List<string> layerNames, string templateId, string templateGroupId = null, List<string> templateIds = null)
         {
-            var orgId = ParseSubjectFromToken();
             List<string> ids;
 
             if (!string.IsNullOrEmpty(templateGroupId))
-                ids = await GetTemplateGroupIdsFilteredByAsync(templateGroupId);
+                ids = await GetCorrectionTemplateIdsAsync(templateGroupId);
             else if (templateIds != null)
                 ids = templateIds.Where(id => id != "__group__" && id != "__all__").Distinct().ToList();
             else
@@ -428,7 +426,7 @@ namespace Ralsalio.Plugin
             int epoch = await GetGroupCacheEpochAsync(templateGroupId);
             // Clear stale autofill 양식/글꼴 rows so a mismatched autofill can't
             // shadow the manual correction on next load.
-            await ClearAICacheForGroupAsync(templateGroupId);
+            await ClearAutofillStyleCorrectionsAsync(templateGroupId);
 
             // Collapse duplicates (style type and case-insensitive original_name) — first occurrence wins.
             var values = items
@@ -473,7 +471,7 @@ namespace Ralsalio.Plugin
         }
 
         /// <summary>Delete one style correction (by original name and style type) of a template group.</summary>
-        internal async Task<bool> ExecuteRpcAsync(string originalName, string styleType, string templateGroupId)
+        internal async Task<bool> DeleteStyleCorrectionAsync(string originalName, string styleType, string templateGroupId)
         {
             var (body, ok) = await SendAuthorizedAsync(token =>
             {
@@ -711,11 +709,11 @@ namespace Ralsalio.Plugin
             foreach (var o in collector.RejectedCandidates)
                 allObsRows.Add(new
                 {
-                    raw_name            = (string)o.RawName,
+                    raw_name            = o.RawName,
                     origin_type         = originType,
                     predicted_standard  = (string)null,
                     final_chosen        = (string)null,
-                    candidates          = (string)o.Candidate,
+                    candidates          = o.Candidate,
                     rules               = (string)null,
                     keywords            = (string)null,
                     source              = "rejected_suggestion",
@@ -757,7 +755,6 @@ namespace Ralsalio.Plugin
 
         public async Task<bool> UpdatePlotStyleMetadataAsync(string id, string name, string description, string purpose, string notes, bool isDefault)
         {
-            var orgId = ParseSubjectFromToken();
             var (_, ok) = await SendAuthorizedAsync(token =>
             {
                 var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseUrl}/rest/v1/rpc/update_my_plot_style_metadata");
@@ -779,7 +776,6 @@ namespace Ralsalio.Plugin
 
         public async Task<bool> UpdatePlotStyleFileAsync(string id, string newStoragePath, long fileSize, string sha256)
         {
-            var orgId = ParseSubjectFromToken();
             var (_, ok) = await SendAuthorizedAsync(token =>
             {
                 var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseUrl}/rest/v1/rpc/update_my_plot_style_file");
@@ -1076,7 +1072,6 @@ namespace Ralsalio.Plugin
 
         public async Task<bool> SaveTemplateAsync(string name, List<LayerStandard> layers, List<string> blocks = null, string folder = null, List<DimStyleStandard> dimStyles = null, List<TextStyleStandard> textStyles = null)
         {
-            var orgId = ParseSubjectFromToken();
             var (body, ok) = await SendAuthorizedAsync(token =>
             {
                 var req = new HttpRequestMessage(HttpMethod.Post,
@@ -1102,7 +1097,6 @@ namespace Ralsalio.Plugin
 
         public async Task<bool> DeleteTemplateAsync(string templateId)
         {
-            var orgId = ParseSubjectFromToken();
             var (_, ok) = await SendAuthorizedAsync(token =>
             {
                 var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseUrl}/rest/v1/rpc/delete_my_template");
@@ -1293,7 +1287,7 @@ namespace Ralsalio.Plugin
             return result;
         }
 
-        public async Task<(bool Success, int RowCount)> SaveAICacheAsync(List<LayerMapping> mappings, string templateId, string templateGroupId = null, int minConfidence = 70, int cacheEpoch = 1)
+        public async Task<(bool Success, int RowCount)> SaveAICacheAsync(List<LayerMapping> mappings, string templateId, string templateGroupId = null, int minConfidence = DefaultMinConfidence, int cacheEpoch = 1)
         {
             var orgId = ParseSubjectFromToken();
             var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
