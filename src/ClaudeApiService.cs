@@ -37,7 +37,7 @@ namespace Ralsalio.Plugin
             Dictionary<string, string> entityHints = null,
             Dictionary<string, string> orgContext = null,
             Action<int, int> onChunkProgress = null,
-            Dictionary<string, (string elementCode, string presentationCode, float confidence)> orgVocab = null)
+            Dictionary<string, (string MappedLayer, string Discipline, float Confidence)> orgVocab = null)
         // orgVocab parameter retained for interface compatibility but ignored.
         {
             // Prompt configuration must be loaded before GetConfig is read for the chunk size and
@@ -98,7 +98,7 @@ namespace Ralsalio.Plugin
         {
             AiClient.EnsureSuccess(response, context);
         }
-        private async Task<List<LayerMapping>> GetChunkMappingsAsync(List<string> sourceChunk, List<string> standardNames, Dictionary<string, LayerStandard> standardsByName, List<LayerStandard> standardLayers, Dictionary<string, string> entityHints = null, Dictionary<string, string> orgContext = null, Dictionary<string, (string elementCode, string presentationCode, float confidence)> orgVocab = null, List<string> allSourceLayers = null)
+        private async Task<List<LayerMapping>> GetChunkMappingsAsync(List<string> sourceChunk, List<string> standardNames, Dictionary<string, LayerStandard> standardsByName, List<LayerStandard> standardLayers, Dictionary<string, string> entityHints = null, Dictionary<string, string> orgContext = null, Dictionary<string, (string MappedLayer, string Discipline, float Confidence)> orgVocab = null, List<string> allSourceLayers = null)
         {
             if (standardNames == null || standardNames.Count == 0)
                 throw new Exception("No standard layers found in the selected template. Please check your template.");

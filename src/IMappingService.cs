@@ -15,6 +15,6 @@ namespace Ralsalio.Plugin
             Dictionary<string, string> entityHints = null,
             Dictionary<string, string> orgContext = null,
             System.Action<int, int> onChunkProgress = null,
-            Dictionary<string, (string elementCode, string presentationCode, float confidence)> orgVocab = null);
+            Dictionary<string, (string MappedLayer, string Discipline, float Confidence)> orgVocab = null);
     }
 }

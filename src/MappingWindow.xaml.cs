@@ -23,7 +23,7 @@ namespace Ralsalio.Plugin
         /// This is the host drawing, used for entity counts, current layer properties, entity hints
         /// and the saved-path check for xrefs.
         /// </summary>
-        private readonly Database writableHost;
+        private readonly Database _hostDb;
         private readonly string _token, _templateId, _templateGroupId;
         private readonly int _groupCacheEpoch;
         /// <summary>
@@ -41,8 +41,8 @@ namespace Ralsalio.Plugin
         private readonly PendingMutations _pending = new PendingMutations();
 
         // True until the corrections lookup fails; gates saving approved mappings to memory.
-        private bool _cacheLoaded = true;
-        // Step 3 (negative rejections) fail-safe. Mirrors _cacheLoaded: true until Step 3 fails.
+        private bool _correctionsLoaded = true;
+        // Step 3 (negative rejections) fail-safe. Mirrors _correctionsLoaded: true until Step 3 fails.
         private bool _step3Loaded = true;
 
         private string _planName;
@@ -131,7 +131,7 @@ namespace Ralsalio.Plugin
 
         public MappingWindow(Database db, List<LayerStandard> standards, List<string> sourceLayers, string templateId = null, string templateGroupId = null, string token = null, List<string> templateIds = null, int groupCacheEpoch = 1, int templateVersion = 0, XrefDetectionResult xrefResult = null)
         {
-            writableHost = db;
+            _hostDb = db;
             _templateId = templateId;
             _token = token;
             _xrefResult = xrefResult;
@@ -654,7 +654,7 @@ namespace Ralsalio.Plugin
             }
 
             // Entity counts are read again on every Apply click.
-            var entityCounts = LayerReader.CountEntitiesPerLayer(writableHost);
+            var entityCounts = LayerReader.CountEntitiesPerLayer(_hostDb);
             var summaryWindow = new ApplySummaryWindow(BuildApplySummary(allMappings, selected, entityCounts, isPartial));
             Application.ShowModalWindow(summaryWindow);
             if (!summaryWindow.Confirmed) return;
@@ -665,7 +665,7 @@ namespace Ralsalio.Plugin
             // Memory saving is forced off for a partial apply or when the corrections lookup
             // failed, whatever the checkbox says. BuildApplySummary repeats this condition, and
             // the two must stay in step.
-            if (isPartial || !_cacheLoaded)
+            if (isPartial || !_correctionsLoaded)
                 SaveApprovedToMemory = false;
             else
                 SaveApprovedToMemory = SaveToMemoryCheckBox.IsChecked.GetValueOrDefault();
@@ -728,7 +728,7 @@ namespace Ralsalio.Plugin
             // Current layer properties are read only for merge sources, and only when there is at
             // least one.
             var currentProperties = mergeSourceLayers.Count > 0
-                ? LayerReader.ReadCurrentProperties(writableHost, mergeSourceLayers)
+                ? LayerReader.ReadCurrentProperties(_hostDb, mergeSourceLayers)
                 : new Dictionary<string, LayerStandard>();
 
             foreach (var group in groups)
@@ -780,7 +780,7 @@ namespace Ralsalio.Plugin
             // This mirrors the SaveApprovedToMemory rule in OnApplyClick. When saving, every
             // selected non-dictionary row counts; otherwise only rows moved off their first
             // suggestion count.
-            bool saveToMemory = !isPartial && _cacheLoaded && SaveToMemoryCheckBox.IsChecked.GetValueOrDefault();
+            bool saveToMemory = !isPartial && _correctionsLoaded && SaveToMemoryCheckBox.IsChecked.GetValueOrDefault();
             summary.CorrectionSaves = saveToMemory
                 ? selected.Count(m => !m.IsFromDictionary)
                 : selected.Count(m => m.MappedLayer != m.OriginalAISuggestion);
@@ -838,7 +838,7 @@ namespace Ralsalio.Plugin
             XrefSummaryText.Text = Localizer.Format("Xref_BannerSummary",
                 r.Xrefs.Count, r.WritableCount, r.ReadOnlyCount, r.NestedCount, r.NotFoundCount);
 
-            bool hostIsSaved = !string.IsNullOrEmpty(writableHost.Filename);
+            bool hostIsSaved = !string.IsNullOrEmpty(_hostDb.Filename);
 
             if (!hostIsSaved)
                 XrefNoPathText.Visibility = Visibility.Visible;
@@ -894,30 +894,30 @@ namespace Ralsalio.Plugin
                 Margin = new Thickness(0, 2, 0, 2)
             };
 
-            string icon; string colorRaw;
+            string icon; string brushKey;
             // Nested is checked before access status, so a writable nested xref still shows as
             // nested.
             if (xref.IsNested)
             {
-                icon = "○"; colorRaw = "TextMutedBrush";
+                icon = "○"; brushKey = "TextMutedBrush";
             }
             else if (xref.AccessStatus == XrefAccessStatus.Writable)
             {
-                icon = "✓"; colorRaw = "SuccessLightBrush";
+                icon = "✓"; brushKey = "SuccessLightBrush";
             }
             else if (xref.AccessStatus == XrefAccessStatus.ReadOnly)
             {
-                icon = "⚠"; colorRaw = "WarningLightBrush";
+                icon = "⚠"; brushKey = "WarningLightBrush";
             }
             else
             {
-                icon = "✗"; colorRaw = "ErrorLightBrush";
+                icon = "✗"; brushKey = "ErrorLightBrush";
             }
 
             row.Children.Add(new TextBlock
             {
                 Text = icon, FontSize = 11, Margin = new Thickness(0, 0, 6, 0),
-                Foreground = ThemeHelper.GetBrush(this, colorRaw)
+                Foreground = ThemeHelper.GetBrush(this, brushKey)
             });
 
             // Only the file name is shown, not the full path.
@@ -940,7 +940,7 @@ namespace Ralsalio.Plugin
             row.Children.Add(new TextBlock
             {
                 Text = "  " + Localizer.Get(statusSuffixKey), FontSize = 10,
-                FontFamily = new FontFamily("Segoe UI"), Foreground = ThemeHelper.GetBrush(this, colorRaw)
+                FontFamily = new FontFamily("Segoe UI"), Foreground = ThemeHelper.GetBrush(this, brushKey)
             });
 
             return row;
@@ -1149,7 +1149,7 @@ namespace Ralsalio.Plugin
 
                 Dictionary<string, int> entitiesByLayer = null;
                 // This is optional; it only fills EntityCount on unmapped AI rows.
-                try { entitiesByLayer = LayerReader.CountEntitiesPerLayer(writableHost); } catch { }
+                try { entitiesByLayer = LayerReader.CountEntitiesPerLayer(_hostDb); } catch { }
 
                 // All name lookups are case-insensitive. A later standard with the same name
                 // replaces an earlier one in stdByName.
@@ -1172,17 +1172,17 @@ namespace Ralsalio.Plugin
                     {
                         var correctionTask = service.GetCorrectionsAsync(_sourceLayers, _templateId, _templateGroupId, _templateIds);
                         // Task.Wait on a faulted task throws, so the catch below also clears
-                        // _cacheLoaded. A cleared flag later forces SaveApprovedToMemory to false.
-                        if (!correctionTask.Wait(TimeSpan.FromSeconds(10)) || correctionTask.IsFaulted) { _cacheLoaded = false; }
+                        // _correctionsLoaded. A cleared flag later forces SaveApprovedToMemory to false.
+                        if (!correctionTask.Wait(TimeSpan.FromSeconds(10)) || correctionTask.IsFaulted) { _correctionsLoaded = false; }
                         else { correctionVal = correctionTask.Result ?? correctionVal; }
                     }
                 }
-                catch (Exception) { _cacheLoaded = false; }
+                catch (Exception) { _correctionsLoaded = false; }
                 // Every layer with a stored exact or alias correction leaves the later steps, unless
                 // the loop below skips its correction as stale or as naming a non-standard layer.
-                var matchedTargets = new HashSet<string>(correctionVal.Exact.Keys, StringComparer.OrdinalIgnoreCase);
+                var correctedLayers = new HashSet<string>(correctionVal.Exact.Keys, StringComparer.OrdinalIgnoreCase);
                 // Alias matches also count as "already mapped".
-                foreach (var alias in correctionVal.Aliases.Keys) matchedTargets.Add(alias);
+                foreach (var alias in correctionVal.Aliases.Keys) correctedLayers.Add(alias);
                 var step1Released = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 int step1Exact = 0, step1Fuzzy = 0, step1Skipped = 0;
                 var step1Mappings = new List<LayerMapping>();
@@ -1231,17 +1231,17 @@ namespace Ralsalio.Plugin
                     InvokeOnUi(() => AddMappings(step1Mappings));
 
                 string staleNote = step1Skipped > 0 ? Localizer.Format("Mapping_StaleSkipped", step1Skipped) : "";
-                string step1Label = _cacheLoaded
+                string step1Label = _correctionsLoaded
                     ? (step1Fuzzy > 0 ? Localizer.Format("Mapping_Step1DoneAlias", step1Exact, step1Fuzzy) : Localizer.Format("Mapping_Step1Done", step1Exact)) + staleNote
                     : Localizer.Get("Mapping_Step1Unavailable");
-                SetLoadingText(Step1DetailText, step1Label, loading: false, success: _cacheLoaded);
+                SetLoadingText(Step1DetailText, step1Label, loading: false, success: _correctionsLoaded);
                 // The bar is 300 px wide. The fixed steps reach 60, 120 and 150, and AI batches
                 // fill from 150 to 300.
                 InvokeOnUi(() => { ProgressFill.Width = 60; });
 
                 if (_isWindowClosing) return;
 
-                var aiCandidates = _sourceLayers.Where(name => !matchedTargets.Contains(name) || step1Released.Contains(name)).ToList();
+                var aiCandidates = _sourceLayers.Where(name => !correctedLayers.Contains(name) || step1Released.Contains(name)).ToList();
                 var cacheValResult = new AICacheReadResult();
                 try
                 {
@@ -1265,20 +1265,20 @@ namespace Ralsalio.Plugin
                 // Rejections are keyed as "<normalized layer>|<target>" and compared
                 // case-insensitively. The cache step and the AI step build the same key, so both
                 // honour one list.
-                var negValResult = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var rejectedPairs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // Step 3 (negative rejections) fail-safe: on failure we cannot tell "0 rejections"
                 // from "we never asked", so _step3Loaded drives the caption.
                 try
                 {
                     var negTask = service.GetRejectedTargetsAsync(_sourceLayers, _templateId, _templateGroupId);
                     if (negTask.Wait(TimeSpan.FromSeconds(10)) && !negTask.IsFaulted)
-                        negValResult = negTask.Result ?? negValResult;
+                        rejectedPairs = negTask.Result ?? rejectedPairs;
                     else _step3Loaded = false;
                 }
                 catch (Exception) { _step3Loaded = false; }
                 // When the lookup failed, the caption says unavailable instead of showing a count
                 // of 0.
-                string step3Label = _step3Loaded ? Localizer.Format("Mapping_Step3Done", negValResult.Count) : Localizer.Get("Mapping_Step3Unavailable");
+                string step3Label = _step3Loaded ? Localizer.Format("Mapping_Step3Done", rejectedPairs.Count) : Localizer.Get("Mapping_Step3Unavailable");
                 SetLoadingText(Step3Text, step3Label, loading: false, success: _step3Loaded);
 
                 var cacheResolved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -1289,7 +1289,7 @@ namespace Ralsalio.Plugin
                     if (!stdSet.Contains(cachedTarget)) continue;
                     string pairKey = LayerNameNormalizer.Normalize(layerName) + "|" + cachedTarget;
                     // A rejected cached pair is skipped here, so the layer falls through to AI.
-                    if (negValResult.Contains(pairKey)) continue;
+                    if (rejectedPairs.Contains(pairKey)) continue;
                     if (!stdByName.TryGetValue(cachedTarget, out var stdObj) || stdObj == null) continue;
 
                     var item = new LayerMapping
@@ -1392,11 +1392,11 @@ namespace Ralsalio.Plugin
 
                 // Homonym-disambiguation hints from DWG geometry/structure.
                 Dictionary<string, string> entityHints = null;
-                if (writableHost != null)
+                if (_hostDb != null)
                 {
                     try
                     {
-                        entityHints = LayerEntityHintCollector.CollectHints(writableHost, _remainingLayers);
+                        entityHints = LayerEntityHintCollector.CollectHints(_hostDb, _remainingLayers);
                     }
                     catch (Exception) { }
                 }
@@ -1453,7 +1453,7 @@ namespace Ralsalio.Plugin
                             // A rejected AI pair gets no row at all. The layer then appears
                             // neither in the grid nor in the Apply summary, and it is only counted
                             // in the step 5 caption.
-                            if (negValResult.Contains(nKey))
+                            if (rejectedPairs.Contains(nKey))
                             {
                                 unmappedLayerCount++;
                                 continue;

@@ -5,33 +5,33 @@ using System.Threading.Tasks;
 namespace Ralsalio.Plugin
 {
     /// <summary>
-    /// Queue of Supabase mutations that failed to apply during a regularize
-    /// run and need to be retried on the next sync.
+    /// Queue of the Supabase mutations that the user's edits defer (cache deletions, rejections,
+    /// correction deletions) until they are flushed.
     /// </summary>
     public class PendingMutations
     {
-        private readonly System.Collections.Generic.List<PendingMutations.CacheDeletion> cacheDeletions = new System.Collections.Generic.List<PendingMutations.CacheDeletion>();
+        private readonly System.Collections.Generic.List<CacheDeletion> cacheDeletions = new System.Collections.Generic.List<CacheDeletion>();
 
-        private readonly System.Collections.Generic.List<PendingMutations.Rejection> rejections = new System.Collections.Generic.List<PendingMutations.Rejection>();
+        private readonly System.Collections.Generic.List<Rejection> rejections = new System.Collections.Generic.List<Rejection>();
 
-        private readonly System.Collections.Generic.List<PendingMutations.CorrectionDeletion> correctionDeletions = new System.Collections.Generic.List<PendingMutations.CorrectionDeletion>();
+        private readonly System.Collections.Generic.List<CorrectionDeletion> correctionDeletions = new System.Collections.Generic.List<CorrectionDeletion>();
 
         /// <summary>
         /// Duplicates are not merged, so the same key queued twice is sent twice on flush.
         /// </summary>
         public void AddCacheDeletion(string originalLayer, string templateId, string templateGroupId)
         {
-            cacheDeletions.Add(new PendingMutations.CacheDeletion { OriginalLayer = originalLayer, TemplateId = templateId, TemplateGroupId = templateGroupId });
+            cacheDeletions.Add(new CacheDeletion { OriginalLayer = originalLayer, TemplateId = templateId, TemplateGroupId = templateGroupId });
         }
 
         public void AddRejection(string rawLayer, string rejectedTarget, string templateId, string templateGroupId)
         {
-            rejections.Add(new PendingMutations.Rejection { RawLayer = rawLayer, RejectedTarget = rejectedTarget, TemplateId = templateId, TemplateGroupId = templateGroupId });
+            rejections.Add(new Rejection { RawLayer = rawLayer, RejectedTarget = rejectedTarget, TemplateId = templateId, TemplateGroupId = templateGroupId });
         }
 
         public void AddCorrectionDeletion(string originalLayer, string templateId, string templateGroupId)
         {
-            correctionDeletions.Add(new PendingMutations.CorrectionDeletion { OriginalLayer = originalLayer, TemplateId = templateId, TemplateGroupId = templateGroupId });
+            correctionDeletions.Add(new CorrectionDeletion { OriginalLayer = originalLayer, TemplateId = templateId, TemplateGroupId = templateGroupId });
         }
 
         /// <summary>
@@ -43,11 +43,11 @@ namespace Ralsalio.Plugin
         /// Per-bucket count breakdown.
         /// Returned as (cacheDeletions, rejections, correctionDeletions).
         /// </summary>
-        public ValueTuple<int, int, int> GetSummary()
+        public (int, int, int) GetSummary()
         {
             // Order is (cache deletions, rejections, correction deletions), e.g. (2, 1, 0) gives a
             // Count of 3.
-            return new ValueTuple<int, int, int>(cacheDeletions.Count, rejections.Count, correctionDeletions.Count);
+            return (cacheDeletions.Count, rejections.Count, correctionDeletions.Count);
         }
 
         /// <summary>
@@ -70,9 +70,9 @@ namespace Ralsalio.Plugin
             Ai.MutationSnapshot snapshot = new Ai.MutationSnapshot();
             // Each list is rebuilt with ToList, so later Add or Clear calls on this queue do not
             // change the snapshot's lists.
-            snapshot.CacheDeletions = cacheDeletions.Select((PendingMutations.CacheDeletion c) => (c.OriginalLayer, c.TemplateId, c.TemplateGroupId)).ToList();
-            snapshot.Rejections = rejections.Select((PendingMutations.Rejection c) => (c.RawLayer, c.RejectedTarget, c.TemplateId, c.TemplateGroupId)).ToList();
-            snapshot.CorrectionDeletions = correctionDeletions.Select((PendingMutations.CorrectionDeletion c) => (c.OriginalLayer, c.TemplateId, c.TemplateGroupId)).ToList();
+            snapshot.CacheDeletions = cacheDeletions.Select(c => (c.OriginalLayer, c.TemplateId, c.TemplateGroupId)).ToList();
+            snapshot.Rejections = rejections.Select(c => (c.RawLayer, c.RejectedTarget, c.TemplateId, c.TemplateGroupId)).ToList();
+            snapshot.CorrectionDeletions = correctionDeletions.Select(c => (c.OriginalLayer, c.TemplateId, c.TemplateGroupId)).ToList();
             return snapshot;
         }
 
@@ -89,7 +89,7 @@ namespace Ralsalio.Plugin
             int failures = 0;
             // Order is fixed: all cache deletions, then rejections, then correction deletions,
             // each awaited one at a time, so no two ops run at once.
-            foreach (PendingMutations.CacheDeletion op in cacheDeletions)
+            foreach (CacheDeletion op in cacheDeletions)
             {
                 try
                 {
@@ -105,7 +105,7 @@ namespace Ralsalio.Plugin
                     failures++;
                 }
             }
-            foreach (PendingMutations.Rejection op in rejections)
+            foreach (Rejection op in rejections)
             {
                 try
                 {
@@ -119,7 +119,7 @@ namespace Ralsalio.Plugin
                     failures++;
                 }
             }
-            foreach (PendingMutations.CorrectionDeletion op in correctionDeletions)
+            foreach (CorrectionDeletion op in correctionDeletions)
             {
                 try
                 {

@@ -45,9 +45,9 @@ public static class XrefDetector
 
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
-            var btr = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
+            var blockTable = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
 
-            foreach (ObjectId btrId in btr)
+            foreach (ObjectId btrId in blockTable)
             {
                 BlockTableRecord btrRec;
                 try
@@ -168,13 +168,11 @@ public static class XrefDetector
 
     private static List<string> ExtractXrefLayers(string xrefPath)
     {
-        var layers = new List<string>();
         // The side database has no document and is disposed when the method returns; the file is
         // opened with all sharing allowed so the host's own lock does not block the read.
         using var xrefDb = new Database(false, true);
         xrefDb.ReadDwgFile(xrefPath, FileOpenMode.OpenForReadAndAllShare, false, null);
-        layers = LayerReader.GetAllLayers(xrefDb);
-        return layers;
+        return LayerReader.GetAllLayers(xrefDb);
     }
 
     private static void WalkXrefGraph(

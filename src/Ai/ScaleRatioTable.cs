@@ -35,23 +35,23 @@ namespace Ai
 			}
 		}
 
-		internal static readonly ScaleRatioTable.ScaleRatio[] Ratios = new ScaleRatioTable.ScaleRatio[]
+		internal static readonly ScaleRatio[] Ratios = new ScaleRatio[]
 		{
-			new ScaleRatioTable.ScaleRatio { Label = "Preserve", Value = 0.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:1", Value = 1.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:2", Value = 2.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:5", Value = 5.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:10", Value = 10.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:20", Value = 20.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:25", Value = 25.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:50", Value = 50.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:100", Value = 100.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:200", Value = 200.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:500", Value = 500.0 },
-			new ScaleRatioTable.ScaleRatio { Label = "1:1000", Value = 1000.0 }
+			new ScaleRatio { Label = "Preserve", Value = 0.0 },
+			new ScaleRatio { Label = "1:1", Value = 1.0 },
+			new ScaleRatio { Label = "1:2", Value = 2.0 },
+			new ScaleRatio { Label = "1:5", Value = 5.0 },
+			new ScaleRatio { Label = "1:10", Value = 10.0 },
+			new ScaleRatio { Label = "1:20", Value = 20.0 },
+			new ScaleRatio { Label = "1:25", Value = 25.0 },
+			new ScaleRatio { Label = "1:50", Value = 50.0 },
+			new ScaleRatio { Label = "1:100", Value = 100.0 },
+			new ScaleRatio { Label = "1:200", Value = 200.0 },
+			new ScaleRatio { Label = "1:500", Value = 500.0 },
+			new ScaleRatio { Label = "1:1000", Value = 1000.0 }
 		};
 
-		internal static ScaleRatioTable.ScaleRatio FindRatio(double v)
+		internal static ScaleRatio FindRatio(double v)
 		{
 			// Zero and negative scales map to Preserve, so Ratios[0] must stay the Preserve entry.
 			if (v <= 0.0)

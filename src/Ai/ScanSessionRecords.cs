@@ -97,34 +97,33 @@ namespace Ai
 			record.EntityCount = mapping.EntityCount;
 			record.SourceFile = mapping.SourceFile;
 			record.SourceDisplayName = mapping.SourceDisplayName;
-			LayerMappingRecord result = record;
 			// Without a target standard, the standard fields keep their defaults (null, 0, false),
 			// and the null StandardName marks the record as having none.
 			LayerStandard targetStandard = mapping.TargetStandard;
 			if (targetStandard != null)
 			{
-				result.StandardName = targetStandard.Name;
-				result.ColorIndex = targetStandard.ColorIndex;
-				result.ColorRed = targetStandard.ColorRed;
-				result.ColorGreen = targetStandard.ColorGreen;
-				result.ColorBlue = targetStandard.ColorBlue;
-				result.Linetype = targetStandard.Linetype;
-				result.Lineweight = targetStandard.Lineweight;
-				result.IsPlottable = targetStandard.IsPlottable;
-				result.Transparency = targetStandard.Transparency;
-				result.Description = targetStandard.Description;
-				result.IsOff = targetStandard.IsOff;
-				result.IsFrozen = targetStandard.IsFrozen;
-				result.IsLocked = targetStandard.IsLocked;
-				result.PlotStyleName = targetStandard.PlotStyleName;
-				result.Discipline = targetStandard.Discipline;
-				result.StandardFamily = targetStandard.StandardFamily;
-				result.AgentResponsible = targetStandard.AgentResponsible;
-				result.ElementCode = targetStandard.ElementCode;
-				result.PresentationCode = targetStandard.PresentationCode;
-				result.Status = targetStandard.Status;
+				record.StandardName = targetStandard.Name;
+				record.ColorIndex = targetStandard.ColorIndex;
+				record.ColorRed = targetStandard.ColorRed;
+				record.ColorGreen = targetStandard.ColorGreen;
+				record.ColorBlue = targetStandard.ColorBlue;
+				record.Linetype = targetStandard.Linetype;
+				record.Lineweight = targetStandard.Lineweight;
+				record.IsPlottable = targetStandard.IsPlottable;
+				record.Transparency = targetStandard.Transparency;
+				record.Description = targetStandard.Description;
+				record.IsOff = targetStandard.IsOff;
+				record.IsFrozen = targetStandard.IsFrozen;
+				record.IsLocked = targetStandard.IsLocked;
+				record.PlotStyleName = targetStandard.PlotStyleName;
+				record.Discipline = targetStandard.Discipline;
+				record.StandardFamily = targetStandard.StandardFamily;
+				record.AgentResponsible = targetStandard.AgentResponsible;
+				record.ElementCode = targetStandard.ElementCode;
+				record.PresentationCode = targetStandard.PresentationCode;
+				record.Status = targetStandard.Status;
 			}
-			return result;
+			return record;
 		}
 
 		/// <summary>
@@ -151,7 +150,6 @@ namespace Ai
 				SourceFile = this.SourceFile,
 				SourceDisplayName = this.SourceDisplayName
 			};
-			LayerMapping result = mapping;
 			LayerStandard standard = null;
 			// StandardName decides whether a target standard exists on restore, so a standard
 			// saved with a null Name comes back as no standard at all.
@@ -179,8 +177,8 @@ namespace Ai
 				standard.PresentationCode = this.PresentationCode;
 				standard.Status = this.Status;
 			}
-			result.TargetStandard = standard;
-			return result;
+			mapping.TargetStandard = standard;
+			return mapping;
 		}
 	}
 
