@@ -549,28 +549,28 @@ namespace Ralsalio.Plugin
         }
 
         private static void ApplyDimArrows(DimStyleTableRecord rec, BlockTable bt,
-            string localArrow, string extArrow)
+            string firstArrow, string secondArrow)
         {
-            if (string.IsNullOrEmpty(localArrow) && string.IsNullOrEmpty(extArrow))
+            if (string.IsNullOrEmpty(firstArrow) && string.IsNullOrEmpty(secondArrow))
             {
                 return;
             }
             // Both names equal (including both null) means one arrow for both ends, so Dimsah is
             // cleared and only Dimblk is set; otherwise separate blocks are enabled.
-            if (string.Equals(localArrow, extArrow, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(firstArrow, secondArrow, StringComparison.OrdinalIgnoreCase))
             {
                 rec.Dimsah = false;
-                rec.Dimblk = ResolveDimArrowBlock(bt, localArrow);
+                rec.Dimblk = ResolveDimArrowBlock(bt, firstArrow);
             }
             else
             {
                 rec.Dimsah = true;
                 // A blank name on one side leaves that side's existing block untouched while
                 // Dimsah is still set.
-                if (!string.IsNullOrEmpty(localArrow))
-                    rec.Dimblk1 = ResolveDimArrowBlock(bt, localArrow);
-                if (!string.IsNullOrEmpty(extArrow))
-                    rec.Dimblk2 = ResolveDimArrowBlock(bt, extArrow);
+                if (!string.IsNullOrEmpty(firstArrow))
+                    rec.Dimblk1 = ResolveDimArrowBlock(bt, firstArrow);
+                if (!string.IsNullOrEmpty(secondArrow))
+                    rec.Dimblk2 = ResolveDimArrowBlock(bt, secondArrow);
             }
         }
 

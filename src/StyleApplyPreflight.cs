@@ -285,7 +285,7 @@ namespace Ralsalio.Plugin
             if (db == null) return;
 
             // Selected dim style mappings (any action but Skip) that carry a target definition.
-            var selectedDimCreates = selected
+            var selectedDimMappings = selected
                 .Where(m => m.StyleType == "dimstyle"
                          && m.Action != StyleRemediationAction.Skip
                          && m.TargetDimDef != null)
@@ -293,7 +293,7 @@ namespace Ralsalio.Plugin
 
             // When no dimstyle mapping carries a TargetDimDef, the text style table is never
             // opened.
-            if (selectedDimCreates.Count == 0) return;
+            if (selectedDimMappings.Count == 0) return;
 
             // Gather all textstyle names that will exist after apply:
             // - existing textstyles in db
@@ -329,7 +329,7 @@ namespace Ralsalio.Plugin
             }
 
             // Check each selected dimstyle Create for TextStyleName reference.
-            foreach (var m in selectedDimCreates)
+            foreach (var m in selectedDimMappings)
             {
                 string refTextName = m.TargetDimDef.TextStyleName;
                 // An empty TextStyleName means the dim style names no text style, so there is
@@ -339,9 +339,9 @@ namespace Ralsalio.Plugin
                 if (!textAfter.Contains(refTextName))
                 {
                     // Not in current textstyle set and not in batch — report unless a normalized equivalent exists.
-                    bool presentAsExpression = textAfter.Any(n =>
+                    bool hasEquivalentName = textAfter.Any(n =>
                         StyleNameNormalizer.IsEquivalent(n, refTextName));
-                    if (!presentAsExpression)
+                    if (!hasEquivalentName)
                     {
                         result.Errors.Add(new PreflightIssue
                         {

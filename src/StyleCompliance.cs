@@ -187,7 +187,7 @@ namespace Ralsalio.Plugin
                 return result;
 
             // Build lookup tables from the reassignment map
-            var DimStyleTable = (DimStyleTable)tr.GetObject(db.DimStyleTableId, OpenMode.ForRead);
+            var dimStyleTable = (DimStyleTable)tr.GetObject(db.DimStyleTableId, OpenMode.ForRead);
             var textStyleTable = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);
 
             var dimMap = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
@@ -199,8 +199,8 @@ namespace Ralsalio.Plugin
                 {
                     if (entry.IsDimStyle)
                     {
-                        if (DimStyleTable.Has(entry.OldStyleName) && DimStyleTable.Has(entry.NewStyleName))
-                            dimMap[entry.OldStyleName] = DimStyleTable[entry.NewStyleName];
+                        if (dimStyleTable.Has(entry.OldStyleName) && dimStyleTable.Has(entry.NewStyleName))
+                            dimMap[entry.OldStyleName] = dimStyleTable[entry.NewStyleName];
                     }
                     else
                     {
@@ -666,8 +666,8 @@ namespace Ralsalio.Plugin
             {
                 if (dim.DimensionStyle != ObjectId.Null)
                 {
-                    var DimStyleRec = tr.GetObject(dim.DimensionStyle, OpenMode.ForRead) as DimStyleTableRecord;
-                    return DimStyleRec?.Name ?? "Standard";
+                    var dimStyleRec = tr.GetObject(dim.DimensionStyle, OpenMode.ForRead) as DimStyleTableRecord;
+                    return dimStyleRec?.Name ?? "Standard";
                 }
                 return dim.DimensionStyleName ?? "Standard";
             }
@@ -734,8 +734,8 @@ namespace Ralsalio.Plugin
             double styleHeight, double styleWidthFactor, double styleOblique)
         {
             string snippet = text ?? "";
-            if (snippet.Length > 40)
-                snippet = snippet.Substring(0, 40) + "...";
+            if (snippet.Length > StyleEntitySample.MaxDisplayLength)
+                snippet = snippet.Substring(0, StyleEntitySample.MaxDisplayLength) + "...";
 
             bool hasHeightOverride = actualHeight > 0 && styleHeight > 0 &&
                 Math.Abs(actualHeight - styleHeight) > 0.001;

@@ -21,10 +21,10 @@ namespace Ralsalio.Plugin
         /// Active dim style corrections: original name → (target name, made by a user). A user's
         /// correction is saved with confidence 100; autofill rows have less.
         /// </summary>
-        public Dictionary<string, (string name, bool byUser)> DimStyles => Build(DimStyleCorrections, text: false);
+        public Dictionary<string, (string name, bool byUser)> DimStyles => Build(DimStyleCorrections, isTextStyle: false);
 
         /// <summary>Active text style corrections, as <see cref="DimStyles"/>.</summary>
-        public Dictionary<string, (string name, bool byUser)> TextStyles => Build(TextStyleCorrections, text: true);
+        public Dictionary<string, (string name, bool byUser)> TextStyles => Build(TextStyleCorrections, isTextStyle: true);
 
         /// <summary>
         /// Finds the active correction of a style; <paramref name="styleType"/> is "textstyle" or
@@ -35,25 +35,25 @@ namespace Ralsalio.Plugin
             byUser = false;
             target = null;
             if (string.IsNullOrEmpty(name)) return false;
-            bool text = styleType == "textstyle";
-            if (!(text ? TextStyleCorrections : DimStyleCorrections).TryGetValue(name, out target)) return false;
-            byUser = IsByUser(name, text);
+            bool isTextStyle = styleType == "textstyle";
+            if (!(isTextStyle ? TextStyleCorrections : DimStyleCorrections).TryGetValue(name, out target)) return false;
+            byUser = IsByUser(name, isTextStyle);
             return true;
         }
 
-        private Dictionary<string, (string name, bool byUser)> Build(Dictionary<string, string> corrections, bool text)
+        private Dictionary<string, (string name, bool byUser)> Build(Dictionary<string, string> corrections, bool isTextStyle)
         {
             var result = new Dictionary<string, (string name, bool byUser)>(StringComparer.OrdinalIgnoreCase);
             foreach (var kvp in corrections)
-                result[kvp.Key] = (kvp.Value, IsByUser(kvp.Key, text));
+                result[kvp.Key] = (kvp.Value, IsByUser(kvp.Key, isTextStyle));
             return result;
         }
 
         // The last active row of that name wins, as it does in the correction dictionaries.
-        private bool IsByUser(string name, bool text)
+        private bool IsByUser(string name, bool isTextStyle)
         {
             var item = Items.LastOrDefault(i => i.IsActive
-                && (i.StyleType == "textstyle") == text
+                && (i.StyleType == "textstyle") == isTextStyle
                 && string.Equals(i.OriginalName, name, StringComparison.OrdinalIgnoreCase));
             return item != null && item.Confidence >= 100;
         }

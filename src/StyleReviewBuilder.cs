@@ -27,7 +27,7 @@ namespace Ralsalio.Plugin
         {
             var current = currentStyles ?? new List<TextStyleStandard>();
             var standards = standardStyles ?? new List<TextStyleStandard>();
-            var list = new List<StyleMapping>();
+            var mappings = new List<StyleMapping>();
             // The used-standard names are compared case-insensitively to match the
             // case-insensitive lookups used when a target is picked.
             var usedStandards = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -42,7 +42,7 @@ namespace Ralsalio.Plugin
                 // list always has at least as many rows as current styles.
                 var m = BuildTextStyleMapping(
                     cur, standards, memory, entityCounts, standardNames);
-                list.Add(m);
+                mappings.Add(m);
                 // Recording the mapped name here, including memory and suggested targets, keeps a
                 // standard already chosen for some current style from also getting a CreateOnly
                 // row.
@@ -51,7 +51,7 @@ namespace Ralsalio.Plugin
             }
 
             // Expand variable (Height=0) text styles using entity counts
-            foreach (var m in list)
+            foreach (var m in mappings)
             {
                 // This runs after every row is built, so only rows for current styles exist yet.
                 // CreateOnly rows have a null OriginalName and would be skipped anyway.
@@ -95,10 +95,10 @@ namespace Ralsalio.Plugin
                 // Allowed actions are computed after SetAction because they are derived from the
                 // row's current state.
                 row.AllowedActions = StyleApplier.ComputeAllowedActions(row);
-                list.Add(row);
+                mappings.Add(row);
             }
 
-            return list;
+            return mappings;
         }
 
         private static StyleMapping BuildTextStyleMapping(
@@ -293,7 +293,7 @@ namespace Ralsalio.Plugin
             // and set no SampleEntity.
             var current = currentStyles ?? new List<DimStyleStandard>();
             var standards = standardStyles ?? new List<DimStyleStandard>();
-            var list = new List<StyleMapping>();
+            var mappings = new List<StyleMapping>();
             var usedStandards = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var standardNames = new ReadOnlyCollection<string>(
                 standards.Select(s => s.Name).ToList());
@@ -302,7 +302,7 @@ namespace Ralsalio.Plugin
             {
                 var m = BuildDimStyleMapping(
                     cur, standards, memory, entityCounts, standardNames);
-                list.Add(m);
+                mappings.Add(m);
                 if (!string.IsNullOrEmpty(m.MappedName))
                     usedStandards.Add(m.MappedName!);
             }
@@ -334,10 +334,10 @@ namespace Ralsalio.Plugin
                 row.MappedName = std.Name;
                 row.SetAction(StyleRemediationAction.CreateOnly);
                 row.AllowedActions = StyleApplier.ComputeAllowedActions(row);
-                list.Add(row);
+                mappings.Add(row);
             }
 
-            return list;
+            return mappings;
         }
 
         private static StyleMapping BuildDimStyleMapping(

@@ -25,11 +25,11 @@ namespace Ralsalio.Plugin
             if (!IsSupported(fromUnit) || !IsSupported(toUnit))
                 return 1.0;
 
-            double toMm = ToMillimeters(fromUnit);
-            double fromMm = ToMillimeters(toUnit);
+            double fromUnitMm = ToMillimeters(fromUnit);
+            double toUnitMm = ToMillimeters(toUnit);
             // Both sides are in millimetres per unit and never zero, so the division is always
             // defined.
-            return toMm / fromMm;
+            return fromUnitMm / toUnitMm;
         }
 
         /// <summary>
