@@ -52,7 +52,7 @@ namespace Ralsalio.Plugin
             // Each entry is "Name — Description" when a description exists, otherwise just Name.
             // For example, "A-WALL" with description "Walls" becomes "A-WALL — Walls". The model
             // may echo this whole string back, so the name is split out again before lookup.
-            var sourceLayerNames = standardLayers.ConvertAll(c =>
+            var standardNames = standardLayers.ConvertAll(c =>
                 !string.IsNullOrEmpty(c.Description) ? c.Name + " — " + c.Description : c.Name);
 
             // The lookup is keyed by the upper-cased name so the model's reply matches regardless
@@ -78,7 +78,7 @@ namespace Ralsalio.Plugin
                 var chunk = sourceLayers.GetRange(i, Math.Min(chunkSize, sourceLayers.Count - i));
                 // The full source list is passed only when there are several chunks, so each chunk
                 // can still see the file-wide naming pattern.
-                var result = await GetChunkMappingsAsync(chunk, sourceLayerNames, layerLookup, standardLayers, entityHints, orgContext, orgVocab, totalChunks > 1 ? sourceLayers : null);
+                var result = await GetChunkMappingsAsync(chunk, standardNames, layerLookup, standardLayers, entityHints, orgContext, orgVocab, totalChunks > 1 ? sourceLayers : null);
                 allMappings.AddRange(result);
             }
 

@@ -154,11 +154,11 @@ namespace Ralsalio.Plugin
                     string trackedCorrection = null;
                     bool wasCorrected = false;
                     string correctedToName;
-                    bool isFixable;
+                    bool fromExact;
                     // A tracked correction only counts if its target is itself a standard name. A
                     // correction pointing at a non-standard name falls through to the normalized
-                    // and synonym checks. isFixable is read but does not affect the result.
-                    if (corrections != null && corrections.TryGet(layerName, out correctedToName, out isFixable)
+                    // and synonym checks. fromExact is read but does not affect the result.
+                    if (corrections != null && corrections.TryGet(layerName, out correctedToName, out fromExact)
                         && standardNames.Contains(correctedToName))
                     {
                         wasCorrected = true;
@@ -610,15 +610,15 @@ namespace Ralsalio.Plugin
                 // Separator mismatch: dominant separator used in standard, but this uses a different one
                 if (!string.IsNullOrEmpty(dominantSeparator))
                 {
-                    bool hasSeparator = false;
+                    bool hasOtherSeparator = false;
                     // Only the "-" and "_" conventions are enforced. A dominant "." adds no
                     // separator issue. A layer name with no separator at all never gets a
                     // separator issue.
                     if (dominantSeparator == "-" && (layer.Contains("_") || layer.Contains(".")))
-                        hasSeparator = true;
+                        hasOtherSeparator = true;
                     else if (dominantSeparator == "_" && (layer.Contains("-") || layer.Contains(".")))
-                        hasSeparator = true;
-                    if (hasSeparator)
+                        hasOtherSeparator = true;
+                    if (hasOtherSeparator)
                         issues.Add("separator mismatch");
                 }
 

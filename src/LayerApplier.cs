@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Windows;
-using AcSys = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Ralsalio.Plugin
 {
@@ -143,7 +143,7 @@ namespace Ralsalio.Plugin
             Transaction externalTr = null)
         {
             // Lock the document during execution
-            Document acDoc = lockDocument && externalTr == null ? AcSys.DocumentManager.MdiActiveDocument : null;
+            Document acDoc = lockDocument && externalTr == null ? Application.DocumentManager.MdiActiveDocument : null;
             // When there is no document to lock, acDoc is null and the using block does nothing.
             using (acDoc?.LockDocument())
             {
@@ -154,7 +154,7 @@ namespace Ralsalio.Plugin
                 
                 if (showResult && externalTr == null)
                 {
-                    AcSys.ShowModalWindow(new ResultWindow(result.log));
+                    Application.ShowModalWindow(new ResultWindow(result.log));
                 }
                 
                 return result.log;
@@ -169,19 +169,19 @@ namespace Ralsalio.Plugin
         {
             var clrByLayer  = Color.FromColorIndex(ColorMethod.ByLayer, 256);
             var ltTable     = tr.GetObject(db.LinetypeTableId, OpenMode.ForRead) as LinetypeTable;
-            var lwByLayerId = ltTable.Has("ByLayer") ? ltTable["ByLayer"] : ObjectId.Null;
+            var ltByLayerId = ltTable.Has("ByLayer") ? ltTable["ByLayer"] : ObjectId.Null;
 
             // Unlock locked layers temporarily for writing
-            var lyrTable2  = tr.GetObject(db.LayerTableId, OpenMode.ForRead) as LayerTable;
-            var lockedMapped = new List<LayerTableRecord>();
+            var layerTable = tr.GetObject(db.LayerTableId, OpenMode.ForRead) as LayerTable;
+            var unlockedLayers = new List<LayerTableRecord>();
             // Every locked layer is unlocked, not only the mapped ones, so that entities can be
             // opened for write. The same records are locked again afterwards.
-            foreach (ObjectId id in lyrTable2)
+            foreach (ObjectId id in layerTable)
             {
                 if (tr.GetObject(id, OpenMode.ForRead) is LayerTableRecord r2
                     && r2.IsLocked)
                 {
-                    r2.UpgradeOpen(); r2.IsLocked = false; lockedMapped.Add(r2);
+                    r2.UpgradeOpen(); r2.IsLocked = false; unlockedLayers.Add(r2);
                 }
             }
 
@@ -203,11 +203,10 @@ namespace Ralsalio.Plugin
                         if (mappedLayers != null && !mappedLayers.Contains(ent.Layer)) continue;
 
                         bool needColor = ent.Color.ColorMethod != ColorMethod.ByLayer;
-                        // Compares the values as integers.
-                        bool needLW    = (int)ent.LineWeight != (int)LineWeight.ByLayer;
+                        bool needLW    = ent.LineWeight != LineWeight.ByLayer;
                         // If the drawing has no "ByLayer" linetype record, linetypes are left
                         // untouched.
-                        bool needLT    = lwByLayerId != ObjectId.Null && ent.LinetypeId != lwByLayerId;
+                        bool needLT    = ltByLayerId != ObjectId.Null && ent.LinetypeId != ltByLayerId;
                         bool needTrans = !ent.Transparency.IsByLayer;
 
                         // Entities already fully ByLayer are never opened for write.
@@ -216,19 +215,19 @@ namespace Ralsalio.Plugin
                         ent.UpgradeOpen();
                         if (needColor) ent.Color        = clrByLayer;
                         if (needLW)    ent.LineWeight   = LineWeight.ByLayer;
-                        if (needLT)    ent.LinetypeId   = lwByLayerId;
+                        if (needLT)    ent.LinetypeId   = ltByLayerId;
                         // A default Transparency is used as the ByLayer value, the same one
                         // written to layers when no percentage is given.
                         if (needTrans) ent.Transparency = new Transparency();
                         count++;
                     }
-                    catch (System.Exception ex) { _ = ex; }
+                    catch (System.Exception) { }
                 }
             }
 
             // Relocks exactly the records that were unlocked above, leaving all other layers' lock
             // state as it was.
-            foreach (var r3 in lockedMapped) r3.IsLocked = true;
+            foreach (var r3 in unlockedLayers) r3.IsLocked = true;
             log.AppendLine($"BYLAYER: {count} entity(s) reset to ByLayer");
         }
 
@@ -387,8 +386,8 @@ namespace Ralsalio.Plugin
             }
             // Assignment failures for these two properties are ignored so the remaining properties
             // are still set.
-            if (std.Description != null) { try { rec.Description = std.Description; } catch (System.Exception ex) { _ = ex; } }
-            if (!string.IsNullOrEmpty(std.PlotStyleName)) { try { rec.PlotStyleName = std.PlotStyleName; } catch (System.Exception ex) { _ = ex; } }
+            if (std.Description != null) { try { rec.Description = std.Description; } catch (System.Exception) { } }
+            if (!string.IsNullOrEmpty(std.PlotStyleName)) { try { rec.PlotStyleName = std.PlotStyleName; } catch (System.Exception) { } }
             // Despues de merge, las capas fuente llegarian como IsOff/IsFrozen/IsLocked. Se restablece
             // el estado del estandar; la capa actual nunca se congela.
             rec.IsOff    = std.IsOff;

@@ -146,7 +146,7 @@ namespace Ralsalio.Plugin
 
             // The 3-second wait is shorter than the 10-second HTTP timeout. A slow server
             // therefore yields Timeout here while the request goes on.
-            var winner = await Task.WhenAny(task, Task.Delay(3000));
+            await Task.WhenAny(task, Task.Delay(3000));
             if (!task.IsCompleted) return RefreshStatus.Timeout; // 3s timeout — go with what we have
 
             lock (_cacheLock) return LastRefreshError == null ? RefreshStatus.Success : RefreshStatus.Faulted;
@@ -194,8 +194,7 @@ namespace Ralsalio.Plugin
                             // config stays in use, and otherwise the defaults are used.
                             if (!ValidateConfig(row))
                             {
-                                string error = $"Invalid config row v{row.version}, using fallback";
-                                lock (_cacheLock) LastRefreshError = error;
+                                lock (_cacheLock) LastRefreshError = $"Invalid config row v{row.version}, using fallback";
                                 return;
                             }
                             lock (_cacheLock)

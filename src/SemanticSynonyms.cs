@@ -232,12 +232,12 @@ namespace Ralsalio.Plugin
                 string stdDiscipline = stdLayer.Discipline ?? DisciplineDetector.InferDiscipline(stdLayer.Name);
                 // "General" is excluded so that generic source layers don't lift every General
                 // standard layer. Those layers are added unconditionally below anyway.
-                if (!string.IsNullOrEmpty(sourceDiscipline) && sourceDiscipline != "General" &&
+                if (!string.IsNullOrEmpty(sourceDiscipline) && sourceDiscipline != DisciplineDetector.General &&
                     string.Equals(sourceDiscipline, stdDiscipline, StringComparison.OrdinalIgnoreCase))
                     score += 5;
 
                 // +7 if standard layer's discipline matches org vocabulary discipline
-                if (!string.IsNullOrEmpty(orgMatchDiscipline) && orgMatchDiscipline != "General" &&
+                if (!string.IsNullOrEmpty(orgMatchDiscipline) && orgMatchDiscipline != DisciplineDetector.General &&
                     string.Equals(orgMatchDiscipline, stdDiscipline, StringComparison.OrdinalIgnoreCase))
                     score += 7;
 
@@ -262,7 +262,7 @@ namespace Ralsalio.Plugin
                 // General layers are appended after the cut, so the result can be longer than
                 // maxCandidates.
                 string discipline = stdLayer.Discipline ?? DisciplineDetector.InferDiscipline(stdLayer.Name);
-                if (string.Equals(discipline, "General", StringComparison.OrdinalIgnoreCase) && !result.Contains(stdLayer))
+                if (string.Equals(discipline, DisciplineDetector.General, StringComparison.OrdinalIgnoreCase) && !result.Contains(stdLayer))
                     result.Add(stdLayer);
             }
 
@@ -280,7 +280,7 @@ namespace Ralsalio.Plugin
             {
                 // The "General" default only applies when inference returns null. An empty
                 // Discipline string stays as its own group.
-                string disc = l.Discipline ?? DisciplineDetector.InferDiscipline(l.Name) ?? "General";
+                string disc = l.Discipline ?? DisciplineDetector.InferDiscipline(l.Name) ?? DisciplineDetector.General;
                 if (!byDisc.ContainsKey(disc)) byDisc[disc] = new List<LayerStandard>();
                 byDisc[disc].Add(l);
             }

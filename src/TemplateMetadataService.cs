@@ -201,7 +201,7 @@ public static class TemplateMetadataService
             foreach (var m in metas)
             {
                 if (!string.IsNullOrEmpty(m.name))
-                    dict[m.name] = (m.description ?? "", m.discipline ?? "General");
+                    dict[m.name] = (m.description ?? "", m.discipline ?? DisciplineDetector.General);
             }
             return dict;
         }

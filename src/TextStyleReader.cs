@@ -34,8 +34,7 @@ namespace Ralsalio.Plugin
                             if (textStyle.Name.StartsWith("*"))
                                 continue;
 
-                            TextStyleStandard textStyleProps = ReadTextStyleProperties(textStyle);
-                            textStyles.Add(textStyleProps);
+                            textStyles.Add(ReadTextStyleProperties(textStyle));
                         }
                         catch (System.Exception)
                         {
