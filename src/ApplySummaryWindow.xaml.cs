@@ -493,7 +493,7 @@ namespace Ralsalio.Plugin
         /// The count's colour comes from the named theme brush, so saves, cache rejections and
         /// forgets each keep their own colour.
         /// </summary>
-        private void AddMemoryRow(string label, int count, string paletteBrush)
+        private void AddMemoryRow(string label, int count, string brushKey)
         {
             var row = new Grid { Margin = new Thickness(0, 2, 0, 2) };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -512,7 +512,7 @@ namespace Ralsalio.Plugin
             var countText = new System.Windows.Controls.TextBlock
             {
                 Text = count.ToString(),
-                Foreground = ThemeHelper.GetBrush(this, paletteBrush),
+                Foreground = ThemeHelper.GetBrush(this, brushKey),
                 FontSize = 11,
                 FontWeight = FontWeights.SemiBold,
                 FontFamily = new FontFamily("Segoe UI"),

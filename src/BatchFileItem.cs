@@ -280,12 +280,11 @@ namespace Ralsalio.Plugin
             // stay zero.
             if (mappings.Count == 0) return;
 
-            var applyOpts = new StyleApplyOptions();
             var res = StyleApplier.CreateTemplateStyles(
                 db, tr, mappings,
                 opts.IncludeTextStyles ? info.TextStyles : null,
                 opts.IncludeDimStyles ? info.DimStyles : null,
-                applyOpts);
+                new StyleApplyOptions());
 
             // Forward per-style errors and attribute them back per category.
             int textFailures = 0;

@@ -34,7 +34,7 @@ namespace Ralsalio.Plugin
 
             // Slots past the step count hide their whole row through the parent StackPanel defined
             // in the XAML.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < _stepIndicators.Length; i++)
             {
                 if (i < steps.Length)
                     _stepLabels[i].Text = steps[i];

@@ -42,8 +42,7 @@ namespace Ralsalio.Plugin
             // next Idle.
             if (ComponentManager.Ribbon == null) return;
 
-            RalsalioCommands cmds = new RalsalioCommands();
-            cmds.InitRibbon();
+            new RalsalioCommands().InitRibbon();
             ribbonLoaded = true;
             Application.Idle -= OnApplicationIdle;
             

@@ -57,7 +57,7 @@ namespace Ralsalio.Plugin
         {
             var tab = ComponentManager.Ribbon?.FindTab(TabId);
             if (tab == null) return;
-            var icons = RibbonCommands().ToDictionary(c => c.Item2, c => c.Item3);
+            var icons = RibbonCommands().ToDictionary(c => c.Command, c => c.Icon);
             foreach (var panel in tab.Panels)
                 foreach (var item in panel.Source.Items)
                     if (item is RibbonButton button && button.Id != null && icons.TryGetValue(button.Id, out var icon))
@@ -65,7 +65,7 @@ namespace Ralsalio.Plugin
         }
 
         /// <summary>The ribbon's buttons: text, command and icon.</summary>
-        private static (string, string, Func<BitmapSource>)[] RibbonCommands() => new (string, string, Func<BitmapSource>)[]
+        private static (string Text, string Command, Func<BitmapSource> Icon)[] RibbonCommands() => new (string, string, Func<BitmapSource>)[]
         {
             ("Standardize", "RALSALIO", () => ThemeIcons.LogoIcon()),
             ("Export Template", "RALSALIOEXPORT", () => ThemeIcons.ExportTemplateIcon()),

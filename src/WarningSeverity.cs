@@ -1,7 +1,3 @@
-using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.GraphicsInterface;
-
 namespace Ralsalio.Plugin
 {
     /// <summary>

@@ -133,8 +133,7 @@ namespace Ai
             if (response.IsSuccessStatusCode)
                 return;
 
-            int statusCode = (int)response.StatusCode;
-            ThrowIfError(statusCode, content);
+            ThrowIfError((int)response.StatusCode, content);
         }
 
         private static void ThrowIfError (int statusCode, string content)
@@ -156,8 +155,7 @@ namespace Ai
                 }
                 else
                 {
-                    var type = parsed?["code"] ?? parsed?["type"] ?? "";
-                    errorType = (string)type;
+                    errorType = (string)(parsed?["code"] ?? parsed?["type"] ?? "");
                     errorMessage = (string)(errorObj ?? parsed?["message"] ?? "");
                 }
             }
